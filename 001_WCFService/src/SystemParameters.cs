@@ -1,0 +1,72 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.ServiceModel;
+
+namespace WCF.Service {
+    /// <summary>
+    /// Process-wide cache of the SysParam table, read once on first use and refreshed only by
+    /// calling ReloadSystemParameters.
+    /// </summary>
+    internal class SystemParameters {
+        private static SystemParameters instance = null;
+        private Dictionary<string, object> systemParameters;
+        /// <summary>
+        /// The connection is looked up by the machine name, so each host resolves its own database.
+        /// </summary>
+        private static string CONN_MAIN = Environment.MachineName;
+
+        public static SystemParameters GetInstance() {
+            if (instance == null) {
+                instance = new SystemParameters();
+                instance.ReloadSystemParameters();
+            }
+
+            return instance;
+        }
+
+        public Dictionary<string, object> GetSystemParameters() {
+            return systemParameters;
+        }
+
+        public SystemParameters ReloadSystemParameters() {
+            Dictionary<string, object> mParams = new Dictionary<string, object>();
+
+            SqlConnection mConn = null;
+            SqlCommand mCmd = null;
+            SqlDataReader mDR = null;
+            try {
+                using (mConn = Utils.getConnection(CONN_MAIN)) {
+                    mConn.Open();
+                    mCmd = new SqlCommand("SELECT * FROM SysParam", mConn);
+                    mDR = mCmd.ExecuteReader();
+                    // Each column becomes a key, so with several rows the last row's values
+                    // overwrite earlier ones.
+                    while (mDR.Read()) {
+                        for (int i = 0; i < mDR.FieldCount; i++) {
+                            mParams[mDR.GetName(i)] = mDR.GetValue(i);
+                        }
+                    }
+
+                    // Added after the table columns, so it replaces any SysParam column of the
+                    // same name.
+                    mParams["ServerDate"] = Utils.getAppDateTime("");
+
+                    mDR.Close();
+                    mConn.Close();
+                }
+
+                // The cache is swapped only after a full read; if the read fails, the previous
+                // dictionary is kept, which is null on the first load.
+                systemParameters = mParams;
+            }
+            catch (Exception ex) {
+                Utils.writeToErrorLog("SystemParameters Exception - " + ex.Message);
+            } finally {
+                Utils.disposeSQL(mConn, mCmd, mDR);
+            }
+
+            return this;
+        }
+    }
+}
