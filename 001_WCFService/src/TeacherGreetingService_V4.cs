@@ -18,7 +18,7 @@ namespace WCF.Service
     [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
     public partial class TeacherGreetingService_V4 : ITeacherGreetingService_V4
     {
-        VBSecurity.VBEncryption encryption = (VBSecurity.VBEncryption)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("412E2738-4C46-4FB1-8771-771F0F32CB7A")));
+        VBSecurity.VBEncryption encryption = new VBSecurity.VBEncryption();
 
         private Authentication authentication = null;
 
