@@ -10,12 +10,8 @@ using System.Security.Authentication;
 
 namespace WCF.Service
 {
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall)]
-    [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
-    public class GreetingService : IGreetingService
+    public partial class GreetingService : IGreetingService
     {
-        private Authentication authentication;
-        public static string CONN_MAIN;
 
         //Weekly Plans
 
@@ -681,13 +677,6 @@ namespace WCF.Service
             }
 
             return Utils.json(response);
-        }
-
-        private static bool isInsideFolder(string path, string baseFolder)
-        {
-            string fullBase = Path.GetFullPath(baseFolder).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            string fullPath = Path.GetFullPath(path);
-            return fullPath.StartsWith(fullBase, StringComparison.OrdinalIgnoreCase);
         }
 
         private List<object> getDailyHomeworksCopies(int classID, int sectionID, int teacherID, string entryDate, string given, string required, bool isCoordinator)

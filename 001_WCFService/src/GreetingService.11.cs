@@ -8,7 +8,6 @@ using System.Web;
 using System.ServiceModel.Web;
 using System.ServiceModel.Channels;
 using System.ServiceModel;
-using WCF.Service.Code;
 using WCF.Service.jsonObj;
 
 namespace WCF.Service {

@@ -30,12 +30,8 @@ namespace WCF.Service
     using GemBox.Document;
     using OfficeOpenXml;
 
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall)]
-    [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
-    public class GreetingService : IGreetingService
+    public partial class GreetingService : IGreetingService
     {
-        Authentication authentication;
-        public static string CONN_MAIN;
 
         private bool SaveQuizQuestions(List<object> questions, HttpFileCollection files, string uid)
         {

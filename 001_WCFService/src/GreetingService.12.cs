@@ -9,11 +9,9 @@ using System.ServiceModel.Activation;
 using System.Web.Configuration;
 using System.Web.Script.Serialization;
 using System.Security.Cryptography;
-using driverate = WCF.Service.driveRate.driveRate;
 using System.Collections.Generic;
 using static WCF.Service.Utils;
 using GemBox.Document;
-using GemBox.Document.Tables;
 using RestSharp;
 using WCF.Service.jsonObj;
 using System.Threading;
@@ -229,6 +227,52 @@ namespace WCF.Service
             }
 
             return Utils.json(oResponse);
+        }
+
+        // Pushes the meeting (args: ID, Name, SchoolID, ClassID, SectionID) to the devices of its class and section.
+        private void sendMeetingNotification(Dictionary<string, object> args, SqlConnection connNotifications, SqlDataReader readerNotifications, SqlCommand cmdNotifications)
+        {
+            try
+            {
+                using (connNotifications = Utils.getConnection(CONN_MAIN))
+                {
+                    connNotifications.Open();
+
+                    PushNotification notification = new PushNotification();
+                    notification.Title = "New Meeting";
+                    notification.Message = "A new meeting (" + jsonObj.jsonObj.getString(args, "Name") + ") has been added";
+                    notification.Data = new Dictionary<string, object>() { { "NotificationID", 0 } };
+
+                    cmdNotifications = new SqlCommand("web_DeviceTokensWithBadges", connNotifications);
+                    cmdNotifications.CommandTimeout = 0;
+                    cmdNotifications.CommandType = CommandType.StoredProcedure;
+                    cmdNotifications.Parameters.Add(new SqlParameter("@SchoolID", jsonObj.jsonObj.getInt(args, "SchoolID", 0)));
+                    cmdNotifications.Parameters.Add(new SqlParameter("@ClassID", jsonObj.jsonObj.getInt(args, "ClassID", 0)));
+                    cmdNotifications.Parameters.Add(new SqlParameter("@SectionID", jsonObj.jsonObj.getInt(args, "SectionID", 0)));
+                    readerNotifications = cmdNotifications.ExecuteReader();
+                    string baseMessage = notification.Message;
+                    while (readerNotifications.Read())
+                    {
+                        notification.Badge = jsonObj.jsonObj.getInt(readerNotifications, "Badge", 0);
+                        notification.Message = baseMessage + Environment.NewLine + "School: " + jsonObj.jsonObj.getString(readerNotifications, "SchoolName") +
+                            Environment.NewLine + "Class: " + jsonObj.jsonObj.getString(readerNotifications, "ClassName");
+                        PushDevice device = new PushDevice();
+                        device.Platform = PushDevice.GetPlatform(jsonObj.jsonObj.getString(readerNotifications, "Platform"));
+                        device.Token = jsonObj.jsonObj.getString(readerNotifications, "Token");
+                        PushNotifications.GetInstance("default").SendPushNotificationToDevice(notification, device, "default");
+                    }
+                    readerNotifications.Close();
+                    connNotifications.Close();
+                }
+            }
+            catch (Exception ex)
+            {
+                Utils.writeToErrorLog("sendMeetingNotification - " + ex.Message);
+            }
+            finally
+            {
+                Utils.disposeSQL(connNotifications, cmdNotifications, readerNotifications);
+            }
         }
 
         #endregion

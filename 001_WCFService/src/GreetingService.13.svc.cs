@@ -23,12 +23,8 @@ namespace WCF.Service
 {
     // NOTE: You can use the "Rename" command on the "Refactor" menu to change the class name "GreetingService" in code, svc and config file together.
     // NOTE: In order to launch WCF Test Client for testing this service, please select GreetingService.svc or GreetingService.svc.cs at the Solution Explorer and start debugging.
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall)]
-    [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
-    public class GreetingService : IGreetingService
+    public partial class GreetingService : IGreetingService
     {
-        private Authentication authentication;
-        public static string CONN_MAIN;
 
         public Stream web_admin_saveAnnouncement()
         {

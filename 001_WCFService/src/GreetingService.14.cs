@@ -1,10 +1,7 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
-using WCF.Service.Model;
 using WCF.Service.jsonObj;
-using WCF.Service.PushNotification;
-using WCF.Service.Utility;
 using System.ServiceModel.Activation;
 using System.Data;
 using System.Runtime.Serialization.Json;

@@ -227,7 +227,7 @@ namespace WCF.Service {
                 string fileType = jsonObj.jsonObj.getString(jsonObject, "FileType", "");
                 string note = jsonObj.jsonObj.getString(jsonObject, "Note", "");
 
-                GreetingService.writeLogFile(transType, fileType, note, currentUser, currentComputer);
+                writeLogFile(transType, fileType, note, currentUser, currentComputer);
             }
             catch (Exception ex)
             {

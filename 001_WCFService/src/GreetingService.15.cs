@@ -16,12 +16,8 @@ using WCF.Service.jsonObj;
 
 namespace WCF.Service
 {
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall)]
-    [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
-    public class GreetingService : IGreetingService
+    public partial class GreetingService : IGreetingService
     {
-        Authentication authentication = null;
-        public static string CONN_MAIN = null;
         #region Method
 
         #region web_saveTeacherResourcesApprovedLog

@@ -5,8 +5,6 @@ using System.ServiceModel.Activation;
 using System.IO;
 using System.Data.SqlClient;
 using System.Data;
-using WCF.Service.crypto;
-using WCF.Service.sql;
 using WCF.Service.jsonObj;
 
 

@@ -16,12 +16,8 @@ using System.Web.UI.WebControls;
 
 namespace WCF.Service
 {
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall)]
-    [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
-    public class GreetingService : IGreetingService
+    public partial class GreetingService : IGreetingService
     {
-        Authentication authentication;
-        public static string CONN_MAIN;
 
         #region Approve and Rejects HallsReservations
         public Stream web_ApproveOrRejectsReservation(string Arg)

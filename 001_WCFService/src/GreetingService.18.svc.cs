@@ -1,7 +1,5 @@
 namespace WCF.Service
 {
-    using DataBase;
-    using helpers;
     using System;
     using System.Collections.Generic;
     using System.Data;
@@ -10,9 +8,7 @@ namespace WCF.Service
     using System.ServiceModel;
     using System.ServiceModel.Activation;
     using System.Web;
-    using WCF.Utilities;
     using WCF.Service.jsonObj;
-    using WCF.Upload;
 
     public partial class GreetingService : IGreetingService
     {

@@ -6,8 +6,6 @@ using System.Data;
 using System.Net.NetworkInformation;
 using System.Net.Mail;
 using WCF.Service.jsonObj;
-using WCF.Service.xmlObj;
-using WCF.Service.DAL;
 using System.Data.SqlClient;
 using System.Web;
 

@@ -4,7 +4,6 @@ using Amazon.S3.Model;
 using Amazon;
 using System.Data.SqlClient;
 using GemBox.Document;
-using GemBox.Document.Tables;
 using System.Web.Script.Serialization;
 using WCF.Service.jsonObj;
 using AdvancedStringBuilder;
@@ -15,7 +14,6 @@ using System.Web;
 using System.Runtime.Serialization.Json;
 using GemBox.Pdf;
 using static WCF.Service.Helper;
-using static WCF.Service.APImethods;
 namespace WCF.Service
 {
     public partial class GreetingService : IGreetingService

@@ -9,9 +9,7 @@ using System.ServiceModel;
 using System.ServiceModel.Activation;
 using System.Threading;
 using System.Web;
-using WCF.Service.antlr.collections.impl;
 using WCF.Service.jsonObj;
-using WCF.Service.wcfUtils;
 
 namespace WCF.Service
 {

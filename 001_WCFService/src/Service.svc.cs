@@ -15,10 +15,8 @@ using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Serialization;
 using WCF.Service.jsonObj;
 using System.Data;
-using WCF.Service.Security;
 using GemBox.Document;
 using System.ServiceModel.Channels;
-using WCF.Interface;
 using System.Security.Cryptography;
 
 namespace WCF.Service
