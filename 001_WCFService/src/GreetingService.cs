@@ -9,6 +9,7 @@ using System.ServiceModel.Activation;
 using System.ServiceModel.Channels;
 using System.Text;
 using static WCF.Service.jsonObj.jsonObj;
+using static WCF.Service.Utils;
 
 namespace WCF.Service
 {

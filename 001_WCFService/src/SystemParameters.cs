@@ -29,6 +29,49 @@ namespace WCF.Service {
             return systemParameters;
         }
 
+        /// <summary>
+        /// A SysParam column as text; defaultValue when the parameters are not loaded or the column
+        /// is absent, NULL or empty.
+        /// </summary>
+        private string getParameter(string name, string defaultValue) {
+            object value = null;
+            if (systemParameters != null) {
+                systemParameters.TryGetValue(name, out value);
+            }
+            return value == null || string.IsNullOrEmpty(value.ToString()) ? defaultValue : value.ToString();
+        }
+
+        /// <summary>The PushNotifications app (Firebase project) that pushes go through.</summary>
+        public string getFirebaseEnv() {
+            return getParameter("FirebaseEnv", "default");
+        }
+
+        // The addresses that copies of parents' messages go to, by the message's audience; null
+        // when not set.
+        public string getKeystageMessageEmail() {
+            return getParameter("KeystageMessageEmail", null);
+        }
+
+        public string getParentMessageEmail() {
+            return getParameter("ParentMessageEmail", null);
+        }
+
+        public string getSchoolMessageEmail() {
+            return getParameter("SchoolMessageEmail", null);
+        }
+
+        public string getSectionMessageEmail() {
+            return getParameter("SectionMessageEmail", null);
+        }
+
+        public string getClassMessageEmail() {
+            return getParameter("ClassMessageEmail", null);
+        }
+
+        public string getStudentMessageEmail() {
+            return getParameter("StudentMessageEmail", null);
+        }
+
         public SystemParameters ReloadSystemParameters() {
             Dictionary<string, object> mParams = new Dictionary<string, object>();
 

@@ -12,6 +12,7 @@ using System.Web;
 using System.ServiceModel.Activation;
 using WCF.Service.jsonObj;
 using static WCF.Service.jsonObj.jsonObj;
+using static WCF.Service.Utils;
 
 namespace WCF.Service
 {

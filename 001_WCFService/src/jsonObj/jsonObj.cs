@@ -14,7 +14,7 @@ namespace WCF.Service.jsonObj
     internal static class jsonObj
     {
         //For Dictionary
-        public static object getValue(this Dictionary<string, object> dict, string key, object defaultValue)
+        public static object getValue(this Dictionary<string, object> dict, string key, object defaultValue = null)
         {
             if (dict.ContainsKey(key))
             {
@@ -26,7 +26,7 @@ namespace WCF.Service.jsonObj
         /// A NameValueCollection returns null for a missing key, so null and absent are treated the
         /// same and both give the default.
         /// </summary>
-        public static object getValue(this NameValueCollection dict, string key, object defaultValue)
+        public static object getValue(this NameValueCollection dict, string key, object defaultValue = null)
         {
             if (dict[key] != null)
             {
@@ -39,7 +39,7 @@ namespace WCF.Service.jsonObj
         /// A key present with a null value gives the default here, unlike getValue, which returns
         /// the stored null.
         /// </summary>
-        public static string getString(this Dictionary<string, object> dict, string key, string defaultValue)
+        public static string getString(this Dictionary<string, object> dict, string key, string defaultValue = "")
         {
             if (dict.ContainsKey(key) && dict[key] != null)
             {
@@ -47,7 +47,7 @@ namespace WCF.Service.jsonObj
             }
             return defaultValue;
         }
-        public static string getString(this NameValueCollection dict, string key, string defaultValue)
+        public static string getString(this NameValueCollection dict, string key, string defaultValue = "")
         {
             if (dict[key] != null)
             {
@@ -56,7 +56,7 @@ namespace WCF.Service.jsonObj
             return defaultValue;
         }
 
-        public static int getInt(this Dictionary<string, object> dict, string key, int defaultValue)
+        public static int getInt(this Dictionary<string, object> dict, string key, int defaultValue = 0)
         {
             try
             {
@@ -72,7 +72,7 @@ namespace WCF.Service.jsonObj
             catch (Exception) { }
             return defaultValue;
         }
-        public static int getInt(this NameValueCollection dict, string key, int defaultValue)
+        public static int getInt(this NameValueCollection dict, string key, int defaultValue = 0)
         {
             try
             {
@@ -85,7 +85,7 @@ namespace WCF.Service.jsonObj
             return defaultValue;
         }
 
-        public static float getFloat(this Dictionary<string, object> dict, string key, float defaultValue)
+        public static float getFloat(this Dictionary<string, object> dict, string key, float defaultValue = 0)
         {
             try
             {
@@ -97,7 +97,7 @@ namespace WCF.Service.jsonObj
             catch (Exception) { }
             return defaultValue;
         }
-        public static float getFloat(this NameValueCollection dict, string key, float defaultValue)
+        public static float getFloat(this NameValueCollection dict, string key, float defaultValue = 0)
         {
             try
             {
@@ -110,7 +110,7 @@ namespace WCF.Service.jsonObj
             return defaultValue;
         }
 
-        public static double getDouble(this Dictionary<string, object> dict, string key, double defaultValue)
+        public static double getDouble(this Dictionary<string, object> dict, string key, double defaultValue = 0)
         {
             try
             {
@@ -122,7 +122,7 @@ namespace WCF.Service.jsonObj
             catch (Exception) { }
             return defaultValue;
         }
-        public static double getDouble(this NameValueCollection dict, string key, double defaultValue)
+        public static double getDouble(this NameValueCollection dict, string key, double defaultValue = 0)
         {
             try
             {
@@ -139,7 +139,7 @@ namespace WCF.Service.jsonObj
         /// Only "1", "true" and "yes" in any case read as true; any other present value, such as
         /// "0" or "on", reads as false, not as the default.
         /// </summary>
-        public static bool getBool(this Dictionary<string, object> dict, string key, bool defaultValue)
+        public static bool getBool(this Dictionary<string, object> dict, string key, bool defaultValue = false)
         {
             try
             {
@@ -154,7 +154,7 @@ namespace WCF.Service.jsonObj
             catch (Exception) { }
             return defaultValue;
         }
-        public static bool getBool(this NameValueCollection dict, string key, bool defaultValue)
+        public static bool getBool(this NameValueCollection dict, string key, bool defaultValue = false)
         {
             try
             {
@@ -170,7 +170,7 @@ namespace WCF.Service.jsonObj
 
 
         // object for dictionary but must be cast to list as returned object
-        public static List<object> getList(this Dictionary<string, object> dict, string key, List<object> defaultValue)
+        public static List<object> getList(this Dictionary<string, object> dict, string key, List<object> defaultValue = null)
         {
             try
             {
@@ -184,7 +184,7 @@ namespace WCF.Service.jsonObj
             catch (Exception) { }
             return defaultValue;
         }
-        public static List<object> getList(this NameValueCollection dict, string key, List<object> defaultValue)
+        public static List<object> getList(this NameValueCollection dict, string key, List<object> defaultValue = null)
         {
             try
             {
