@@ -1,7 +1,3 @@
-using WCF.Service.Helper;
-using WCF.Service.Helper.Constants;
-using WCF.Service.Model;
-using WCF.Service.Model.Constants;
 using Newtonsoft.Json;
 using System;
 using System.Collections;
@@ -15,12 +11,7 @@ using System.ServiceModel.Activation;
 using System.ServiceModel.Web;
 using Google.Apis.Auth;
 using System.Xml.Serialization;
-using static WCF.Service.Helpers.Constants.Constants;
-using static WCF.Service.Helpers.BackGroundManager.GoogleApi;
-using WCF.Service.Helpers.Constants;
-using WCF.Service.Helpers.API;
 using WCF.Service.jsonObj;
-using WCF.Service.Helpers.BackGroundManager;
 using System.ServiceModel.Channels;
 
 

@@ -4,8 +4,6 @@ using System.Data.SqlClient;
 using System.Collections.Generic;
 using System.ServiceModel.Web;
 using System.IO;
-using WCF.Service.Lib.Security;
-using WCF.Service.Lib.Helpers;
 using Newtonsoft.Json;
 using WCF.Service.jsonObj;
 using System.Web;
@@ -431,6 +429,50 @@ namespace WCF.Service
             return Utils.json(rsp);
         }
         // End Login method
+
+        private Dictionary<string, object> getTeacherProfile(string TeacherID)
+        {
+            Dictionary<string, object> row = new Dictionary<string, object>();
+            SqlDataReader reader = null;
+            SqlConnection connection = null;
+            SqlCommand command = null;
+
+            try
+            {
+                using (connection = Utils.getConnection(CONN_MAIN))
+                {
+                    connection.Open();
+                    command = new SqlCommand("SELECT * FROM Teachers WHERE ID = @TeacherID", connection);
+                    command.Parameters.Add(new SqlParameter("@TeacherID", TeacherID));
+                    reader = command.ExecuteReader();
+                    while (reader.Read())
+                    {
+                        row = new Dictionary<string, object>();
+                        row["TeacherID"] = jsonObj.jsonObj.getInt(reader, "ID", 0);
+                        row["Code"] = jsonObj.jsonObj.getString(reader, "Code", "");
+                        row["Name"] = jsonObj.jsonObj.getString(reader, "Name", "");
+                        row["FirstNameE"] = jsonObj.jsonObj.getString(reader, "FirstNameE", "");
+                        row["SecondNameE"] = jsonObj.jsonObj.getString(reader, "SecondNameE", "");
+                        row["ThirdNameE"] = jsonObj.jsonObj.getString(reader, "ThirdNameE", "");
+                        row["FamilyNameE"] = jsonObj.jsonObj.getString(reader, "FamilyNameE", "");
+                        row["Mobile"] = jsonObj.jsonObj.getString(reader, "Mobile", "");
+                        row["Tel"] = jsonObj.jsonObj.getString(reader, "Tel", "");
+                        row["Address"] = jsonObj.jsonObj.getString(reader, "Address", "");
+                        row["ProfilePicture"] = jsonObj.jsonObj.getString(reader, "PicPath", "");
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                row = new Dictionary<string, object>();
+                row["exception"] = e.Message;
+            }
+            finally
+            {
+                Utils.disposeSQL(connection, command, reader);
+            }
+            return row;
+        }
 
 
         public Stream resetFirstLoginPassword(string Data)

@@ -12,8 +12,7 @@ using System.ServiceModel;
 using System.ServiceModel.Web;
 using System.ServiceModel.Activation;
 using RestSharp;
-using WCF.Service.Remoteservers;
-using WCF.Service.SqlHelper;
+using IxleDex.Service;
 using System.Web;
 
 namespace WCF.Service
@@ -559,7 +558,7 @@ namespace WCF.Service
                     cmd = new SqlCommand(@"SELECT ID, Data1Label, Data1, Data2 FROM ChartData", conn);
 
                     dr = cmd.ExecuteReader();
-                    chartData = getChartData(dr, "chartjs", new ArrayList() { "Data1", "Data2" }, "Data1Label");
+                    chartData = getChartData(dr, "chartjs", new ArrayList() { "Data1", "Data2" }, "Data1Label", "");
 
                     dr.Close();
                     conn.Close();
@@ -734,10 +733,10 @@ namespace WCF.Service
 
                 var request = new RestRequest(jsonObj.jsonObj.getString(e, "api"));
 
-                request.Method = jsonObj.jsonObj.getString(e, "method").ToLower() == "post" ? Method.Post : Method.Get;
+                request.Method = jsonObj.jsonObj.getString(e, "method").ToLower() == "post" ? Method.POST : Method.GET;
                 request.AddHeader("Accept", "text/xml");
 
-                RestResponse response = client.Execute(request);
+                IRestResponse response = client.Execute(request);
 
                 if (!response.IsSuccessful)
                 {

@@ -9,7 +9,6 @@ using WCF.Service.jsonObj;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Auth.OAuth2.Flows;
 using Google.Apis.Auth.OAuth2.Responses;
-using WCF.Service.Social;
 using System.Collections.Specialized;
 using Newtonsoft.Json;
 using System.ServiceModel;
@@ -22,8 +21,6 @@ using GemBox.Pdf;
 using Amazon;
 using Amazon.S3;
 using Amazon.S3.Transfer;
-using WCF.Service.jobs;
-using WCF.Service.StateMachine;
 using RestSharp;
 using CrystalDecisions.Shared;
 
@@ -268,8 +265,8 @@ namespace WCF.Service
                         var cs = BBBServer.getCheckSUM(rn, ser.key);
                         string postPath = String.Format("/bigbluebutton/api/{0}?{1}" + (passedQueryParams.Length > 0 ? "&" : "") + "checksum={2}", thisCall, passedQueryParams, cs);
 
-                        var request = new RestRequest(postPath, Method.Get);
-                        request.Method = Method.Get;
+                        var request = new RestRequest(postPath, Method.GET);
+                        request.Method = Method.GET;
                         request.AddHeader("Accept", "text/xml");
 
                         var response = client.Execute(request);

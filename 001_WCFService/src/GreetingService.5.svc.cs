@@ -540,7 +540,7 @@ namespace WCF.Service
 
                         string documentsBase = Utils.getWCFPath("Documents");
                         string directoryBase = Path.Combine(documentsBase, jsonObj.jsonObj.getString(obj, "FatherID", "0"), jsonObj.jsonObj.getString(obj, "StudentID", "0"), jsonObj.jsonObj.getString(uploaded_attachment, "conditionID", "0"));
-                        if (!IsInsideFolder(documentsBase, directoryBase))
+                        if (!IsInsideFolder(directoryBase, documentsBase))
                         {
                             throw new UnauthorizedAccessException("Invalid document folder.");
                         }
@@ -568,7 +568,7 @@ namespace WCF.Service
                             if (!string.IsNullOrEmpty(attachPath))
                                 try
                                 {
-                                    if (!IsInsideFolder(documentsBase, attachPath))
+                                    if (!IsInsideFolder(attachPath, documentsBase))
                                     {
                                         throw new UnauthorizedAccessException("Invalid attachment path: " + attachPath);
                                     }
@@ -632,13 +632,6 @@ namespace WCF.Service
                 Utils.disposeSQL(conn, sqlQuery, reader);
             }
             return Utils.json(response);
-        }
-
-        private static bool IsInsideFolder(string baseFolder, string path)
-        {
-            string root = Path.GetFullPath(baseFolder).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            string full = Path.GetFullPath(path);
-            return full.StartsWith(root, StringComparison.OrdinalIgnoreCase);
         }
 
         public Stream Web_GetIGStudentAttachment(string Arg)

@@ -7,12 +7,8 @@ using WCF.Service.jsonObj;
 
 namespace WCF.Service
 {
-    [System.ServiceModel.ServiceBehavior(InstanceContextMode = System.ServiceModel.InstanceContextMode.PerCall)]
-    [System.ServiceModel.Activation.AspNetCompatibilityRequirements(RequirementsMode = System.ServiceModel.Activation.AspNetCompatibilityRequirementsMode.Allowed)]
-    public class GreetingService : IGreetingService
+    public partial class GreetingService : IGreetingService
     {
-        private Authentication authentication;
-        public static string CONN_MAIN;
         public Stream web_submitAssignment()
         {
             Response response = new Response();

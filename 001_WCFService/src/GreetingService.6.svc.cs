@@ -7,11 +7,8 @@ using System.Web;
 using OfficeOpenXml;
 using System.Data.SqlClient;
 using OfficeOpenXml.Style;
-using Ixleria.Data;
 using WCF.Service.jsonObj;
-using WCF.Service.Functions.ESService;
 using System.Data;
-using WCF.Service.Classes.Students;
 
 using CrystalDecisions.CrystalReports.Engine;
 using CrystalDecisions.Shared;
@@ -20,17 +17,7 @@ using GemBox.Pdf;
 using System.Data.SqlTypes;
 using NullValueHandling = Newtonsoft.Json.NullValueHandling;
 using Newtonsoft.Json;
-using WCF.Service.Classes.ParentsApplication;
-using WCF.Service.Classes.ParentsApplication.Response;
 using Newtonsoft.Json.Linq;
-using WCF.Service.Classes.ParentsApplication.Request;
-using Classes.Modules;
-using WCF.Service.Functions;
-using WCF.Service.Service.Requests;
-using WCF.Service.Service.Responses;
-using WCF.Service.Service.Filters;
-using WCF.Service.Classes;
-using WCF.Service.Core;
 
 namespace WCF.Service
 {

@@ -11,7 +11,6 @@ using AdvancedStringBuilder;
 using CrystalDecisions.Shared;
 using GemBox.Document;
 using GemBox.Pdf;
-using GemBox.Document.Tables;
 using RestSharp;
 using System.Threading;
 using System.Security.Cryptography;
@@ -1311,6 +1310,43 @@ namespace WCF.Service
             }
 
             return Utils.json(resp);
+        }
+
+        /// <summary>
+        /// Sends messageData as an Android push to each device token of the comma-separated list, through
+        /// PushNotifications: its Data gives the title (Ename), the text (Emessage) and the badge (InboxBadge)
+        /// and, with NotificationData and the notification type, the payload that the app reads.
+        /// </summary>
+        private void SendAndroidNotificationMultipleUsers(AndroidMessageData messageData, string deviceTokens, int notificationType, bool silent, string title = null)
+        {
+            Dictionary<string, object> data = messageData.Data.ToObject<Dictionary<string, object>>();
+            data["NotificationType"] = notificationType;
+            data["NotificationData"] = messageData.NotificationData;
+
+            PushNotification notification = new PushNotification();
+            notification.Silent = silent;
+            notification.Title = title ?? jsonObj.jsonObj.getString(data, "Ename", "");
+            notification.Message = jsonObj.jsonObj.getString(data, "Emessage", "");
+            notification.Badge = jsonObj.jsonObj.getInt(data, "InboxBadge", 0);
+            notification.Data = data;
+
+            foreach (string token in deviceTokens.Split(','))
+            {
+                PushDevice device = new PushDevice();
+                device.Platform = PLATFORMS.ANDROID;
+                device.Token = token;
+                PushNotifications.GetInstance("default").SendPushNotificationToDevice(notification, device, "default");
+            }
+        }
+
+        private void SendAndroidNotificationSingleUser(AndroidMessageData messageData, string deviceToken, int notificationType)
+        {
+            SendAndroidNotificationMultipleUsers(messageData, deviceToken, notificationType, false);
+        }
+
+        private void SendAndroidNotificationMultipleUsersAssignment(AndroidMessageData messageData, string deviceTokens, int notificationType, string title)
+        {
+            SendAndroidNotificationMultipleUsers(messageData, deviceTokens, notificationType, false, title);
         }
     }
 

@@ -8,13 +8,10 @@ using WCF.Service.jsonObj;
 using static WCF.Service.Utils;
 using RestSharp;
 using System.Web;
-using API;
-using General;
-using WCF.Service.Models;
 
 namespace WCF.Service
 {
-    partial class GreetingService : IGreetingService
+    public partial class GreetingService : IGreetingService
     {
         public Stream web_Save_CovidFundApplicationForm()
         {

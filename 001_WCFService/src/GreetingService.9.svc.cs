@@ -14,16 +14,8 @@ namespace WCF.Service
     using WCF.Service.jsonObj;
 
 
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall)]
-	[AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
-    public class GreetingService : IGreetingService
+    public partial class GreetingService : IGreetingService
     {
-        
-        
-        private Authentication authentication;
-
-        public static String CONN_MAIN;
-
         #region SaveResource 
 
         // Files

@@ -14,8 +14,6 @@ namespace WCF.Service
     [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
     public partial class GreetingService : IGreetingService
     {
-        public static string CONN_MAIN;
-
         VBEncryption encryption = new VBEncryption();
         Authentication authentication = null;
 

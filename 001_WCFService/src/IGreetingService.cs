@@ -5,7 +5,6 @@ using System.IO;
 using System.ServiceModel.Web;
 using System.Web.Script.Serialization;
 using RestSharp;
-using FirebaseAdmin.Auth;
 using Google.Apis.Auth;
 using Amazon;
 using Amazon.S3;
