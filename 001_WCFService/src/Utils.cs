@@ -110,7 +110,12 @@ namespace WCF.Service
         /// <summary>A new, unopened connection built from the connection string of that name.</summary>
         public static SqlConnection getConnection(string name)
         {
-            return new SqlConnection(ConfigurationManager.ConnectionStrings[name].ConnectionString);
+            ConnectionStringSettings settings = ConfigurationManager.ConnectionStrings[name];
+            if (settings == null)
+            {
+                throw new ConfigurationErrorsException("No connection string named " + name);
+            }
+            return new SqlConnection(settings.ConnectionString);
         }
 
         /// <summary>Closes what it is given (any may be null); never throws.</summary>
