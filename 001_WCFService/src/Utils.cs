@@ -179,8 +179,9 @@ namespace WCF.Service
             info.BrowserSource = getHeader("User-Agent");
             info.BrowserVersion = getHeader("BrowserVersion");
             info.Token = getHeader(Authentication.AUTHORIZATION_KEY);
-            RemoteEndpointMessageProperty endpoint = OperationContext.Current?.IncomingMessageProperties[RemoteEndpointMessageProperty.Name] as RemoteEndpointMessageProperty;
-            info.IPAddress = endpoint?.Address ?? "";
+            object endpoint = null;
+            OperationContext.Current?.IncomingMessageProperties.TryGetValue(RemoteEndpointMessageProperty.Name, out endpoint);
+            info.IPAddress = (endpoint as RemoteEndpointMessageProperty)?.Address ?? "";
             return info;
         }
 
