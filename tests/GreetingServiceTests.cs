@@ -1,0 +1,50 @@
+using System.Net;
+using Xunit;
+
+namespace WCF.Tests
+{
+    /// <summary>GreetingService's routes over the web host, where no database answers.</summary>
+    [Collection("web host")]
+    public class GreetingServiceTests
+    {
+        const string Svc = "GreetingService.svc/";
+
+        [Fact]
+        public void PingAnswersTheWebRoot()
+        {
+            var (status, body) = WebHost.Call(Svc + "ping");
+
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.StartsWith("{\"Error\":false,\"ErrorNumber\":0,\"Result\":\"", body);
+            Assert.EndsWith("001_WCFService/\"}", body);
+        }
+
+        [Fact]
+        public void LoginAnswersItsOwnErrorForAWrongBodyAndWithoutDatabase()
+        {
+            var wrong = WebHost.Call(Svc + "login", "{\"Data\":\"not json\"}");
+            Assert.Equal("{\"Error\":true,\"ErrorNumber\":500,\"Result\":\"2-gen-005001 - Invalid JSON string\"}", wrong.Body);
+
+            var noDatabase = WebHost.Call(Svc + "login", "{\"Data\":\"{\\\"Username\\\":\\\"admin\\\",\\\"Password\\\":\\\"x\\\"}\"}");
+            Assert.StartsWith("{\"Error\":true,\"ErrorNumber\":500,\"Result\":\"2-gen-005001 - No connection string named ", noDatabase.Body);
+        }
+
+        [Fact]
+        public void CallsWithoutASessionAnswerTheSessionError()
+        {
+            const string sessionError = "{\"Error\":true,\"ErrorNumber\":401,\"Result\":\"Invalid or expired session\"}";
+
+            Assert.Equal(sessionError, WebHost.Call(Svc + "query", "{\"Parameters\":\"{\\\"tableName\\\":\\\"Users\\\"}\"}").Body);
+            Assert.Equal(sessionError, WebHost.Call(Svc + "teachers/web_getAnnouncements", "{}").Body);
+        }
+
+        [Fact]
+        public void VerifyParentPhoneNumberAnswersItsErrorWithoutDatabase()
+        {
+            var (status, body) = WebHost.Call(Svc + "parents/web_verifyParentPhoneNumber", "{\"Args\":\"{\\\"ID\\\":1,\\\"Code\\\":\\\"123456\\\"}\"}");
+
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.StartsWith("{\"Error\":true,\"ErrorNumber\":500,\"Result\":\"1-con-001102 - No connection string named ", body);
+        }
+    }
+}
