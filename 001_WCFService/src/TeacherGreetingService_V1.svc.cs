@@ -1949,7 +1949,7 @@ namespace WCF.Service
                                                 { "MessageID", ID }
                                             };
                                             PushDevice device = new PushDevice();
-                                            device.Platform = Service.PushDevice.GetPlatform(jsonObj.jsonObj.getString(readerPush, "Platform", ""));
+                                            device.Platform = PushDevice.GetPlatform(jsonObj.jsonObj.getString(readerPush, "Platform", ""));
                                             device.Token = jsonObj.jsonObj.getString(readerPush, "Token", "");
                                             PushNotifications.GetInstance("default").SendPushNotificationToDevice(alert, device, "default");
                                         }

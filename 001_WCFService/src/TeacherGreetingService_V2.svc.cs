@@ -320,7 +320,7 @@ namespace WCF.Service
 
                                 // create the token
                                 string rawToken = authentication.GenerateToken();
-                                string token = authentication.SaveToken(jsonObj.jsonObj.getString(reader, "ID", ""), rawToken);
+                                string token = authentication.SaveToken(jsonObj.jsonObj.getString(reader, "ID", ""), rawToken, false);
                                 if (!string.IsNullOrEmpty(token))
                                 {
                                     Random rnd = new Random();
@@ -419,7 +419,7 @@ namespace WCF.Service
 
                             // create the token
                             string rawToken = authentication.GenerateToken();
-                            string token = authentication.SaveToken(jsonObj.jsonObj.getString(reader, "ID", ""), rawToken);
+                            string token = authentication.SaveToken(jsonObj.jsonObj.getString(reader, "ID", ""), rawToken, false);
                             if (!string.IsNullOrEmpty(token))
                             {
                                 Random rnd = new Random();

@@ -1,0 +1,169 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization.Json;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
+using System.ServiceModel.Configuration;
+using System.ServiceModel.Description;
+using System.ServiceModel.Dispatcher;
+using System.ServiceModel.Web;
+
+namespace WCF.Service
+{
+    /// <summary>
+    /// webHttp for the REST endpoints (Web.config: &lt;restHttp /&gt;), mended for Mono's web host.
+    /// When a request's verb has no template that matches, Mono's selector tries the other verbs'
+    /// templates in contract order, so a GET or POST to a Method = "*" route lands on
+    /// HANDLE_OPTIONS_REQUEST (OPTIONS, UriTemplate "*"); here it goes to the "*" routes instead, as
+    /// on .NET. Mono's formatter fails on a request without a body (a GET to such a route): its
+    /// parameters stay null, as on .NET. And Mono's host fails on a reply with no body (a void
+    /// operation): such a reply is sent with its body suppressed; nor can it write a fault, so an
+    /// error is answered in JSON.
+    /// </summary>
+    public class RestHttpBehavior : WebHttpBehavior
+    {
+        protected override WebHttpDispatchOperationSelector GetOperationSelector(ServiceEndpoint endpoint)
+        {
+            return new Selector(endpoint);
+        }
+
+        public override void ApplyDispatchBehavior(ServiceEndpoint endpoint, EndpointDispatcher endpointDispatcher)
+        {
+            base.ApplyDispatchBehavior(endpoint, endpointDispatcher);
+            endpointDispatcher.DispatchRuntime.MessageInspectors.Add(new EmptyReplyInspector());
+            endpointDispatcher.ChannelDispatcher.ErrorHandlers.Add(new ErrorReply());
+        }
+
+        protected override IDispatchMessageFormatter GetRequestDispatchFormatter(OperationDescription operationDescription, ServiceEndpoint endpoint)
+        {
+            return new BodilessRequestFormatter(base.GetRequestDispatchFormatter(operationDescription, endpoint));
+        }
+
+        class Selector : WebHttpDispatchOperationSelector
+        {
+            private readonly Dictionary<string, string> methods = new Dictionary<string, string>();
+            private readonly UriTemplateTable anyMethod;
+
+            public Selector(ServiceEndpoint endpoint) : base(endpoint)
+            {
+                anyMethod = new UriTemplateTable(endpoint.Address.Uri);
+                foreach (OperationDescription od in endpoint.Contract.Operations)
+                {
+                    WebInvokeAttribute invoke = od.Behaviors.Find<WebInvokeAttribute>();
+                    methods[od.Name] = invoke == null ? "GET" : invoke.Method ?? "POST";
+                    if (methods[od.Name] == "*")
+                    {
+                        anyMethod.KeyValuePairs.Add(new KeyValuePair<UriTemplate, object>(new UriTemplate(invoke.UriTemplate ?? od.Name), od.Name));
+                    }
+                }
+            }
+
+            protected override string SelectOperation(ref Message message, out bool uriMatched)
+            {
+                string name = base.SelectOperation(ref message, out uriMatched);
+                HttpRequestMessageProperty request = message.Properties[HttpRequestMessageProperty.Name] as HttpRequestMessageProperty;
+                string method;
+                if (request == null || !methods.TryGetValue(name, out method) || method == "*" || method == request.Method)
+                {
+                    return name;
+                }
+                UriTemplateMatch match = message.Headers.To == null ? null : anyMethod.MatchSingle(message.Headers.To);
+                foreach (KeyValuePair<UriTemplate, object> pair in anyMethod.KeyValuePairs)
+                {
+                    if (match != null && pair.Key == match.Template)
+                    {
+                        return (string)pair.Value;
+                    }
+                }
+                return "";
+            }
+        }
+
+        /// <summary>A request without a body (a GET) leaves the parameters null, as on .NET.</summary>
+        class BodilessRequestFormatter : IDispatchMessageFormatter
+        {
+            private readonly IDispatchMessageFormatter inner;
+
+            public BodilessRequestFormatter(IDispatchMessageFormatter inner)
+            {
+                this.inner = inner;
+            }
+
+            public void DeserializeRequest(Message message, object[] parameters)
+            {
+                if (!message.IsEmpty)
+                {
+                    inner.DeserializeRequest(message, parameters);
+                }
+            }
+
+            public Message SerializeReply(MessageVersion messageVersion, object[] parameters, object result)
+            {
+                return inner.SerializeReply(messageVersion, parameters, result);
+            }
+        }
+
+        /// <summary>
+        /// An exception that leaves an operation (or a body that can't be read) is answered with its
+        /// message in JSON as a 500, where the answer would be a SOAP fault, which Mono can't write
+        /// here (and which ends the host); an answer that is no fault (.NET's webHttp) stays.
+        /// </summary>
+        class ErrorReply : IErrorHandler
+        {
+            public bool HandleError(Exception error)
+            {
+                return false;
+            }
+
+            public void ProvideFault(Exception error, MessageVersion version, ref Message fault)
+            {
+                if (fault != null && !fault.IsFault)
+                {
+                    return;
+                }
+                fault = Message.CreateMessage(version, null, error.Message, new DataContractJsonSerializer(typeof(string)));
+                fault.Properties.Add(WebBodyFormatMessageProperty.Name, new WebBodyFormatMessageProperty(WebContentFormat.Json));
+                HttpResponseMessageProperty response = new HttpResponseMessageProperty();
+                response.StatusCode = System.Net.HttpStatusCode.InternalServerError;
+                fault.Properties.Add(HttpResponseMessageProperty.Name, response);
+            }
+        }
+
+        class EmptyReplyInspector : IDispatchMessageInspector
+        {
+            public object AfterReceiveRequest(ref Message request, IClientChannel channel, InstanceContext instanceContext)
+            {
+                return null;
+            }
+
+            public void BeforeSendReply(ref Message reply, object correlationState)
+            {
+                if (reply == null || !reply.IsEmpty)
+                {
+                    return;
+                }
+                object property;
+                if (!reply.Properties.TryGetValue(HttpResponseMessageProperty.Name, out property))
+                {
+                    property = new HttpResponseMessageProperty();
+                    reply.Properties.Add(HttpResponseMessageProperty.Name, property);
+                }
+                ((HttpResponseMessageProperty)property).SuppressEntityBody = true;
+            }
+        }
+    }
+
+    /// <summary>The &lt;restHttp /&gt; endpoint behavior of Web.config.</summary>
+    public class RestHttpElement : BehaviorExtensionElement
+    {
+        public override Type BehaviorType
+        {
+            get { return typeof(RestHttpBehavior); }
+        }
+
+        protected override object CreateBehavior()
+        {
+            return new RestHttpBehavior();
+        }
+    }
+}
