@@ -5,7 +5,6 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Web.UI.WebControls;
-using WCF.Service.Compression.Common;
 using WCF.Service.jsonObj;
 
 namespace WCF.Service

@@ -12,11 +12,9 @@ namespace WCF.Service
 {
     [System.ServiceModel.ServiceBehavior(InstanceContextMode = System.ServiceModel.InstanceContextMode.PerCall)]
     [System.ServiceModel.Activation.AspNetCompatibilityRequirements(RequirementsMode = System.ServiceModel.Activation.AspNetCompatibilityRequirementsMode.Allowed)]
-    public class TeacherGreetingService_V3 : ITeacherGreetingService_V3
+    public partial class TeacherGreetingService_V3 : ITeacherGreetingService_V3
     {
-        public static String CONN_MAIN;
         VBSecurity.VBEncryption encryption = new VBSecurity.VBEncryption();
-        static short encrKey;
         Authentication authentication = null;
 
         public TeacherGreetingService_V3()

@@ -7,14 +7,8 @@ using System.Linq;
 
 namespace WCF.Service
 {
-    [System.ServiceModel.ServiceBehavior(
-            InstanceContextMode = System.ServiceModel.InstanceContextMode.PerCall
-    )]
-    [System.ServiceModel.Activation.AspNetCompatibilityRequirements(RequirementsMode = System.ServiceModel.Activation.AspNetCompatibilityRequirementsMode.Allowed)]
-    public class TeacherGreetingService_V3 : ITeacherGreetingService_V3
+    public partial class TeacherGreetingService_V3 : ITeacherGreetingService_V3
     {
-        public static string CONN_MAIN;
-
         public System.IO.Stream broadcast_garnevoDeleteMeeting(string args)
         {
             Response response = new Response();

@@ -238,11 +238,11 @@ namespace WCF.Service
                     conn.Open();
                     command = new SqlCommand();
                     string tblName = "";
-                    if (Utils.getCurrentGarnevoUserType().Equals((int)EnumGarnevoUserType.Coordinator))
+                    if (Utils.getCurrentGarnevoUserType().Equals((int)GARNEVO_USER_TYPE.ADMIN))
                     {
                         tblName = "Coordinator_Rights";
                     }
-                    else if (Utils.getCurrentGarnevoUserType().Equals((int)EnumGarnevoUserType.Teacher))
+                    else if (Utils.getCurrentGarnevoUserType().Equals((int)GARNEVO_USER_TYPE.TEACHER))
                     {
                         tblName = "Teacher_Rights";
                     }

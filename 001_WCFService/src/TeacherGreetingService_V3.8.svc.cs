@@ -12,7 +12,6 @@ using System.ServiceModel.Web;
 using System.Web;
 using System.Threading;
 using GemBox.Document;
-using GemBox.Document.Tables;
 using AdvancedStringBuilder;
 
 namespace WCF.Service

@@ -1,0 +1,46 @@
+using System.IO;
+using System.Net;
+using Xunit;
+
+namespace WCF.Tests
+{
+    /// <summary>GreetingService's annotation, pages and profile-photo routes over the web host.</summary>
+    [Collection("web host")]
+    public class GreetingServiceTests2
+    {
+        const string Svc = "GreetingService.svc/";
+
+        static string Quote(string s) => "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+
+        [Fact]
+        public void SaveAnnotationWritesOnlyInsideTheWebRoot()
+        {
+            string saved = Path.Combine(Programs.Root, "001_WCFService", "tmp", "annotation-test.png");
+            string slide = "{\"FilePath\":\"PATH\",\"DataURL\":\"data:image/png;base64,AAAA\"}";
+            string slides = "[" + slide.Replace("PATH", "../annotation-test.png") + "," + slide.Replace("PATH", "tmp/annotation-test.png") + "]";
+            try
+            {
+                var (status, body) = WebHost.Call(Svc + "annotation/web_saveAnnotation", "{\"Args\":" + Quote("{\"Slides\":" + Quote(slides) + "}") + "}");
+
+                Assert.Equal(HttpStatusCode.OK, status);
+                int outside = body.IndexOf("\"didSaveFile\":false"), inside = body.IndexOf("\"didSaveFile\":true");
+                Assert.True(outside >= 0 && inside > outside, body);
+                Assert.True(File.Exists(saved));
+                Assert.False(File.Exists(Path.Combine(Programs.Root, "annotation-test.png")));
+            }
+            finally { File.Delete(saved); }
+        }
+
+        [Fact]
+        public void PagesAndProfilePhotoAnswerWithTheirOwnErrorWithoutDatabase()
+        {
+            var pages = WebHost.Call(Svc + "teachers/web_getPagesSubjects", "{\"Args\":\"{\\\"ClassID\\\":1}\"}");
+            Assert.Contains("\"Error\":true", pages.Body);
+            Assert.Contains("1-pg-001001", pages.Body);
+
+            var photo = WebHost.Call(Svc + "parents/web_uploadProfileAttachments", "{}");
+            Assert.Contains("\"Error\":true", photo.Body);
+            Assert.Contains("1-prof-001003", photo.Body);
+        }
+    }
+}
