@@ -31,6 +31,16 @@ namespace WCF.Service
     public interface IGreetingService
     {
         /// <summary>
+        /// This catch-all template answers OPTIONS for any path, so cross-origin preflights succeed
+        /// without a matching handler on each route. Its Method is OPTIONS, not "*", so it does not
+        /// compete with the business routes for GET or POST. Removing it would leave preflights to
+        /// whichever Method = "*" template matches the path.
+        /// </summary>
+        [OperationContract]
+        [WebInvoke(Method = "OPTIONS", UriTemplate = "*")]
+        void HANDLE_OPTIONS_REQUEST();
+
+        /// <summary>
         /// Method = "*" lets any HTTP verb reach this route, here and on every operation below. The
         /// client's choice of GET or POST does not change dispatch. This operation takes no
         /// parameters, so a request body is not bound to anything.
@@ -2097,18 +2107,6 @@ namespace WCF.Service
         [OperationContract]
         [WebInvoke(Method = "*", UriTemplate = "testPush?platform={platform}&token={token}", BodyStyle = WebMessageBodyStyle.WrappedRequest, ResponseFormat = WebMessageFormat.Json)]
         Stream testPush(string platform, string token);
-
-        /// <summary>
-        /// This catch-all template answers OPTIONS for any path, so cross-origin preflights succeed
-        /// without a matching handler on each route. Its Method is OPTIONS, not "*", so it does not
-        /// compete with the business routes for GET or POST. Removing it would leave preflights to
-        /// whichever Method = "*" template matches the path. It stays the last operation: Mono's
-        /// dispatcher tries its per-verb route tables in the order of their first operation when no
-        /// table is of the request's verb, so the Method = "*" routes must come first.
-        /// </summary>
-        [OperationContract]
-        [WebInvoke(Method = "OPTIONS", UriTemplate = "*")]
-        void HANDLE_OPTIONS_REQUEST();
 
     }
 
