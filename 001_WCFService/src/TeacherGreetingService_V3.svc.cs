@@ -7,19 +7,15 @@ using System.Threading;
 using System.Web.Script.Serialization;
 using System.Web.UI;
 using WCF.Service.jsonObj;
-using WCF.Service.pusher;
 using System.IO;
 using Newtonsoft.Json;
 using System.Data;
-using DAL.DataContext;
 using System.Data.SqlClient;
 using System.ServiceModel.Channels;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Services;
 using Google.Apis.Auth.OAuth2.Flows;
 using Google.Apis.Auth.OAuth2.Responses;
-using FirebaseAdmin.Auth;
-using DAL;
 
 namespace WCF.Service
 {

@@ -6,7 +6,6 @@ using System.IO;
 using System.ServiceModel;
 using System.ServiceModel.Activation;
 using System.Web.Configuration;
-using WCF.Service.HelperClasses;
 using WCF.Service.jsonObj;
 
 namespace WCF.Service

@@ -1,6 +1,4 @@
 using GemBox.Document;
-using GemBox.Document.Drawing;
-using GemBox.Document.Tables;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -39,8 +37,8 @@ namespace WCF.Service
 
             try
             {
-                Dictionary<string, object> Args = global::Utils.parseObject(args);
-                using (conn = global::Utils.getConnection(CONN_MAIN))
+                Dictionary<string, object> Args = Utils.parseObject(args);
+                using (conn = Utils.getConnection(CONN_MAIN))
                 {
                     conn.Open();
 
@@ -63,7 +61,7 @@ namespace WCF.Service
                     cmd.Parameters.Add(new SqlParameter("@ClassID", jsonObj.jsonObj.getInt(Args, "ClassID", 0)));
                     cmd.Parameters.Add(new SqlParameter("@SectionID", jsonObj.jsonObj.getInt(Args, "SectionID", 0)));
                     cmd.Parameters.Add(new SqlParameter("@SchoolID", jsonObj.jsonObj.getInt(Args, "SchoolID", 0)));
-                    cmd.Parameters.Add(new SqlParameter("@EntryDate", global::Utils.getSQLDate(jsonObj.jsonObj.getString(Args, "EntryDate", "").ToString())));
+                    cmd.Parameters.Add(new SqlParameter("@EntryDate", Utils.getSQLDate(jsonObj.jsonObj.getString(Args, "EntryDate", "").ToString())));
 
                     r = cmd.ExecuteReader();
                     while (r.Read())
@@ -105,14 +103,14 @@ namespace WCF.Service
             }
             catch (Exception e)
             {
-                global::Utils.handleException(e, "1-dh-001002", res);
+                Utils.handleException(e, "1-dh-001002", res);
             }
             finally
             {
-                global::Utils.disposeSQL(conn, cmd, r);
+                Utils.disposeSQL(conn, cmd, r);
             }
 
-            return global::Utils.json(res);
+            return Utils.json(res);
         }
 
         public Stream dailyHomework_getDailyHomeworkAttachments(string args)
@@ -123,10 +121,10 @@ namespace WCF.Service
 
             try
             {
-                Dictionary<string, object> Args = global::Utils.parseObject(args);
+                Dictionary<string, object> Args = Utils.parseObject(args);
 
                 List<object> dailyHomeworkAttachments = new List<object>();
-                using (conn = global::Utils.getConnection(CONN_MAIN))
+                using (conn = Utils.getConnection(CONN_MAIN))
                 {
                     conn.Open();
 
@@ -160,15 +158,15 @@ namespace WCF.Service
             }
             catch (Exception e)
             {
-                global::Utils.handleException(e, "2-dh-001002", res);
+                Utils.handleException(e, "2-dh-001002", res);
             }
             finally
             {
 
-                global::Utils.disposeSQL(conn, cmd, r);
+                Utils.disposeSQL(conn, cmd, r);
             }
 
-            return global::Utils.json(res);
+            return Utils.json(res);
         }
         public Stream dailyHomework_saveDailyHomework(string args)
         {
@@ -179,14 +177,14 @@ namespace WCF.Service
 
             try
             {
-                Dictionary<string, object> Args = global::Utils.parseObject(args);
+                Dictionary<string, object> Args = Utils.parseObject(args);
 
                 SchoolID = jsonObj.jsonObj.getInt(Args, "SchoolID", 0);
                 ClassID = jsonObj.jsonObj.getInt(Args, "ClassID", 0);
                 SectionID = jsonObj.jsonObj.getInt(Args, "SectionID", 0);
                 SubjectID = jsonObj.jsonObj.getInt(Args, "SubjectID", 0);
 
-                using (conn = global::Utils.getConnection(CONN_MAIN))
+                using (conn = Utils.getConnection(CONN_MAIN))
                 {
                     conn.Open();
 
@@ -201,10 +199,10 @@ namespace WCF.Service
                     cmd.Parameters.Add(new SqlParameter("@ClassID", jsonObj.jsonObj.getInt(Args, "ClassID", 0)));
                     cmd.Parameters.Add(new SqlParameter("@SectionID", jsonObj.jsonObj.getInt(Args, "SectionID", 0)));
                     cmd.Parameters.Add(new SqlParameter("@SubjectID", jsonObj.jsonObj.getInt(Args, "SubjectID", 0)));
-                    cmd.Parameters.Add(new SqlParameter("@EntryDate", global::Utils.getSQLDate(jsonObj.jsonObj.getString(Args, "EntryDate", ""))));
-                    cmd.Parameters.Add(new SqlParameter("@RequiredDate", global::Utils.getSQLDate(jsonObj.jsonObj.getString(Args, "RequiredDate", ""))));
+                    cmd.Parameters.Add(new SqlParameter("@EntryDate", Utils.getSQLDate(jsonObj.jsonObj.getString(Args, "EntryDate", ""))));
+                    cmd.Parameters.Add(new SqlParameter("@RequiredDate", Utils.getSQLDate(jsonObj.jsonObj.getString(Args, "RequiredDate", ""))));
                     cmd.Parameters.Add(new SqlParameter("@TeacherIDType", jsonObj.jsonObj.getInt(Args, "TeacherIDType", 0)));
-                    cmd.Parameters.Add(new SqlParameter("@CurrentUser", global::Utils.getCurrentUser()));
+                    cmd.Parameters.Add(new SqlParameter("@CurrentUser", Utils.getCurrentUser()));
                     cmd.Parameters.Add(new SqlParameter("@CurrentComputer", ""));
 
                     result = int.Parse(cmd.ExecuteScalar().ToString());
@@ -229,7 +227,7 @@ namespace WCF.Service
                             {
                                 new Thread(new ThreadStart(() =>
                                 {
-                                    using (SqlConnection connPush = global::Utils.getConnection(CONN_MAIN))
+                                    using (SqlConnection connPush = Utils.getConnection(CONN_MAIN))
                                     {
                                         connPush.Open();
 
@@ -285,14 +283,14 @@ namespace WCF.Service
             }
             catch (Exception e)
             {
-                global::Utils.handleException(e, "1-dh-001003", res);
+                Utils.handleException(e, "1-dh-001003", res);
             }
             finally
             {
-                global::Utils.disposeSQL(conn, cmd, r);
+                Utils.disposeSQL(conn, cmd, r);
             }
 
-            return global::Utils.json(res);
+            return Utils.json(res);
         }
         public Stream dailyHomework_saveDailyHomework_WithAttachments()
         {
@@ -305,7 +303,7 @@ namespace WCF.Service
             {
                 HttpFileCollection hfc = HttpContext.Current.Request.Files;
 
-                Dictionary<string, object> parameters = global::Utils.parseObject(jsonObj.jsonObj.getString(HttpContext.Current.Request.Form, "params", "{}"));
+                Dictionary<string, object> parameters = Utils.parseObject(jsonObj.jsonObj.getString(HttpContext.Current.Request.Form, "params", "{}"));
                 SchoolID = jsonObj.jsonObj.getInt(parameters, "SchoolID", 0);
                 ClassID = jsonObj.jsonObj.getInt(parameters, "ClassID", 0);
                 SectionID = jsonObj.jsonObj.getInt(parameters, "SectionID", 0);
@@ -353,7 +351,7 @@ namespace WCF.Service
                     }
                 }
 
-                using (conn = global::Utils.getConnection(CONN_MAIN))
+                using (conn = Utils.getConnection(CONN_MAIN))
                 {
                     conn.Open();
 
@@ -368,10 +366,10 @@ namespace WCF.Service
                     cmd.Parameters.Add(new SqlParameter("@ClassID", jsonObj.jsonObj.getInt(parameters, "ClassID", 0)));
                     cmd.Parameters.Add(new SqlParameter("@SectionID", jsonObj.jsonObj.getInt(parameters, "SectionID", 0)));
                     cmd.Parameters.Add(new SqlParameter("@SubjectID", jsonObj.jsonObj.getInt(parameters, "SubjectID", 0)));
-                    cmd.Parameters.Add(new SqlParameter("@EntryDate", global::Utils.getSQLDate(jsonObj.jsonObj.getString(parameters, "EntryDate", ""))));
-                    cmd.Parameters.Add(new SqlParameter("@RequiredDate", global::Utils.getSQLDate(jsonObj.jsonObj.getString(parameters, "RequiredDate", ""))));
+                    cmd.Parameters.Add(new SqlParameter("@EntryDate", Utils.getSQLDate(jsonObj.jsonObj.getString(parameters, "EntryDate", ""))));
+                    cmd.Parameters.Add(new SqlParameter("@RequiredDate", Utils.getSQLDate(jsonObj.jsonObj.getString(parameters, "RequiredDate", ""))));
                     cmd.Parameters.Add(new SqlParameter("@TeacherIDType", jsonObj.jsonObj.getInt(parameters, "TeacherIDType", 0)));
-                    cmd.Parameters.Add(new SqlParameter("@CurrentUser", global::Utils.getCurrentUser()));
+                    cmd.Parameters.Add(new SqlParameter("@CurrentUser", Utils.getCurrentUser()));
                     cmd.Parameters.Add(new SqlParameter("@CurrentComputer", ""));
                     cmd.Parameters.Add(new SqlParameter("@DeletedAttachments", jsonObj.jsonObj.getString(parameters, "DeletedAttachments", "")));
                     cmd.Parameters.Add(new SqlParameter("@AttachmentsDelimited", AttachmentsDelimited));
@@ -437,7 +435,7 @@ namespace WCF.Service
                             {
                                 new Thread(new ThreadStart(() =>
                                 {
-                                    using (SqlConnection connPush = global::Utils.getConnection(CONN_MAIN))
+                                    using (SqlConnection connPush = Utils.getConnection(CONN_MAIN))
                                     {
                                         connPush.Open();
 
@@ -493,14 +491,14 @@ namespace WCF.Service
             }
             catch (Exception e)
             {
-                global::Utils.handleException(e, "1-dh-0010031", res);
+                Utils.handleException(e, "1-dh-0010031", res);
             }
             finally
             {
-                global::Utils.disposeSQL(conn, cmd, r);
+                Utils.disposeSQL(conn, cmd, r);
             }
 
-            return global::Utils.json(res);
+            return Utils.json(res);
         }
         private static bool IsInsideFolder(string path, string baseFolder)
         {
@@ -514,8 +512,8 @@ namespace WCF.Service
 
             try
             {
-                Dictionary<string, object> Args = global::Utils.parseObject(args);
-                using (conn = global::Utils.getConnection(CONN_MAIN))
+                Dictionary<string, object> Args = Utils.parseObject(args);
+                using (conn = Utils.getConnection(CONN_MAIN))
                 {
                     conn.Open();
 
@@ -524,7 +522,7 @@ namespace WCF.Service
 
                     cmd.Parameters.Add(new SqlParameter("@ID", jsonObj.jsonObj.getInt(Args, "ID", 0)));
                     cmd.Parameters.Add(new SqlParameter("@TeacherID", jsonObj.jsonObj.getInt(Args, "TeacherID", 0)));
-                    cmd.Parameters.Add(new SqlParameter("@CurrentUser", global::Utils.getCurrentUser()));
+                    cmd.Parameters.Add(new SqlParameter("@CurrentUser", Utils.getCurrentUser()));
 
                     int result = int.Parse(cmd.ExecuteScalar().ToString());
                     conn.Close();
@@ -542,14 +540,14 @@ namespace WCF.Service
             }
             catch (Exception e)
             {
-                global::Utils.handleException(e, "1-dh-001004", res);
+                Utils.handleException(e, "1-dh-001004", res);
             }
             finally
             {
-                global::Utils.disposeSQL(conn, cmd, r);
+                Utils.disposeSQL(conn, cmd, r);
             }
 
-            return global::Utils.json(res);
+            return Utils.json(res);
         }
         #endregion
 
@@ -562,10 +560,10 @@ namespace WCF.Service
 
             try
             {
-                Dictionary<string, object> Args = global::Utils.parseObject(args);
+                Dictionary<string, object> Args = Utils.parseObject(args);
 
                 List<object> conversations = new List<object>();
-                using (conn = global::Utils.getConnection(CONN_MAIN))
+                using (conn = Utils.getConnection(CONN_MAIN))
                 {
                     conn.Open();
 
@@ -608,15 +606,15 @@ namespace WCF.Service
             }
             catch (Exception e)
             {
-                global::Utils.handleException(e, "3-gen-005074", res);
+                Utils.handleException(e, "3-gen-005074", res);
             }
             finally
             {
 
-                global::Utils.disposeSQL(conn, cmd, r);
+                Utils.disposeSQL(conn, cmd, r);
             }
 
-            return global::Utils.json(res);
+            return Utils.json(res);
         }
         #endregion
     }

@@ -10,7 +10,6 @@ using System.Data.SqlClient;
 using System.Threading;
 using WCF.Service.jsonObj;
 using System.Net.Mail;
-using WCF.Service.Properties;
 
 namespace WCF.Service
 {

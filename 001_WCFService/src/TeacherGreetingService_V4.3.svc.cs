@@ -1,15 +1,11 @@
 using GemBox.Document;
-using VELMELIX;
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
-using WCF.Log;
 using WCF.Service.jsonObj;
 using System.Web;
 using System.Data;
 using System.ServiceModel.Activation;
-using WCF.Model;
-using static WCF.Service.SendEmail;
 using System.IO;
 
 namespace WCF.Service

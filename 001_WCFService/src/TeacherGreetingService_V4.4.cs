@@ -12,11 +12,6 @@ using System.Data.OleDb;
 using RestSharp;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Common;
-using WCF.Service.wsPaymentService;
-using WCF.Service.wsWalletsService;
-using WCF.Service.thirdpartyservices.bpjsservice;
-using WCF.Service.wsekycService;
 
 using Amazon.S3.Model;
 using Amazon.S3;
@@ -626,7 +621,7 @@ namespace WCF.Service
                     conn.Open();
                     cmd = new SqlCommand();
                     String sql = "";
-                    if (usrType.Equals((int)UserTypes.Coordinator))
+                    if (usrType.Equals((int)GARNEVO_USER_TYPE.ADMIN))
                     {
                         sql = @"SELECT * FROM web_vwAssignments_Coordinator WHERE ID = @AssignmentID OR (SubjectID = @SubjectID AND ClassID = @ClassID AND SectionID = @SectionID AND SchoolID = @SchoolID AND SemesterID = @SemesterID AND Status = @Active) AND UserID = @UserID ORDER BY PostDate DESC, ID DESC";
                         cmd.Parameters.Add(new SqlParameter("@UserID", Utils.getCurrentUser()));

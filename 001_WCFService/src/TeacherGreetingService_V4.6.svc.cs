@@ -13,7 +13,6 @@ using System.IO;
 using CrystalDecisions.Shared;
 using CrystalDecisions.CrystalReports.Engine;
 using GemBox.Document;
-using Attendance;
 using System.ServiceModel.Activation;
 using jsonObject = WCF.Service.jsonObj.jsonObj;
 

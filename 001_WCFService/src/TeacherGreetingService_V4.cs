@@ -8,7 +8,6 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Web;
 using System.ServiceModel;
-using StudentInfo = WCF.Service.StudentGreetingService_V2.StudentInfo;
 using WCF.Service;
 using WCF.Service.jsonObj;
 
@@ -16,7 +15,7 @@ namespace WCF.Service
 {
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall)]
     [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
-    public partial class TeacherGreetingService_V4 : ITeacherGreetingService_V4
+    public partial class TeacherGreetingService_V4 : TeacherGreetingService_V3, ITeacherGreetingService_V4
     {
         VBSecurity.VBEncryption encryption = new VBSecurity.VBEncryption();
 
@@ -330,7 +329,7 @@ namespace WCF.Service
                             {
                                 result = _getUserProfile(jsonObj.jsonObj.getString(rdr, "ID", ""));
                                 var token = authentication.GenerateToken();
-                                var authorization = authentication.SaveToken(jsonObj.jsonObj.getString(rdr, "ID", ""), token);
+                                var authorization = authentication.SaveToken(jsonObj.jsonObj.getString(rdr, "ID", ""), token, false);
                                 if (!string.IsNullOrEmpty(authorization))
                                 {
                                     Random rnd = new Random();
@@ -395,7 +394,7 @@ namespace WCF.Service
                         {
                             result = _getUserProfile(jsonObj.jsonObj.getString(rdr, "ID", ""));
                             var token = authentication.GenerateToken();
-                            var authorization = authentication.SaveToken(jsonObj.jsonObj.getString(rdr, "ID", ""), token);
+                            var authorization = authentication.SaveToken(jsonObj.jsonObj.getString(rdr, "ID", ""), token, false);
                             if (!string.IsNullOrEmpty(authorization))
                             {
                                 Random rnd = new Random();
