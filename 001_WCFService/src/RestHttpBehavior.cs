@@ -30,13 +30,18 @@ namespace WCF.Service
         public override void ApplyDispatchBehavior(ServiceEndpoint endpoint, EndpointDispatcher endpointDispatcher)
         {
             base.ApplyDispatchBehavior(endpoint, endpointDispatcher);
-            endpointDispatcher.DispatchRuntime.MessageInspectors.Add(new EmptyReplyInspector());
             endpointDispatcher.ChannelDispatcher.ErrorHandlers.Add(new ErrorReply());
         }
 
         protected override IDispatchMessageFormatter GetRequestDispatchFormatter(OperationDescription operationDescription, ServiceEndpoint endpoint)
         {
-            return new BodilessRequestFormatter(base.GetRequestDispatchFormatter(operationDescription, endpoint));
+            return new Formatter(base.GetRequestDispatchFormatter(operationDescription, endpoint), false);
+        }
+
+        protected override IDispatchMessageFormatter GetReplyDispatchFormatter(OperationDescription operationDescription, ServiceEndpoint endpoint)
+        {
+            bool noReply = operationDescription.SyncMethod != null && operationDescription.SyncMethod.ReturnType == typeof(void);
+            return new Formatter(base.GetReplyDispatchFormatter(operationDescription, endpoint), noReply);
         }
 
         class Selector : WebHttpDispatchOperationSelector
@@ -79,14 +84,19 @@ namespace WCF.Service
             }
         }
 
-        /// <summary>A request without a body (a GET) leaves the parameters null, as on .NET.</summary>
-        class BodilessRequestFormatter : IDispatchMessageFormatter
+        /// <summary>
+        /// A request without a body (a GET) leaves the parameters null, as on .NET; the reply of a
+        /// void operation goes without a body.
+        /// </summary>
+        class Formatter : IDispatchMessageFormatter
         {
             private readonly IDispatchMessageFormatter inner;
+            private readonly bool noReply;
 
-            public BodilessRequestFormatter(IDispatchMessageFormatter inner)
+            public Formatter(IDispatchMessageFormatter inner, bool noReply)
             {
                 this.inner = inner;
+                this.noReply = noReply;
             }
 
             public void DeserializeRequest(Message message, object[] parameters)
@@ -99,7 +109,18 @@ namespace WCF.Service
 
             public Message SerializeReply(MessageVersion messageVersion, object[] parameters, object result)
             {
-                return inner.SerializeReply(messageVersion, parameters, result);
+                Message reply = inner.SerializeReply(messageVersion, parameters, result);
+                if (noReply)
+                {
+                    object property;
+                    if (!reply.Properties.TryGetValue(HttpResponseMessageProperty.Name, out property))
+                    {
+                        property = new HttpResponseMessageProperty();
+                        reply.Properties.Add(HttpResponseMessageProperty.Name, property);
+                    }
+                    ((HttpResponseMessageProperty)property).SuppressEntityBody = true;
+                }
+                return reply;
             }
         }
 
@@ -126,29 +147,6 @@ namespace WCF.Service
                 HttpResponseMessageProperty response = new HttpResponseMessageProperty();
                 response.StatusCode = System.Net.HttpStatusCode.InternalServerError;
                 fault.Properties.Add(HttpResponseMessageProperty.Name, response);
-            }
-        }
-
-        class EmptyReplyInspector : IDispatchMessageInspector
-        {
-            public object AfterReceiveRequest(ref Message request, IClientChannel channel, InstanceContext instanceContext)
-            {
-                return null;
-            }
-
-            public void BeforeSendReply(ref Message reply, object correlationState)
-            {
-                if (reply == null || !reply.IsEmpty)
-                {
-                    return;
-                }
-                object property;
-                if (!reply.Properties.TryGetValue(HttpResponseMessageProperty.Name, out property))
-                {
-                    property = new HttpResponseMessageProperty();
-                    reply.Properties.Add(HttpResponseMessageProperty.Name, property);
-                }
-                ((HttpResponseMessageProperty)property).SuppressEntityBody = true;
             }
         }
     }
