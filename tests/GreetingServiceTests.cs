@@ -36,6 +36,8 @@ namespace WCF.Tests
 
             Assert.Equal(sessionError, WebHost.Call(Svc + "query", "{\"Parameters\":\"{\\\"tableName\\\":\\\"Users\\\"}\"}").Body);
             Assert.Equal(sessionError, WebHost.Call(Svc + "teachers/web_getAnnouncements", "{}").Body);
+            // A wrapped body of two parts reaches its handler.
+            Assert.Equal(sessionError, WebHost.Call(Svc + "security/web_getSections", "{\"IsOtherOption\":\"1\",\"UserID\":\"1\"}").Body);
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.Serialization.Json;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
@@ -7,6 +8,7 @@ using System.ServiceModel.Configuration;
 using System.ServiceModel.Description;
 using System.ServiceModel.Dispatcher;
 using System.ServiceModel.Web;
+using System.Xml;
 
 namespace WCF.Service
 {
@@ -18,7 +20,8 @@ namespace WCF.Service
     /// on .NET. Mono's formatter fails on a request without a body (a GET to such a route): its
     /// parameters stay null, as on .NET. And Mono's host fails on a reply with no body (a void
     /// operation): such a reply is sent with its body suppressed; nor can it write a fault, so an
-    /// error is answered in JSON.
+    /// error is answered in JSON. Mono's formatter reads no more than one part of a wrapped JSON
+    /// body: a request of several parts is read here, each part by its name.
     /// </summary>
     public class RestHttpBehavior : WebHttpBehavior
     {
@@ -35,7 +38,14 @@ namespace WCF.Service
 
         protected override IDispatchMessageFormatter GetRequestDispatchFormatter(OperationDescription operationDescription, ServiceEndpoint endpoint)
         {
-            return new Formatter(base.GetRequestDispatchFormatter(operationDescription, endpoint), false);
+            Formatter formatter = new Formatter(base.GetRequestDispatchFormatter(operationDescription, endpoint), false);
+            WebInvokeAttribute invoke = operationDescription.Behaviors.Find<WebInvokeAttribute>();
+            MessagePartDescriptionCollection parts = operationDescription.Messages[0].Body.Parts;
+            if (invoke != null && invoke.BodyStyle != WebMessageBodyStyle.Bare && parts.Count > 1 && (invoke.UriTemplate ?? "").IndexOf('{') < 0)
+            {
+                formatter.wrappedParts = parts;
+            }
+            return formatter;
         }
 
         protected override IDispatchMessageFormatter GetReplyDispatchFormatter(OperationDescription operationDescription, ServiceEndpoint endpoint)
@@ -92,6 +102,7 @@ namespace WCF.Service
         {
             private readonly IDispatchMessageFormatter inner;
             private readonly bool noReply;
+            internal MessagePartDescriptionCollection wrappedParts;
 
             public Formatter(IDispatchMessageFormatter inner, bool noReply)
             {
@@ -101,7 +112,24 @@ namespace WCF.Service
 
             public void DeserializeRequest(Message message, object[] parameters)
             {
-                if (!message.IsEmpty)
+                if (!message.IsEmpty && wrappedParts != null)
+                {
+                    using (XmlDictionaryReader reader = message.GetReaderAtBodyContents())
+                    {
+                        reader.ReadStartElement();
+                        while (reader.IsStartElement())
+                        {
+                            MessagePartDescription part = wrappedParts.FirstOrDefault(p => p.Name == reader.LocalName);
+                            if (part == null)
+                            {
+                                reader.Skip();
+                                continue;
+                            }
+                            parameters[part.Index] = new DataContractJsonSerializer(part.Type, part.Name).ReadObject(reader);
+                        }
+                    }
+                }
+                else if (!message.IsEmpty)
                 {
                     inner.DeserializeRequest(message, parameters);
                 }
