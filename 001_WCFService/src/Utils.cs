@@ -15,7 +15,6 @@ using System.ServiceModel.Channels;
 using System.ServiceModel.Web;
 using System.Text;
 using System.Web;
-using System.Web.Hosting;
 using System.Web.Script.Serialization;
 using WCF.Service.jsonObj;
 
@@ -200,10 +199,14 @@ namespace WCF.Service
 
         #region Paths and logs
 
-        /// <summary>The web application's root folder.</summary>
+        /// <summary>
+        /// The web application's root folder: the web host's app domain starts there, as
+        /// PushNotifications' Resources path takes it. (Reading HostingEnvironment outside a web host
+        /// makes Mono drop the process's own config file.)
+        /// </summary>
         public static string getRootDirectory()
         {
-            return HostingEnvironment.ApplicationPhysicalPath ?? AppDomain.CurrentDomain.BaseDirectory;
+            return AppDomain.CurrentDomain.BaseDirectory;
         }
 
         /// <summary>
