@@ -1,11 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using Xunit;
-
-// Mono reads the test assembly's config lazily and not safely from parallel threads; the tests
-// run one class at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace WCF.Tests
 {
