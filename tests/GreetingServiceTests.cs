@@ -20,6 +20,32 @@ namespace WCF.Tests
         }
 
         [Fact]
+        public void BodilessRequestsBindTheirUriTemplateValues()
+        {
+            // A GET binds its query values: testPush sends to the token that it names.
+            Assert.StartsWith("{\"Error\":false,\"ErrorNumber\":0,\"Result\":\"projects/default/messages/", WebHost.Call(Svc + "testPush?platform=android&token=abc123").Body);
+
+            // A POST without a body or a Content-Type answers as one with a JSON body, and the host goes on.
+            var withJson = WebHost.Call(Svc + "decrypt?str=abc", "{}");
+            Assert.StartsWith("\"", withJson.Body);
+            Assert.Equal(withJson, WebHost.Call(Svc + "decrypt?str=abc", "", null));
+            Assert.Equal(HttpStatusCode.OK, WebHost.Call(Svc + "ping").Status);
+        }
+
+        [Fact]
+        public void PreflightAnswersTheCorsHeaderAndTheHostGoesOn()
+        {
+            var request = (HttpWebRequest)WebRequest.Create(WebHost.Url + Svc + "login");
+            request.Method = "OPTIONS";
+            using (var response = (HttpWebResponse)request.GetResponse())
+            {
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+                Assert.Equal("*", response.Headers["Access-Control-Allow-Headers"]);
+            }
+            Assert.Equal(HttpStatusCode.OK, WebHost.Call(Svc + "ping").Status);
+        }
+
+        [Fact]
         public void LoginAnswersItsOwnErrorForAWrongBodyAndWithoutDatabase()
         {
             var wrong = WebHost.Call(Svc + "login", "{\"Data\":\"not json\"}");

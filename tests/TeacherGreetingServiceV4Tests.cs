@@ -1,4 +1,8 @@
+using System;
+using System.IO;
+using System.Linq;
 using System.Net;
+using System.Text;
 using Xunit;
 
 namespace WCF.Tests
@@ -51,10 +55,28 @@ namespace WCF.Tests
         }
 
         [Fact]
-        public void ConversationReplyWithAttachmentsAndTestNotification()
+        public void ConversationReplyWithAttachmentsSavesItsFileBeforeTheDatabaseStep()
         {
-            // The form and files come from HttpContext.Current, which Mono's host leaves null.
-            AssertError("saveConversationReplyWithAttachments", "{}", "2-communication-001002");
+            string content = Guid.NewGuid().ToString(), file = Path.GetTempFileName();
+            File.WriteAllText(file, content);
+            string tmp = Path.Combine(Programs.Root, "001_WCFService", "tmp", "ConversationUploads", DateTime.Now.ToString("yyyy-MM-dd"));
+            try
+            {
+                string body = Encoding.UTF8.GetString(new WebClient().UploadFile(WebHost.Url + Svc + "saveConversationReplyWithAttachments", file));
+
+                Assert.StartsWith("{\"Error\":true,\"ErrorNumber\":500,\"Result\":\"2-communication-001002 - No connection string named ", body);
+                Assert.Contains(Directory.GetFiles(tmp), saved => File.ReadAllText(saved) == content);
+            }
+            finally
+            {
+                File.Delete(file);
+                foreach (string saved in Directory.GetFiles(tmp).Where(f => File.ReadAllText(f) == content)) File.Delete(saved);
+            }
+        }
+
+        [Fact]
+        public void TestNotification()
+        {
             AssertError("pushNotifications/test_notif", "{}", "2-push-002002");
         }
     }

@@ -22,14 +22,14 @@ namespace WCF.Tests
                 p.WaitForExit();
         }
 
-        /// <summary>POSTs a JSON body (or GETs when body is null) and returns status and text.</summary>
-        public static (HttpStatusCode Status, string Body) Call(string path, string body = null)
+        /// <summary>POSTs a body, JSON unless told (or GETs when body is null), and returns status and text.</summary>
+        public static (HttpStatusCode Status, string Body) Call(string path, string body = null, string contentType = "application/json")
         {
             var request = (HttpWebRequest)WebRequest.Create(Url + path);
             if (body != null)
             {
                 request.Method = "POST";
-                request.ContentType = "application/json";
+                request.ContentType = contentType;
                 var bytes = Encoding.UTF8.GetBytes(body);
                 using (var s = request.GetRequestStream()) s.Write(bytes, 0, bytes.Length);
             }

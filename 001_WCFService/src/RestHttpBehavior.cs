@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.Serialization.Json;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
@@ -8,6 +11,7 @@ using System.ServiceModel.Configuration;
 using System.ServiceModel.Description;
 using System.ServiceModel.Dispatcher;
 using System.ServiceModel.Web;
+using System.Web;
 using System.Xml;
 
 namespace WCF.Service
@@ -18,10 +22,11 @@ namespace WCF.Service
     /// templates in contract order, so a GET or POST to a Method = "*" route lands on
     /// HANDLE_OPTIONS_REQUEST (OPTIONS, UriTemplate "*"); here it goes to the "*" routes instead, as
     /// on .NET. Mono's formatter fails on a request without a body (a GET to such a route): its
-    /// parameters stay null, as on .NET. And Mono's host fails on a reply with no body (a void
-    /// operation): such a reply is sent with its body suppressed; nor can it write a fault, so an
-    /// error is answered in JSON. Mono's formatter reads no more than one part of a wrapped JSON
-    /// body: a request of several parts is read here, each part by its name.
+    /// parameters stay null but for its URI template's values, as on .NET. And Mono's host fails
+    /// on a reply with no body (a void operation): such a reply is sent with its body suppressed;
+    /// nor can it write a fault, so an error is answered in JSON. Mono's formatter reads no more than one part of a wrapped JSON
+    /// body: a request of several parts is read here, each part by its name. An operation gets
+    /// the request's HttpContext.Current.
     /// </summary>
     public class RestHttpBehavior : WebHttpBehavior
     {
@@ -34,6 +39,10 @@ namespace WCF.Service
         {
             base.ApplyDispatchBehavior(endpoint, endpointDispatcher);
             endpointDispatcher.ChannelDispatcher.ErrorHandlers.Add(new ErrorReply());
+            foreach (DispatchOperation operation in endpointDispatcher.DispatchRuntime.Operations)
+            {
+                operation.CallContextInitializers.Add(new AspNetContext());
+            }
         }
 
         protected override IDispatchMessageFormatter GetRequestDispatchFormatter(OperationDescription operationDescription, ServiceEndpoint endpoint)
@@ -44,6 +53,13 @@ namespace WCF.Service
             if (invoke != null && invoke.BodyStyle != WebMessageBodyStyle.Bare && parts.Count > 1 && (invoke.UriTemplate ?? "").IndexOf('{') < 0)
             {
                 formatter.wrappedParts = parts;
+            }
+            if (invoke != null && (invoke.UriTemplate ?? "").IndexOf('{') >= 0)
+            {
+                formatter.template = new UriTemplate(invoke.UriTemplate);
+                formatter.baseAddress = endpoint.Address.Uri;
+                formatter.parts = parts;
+                formatter.converter = GetQueryStringConverter(operationDescription);
             }
             return formatter;
         }
@@ -95,14 +111,17 @@ namespace WCF.Service
         }
 
         /// <summary>
-        /// A request without a body (a GET) leaves the parameters null, as on .NET; the reply of a
-        /// void operation goes without a body.
+        /// A request without a body (a GET) binds only its URI template's values, as on .NET; the
+        /// reply of a void operation goes without a body.
         /// </summary>
         class Formatter : IDispatchMessageFormatter
         {
             private readonly IDispatchMessageFormatter inner;
             private readonly bool noReply;
-            internal MessagePartDescriptionCollection wrappedParts;
+            internal MessagePartDescriptionCollection wrappedParts, parts;
+            internal UriTemplate template;
+            internal Uri baseAddress;
+            internal QueryStringConverter converter;
 
             public Formatter(IDispatchMessageFormatter inner, bool noReply)
             {
@@ -133,6 +152,18 @@ namespace WCF.Service
                 {
                     inner.DeserializeRequest(message, parameters);
                 }
+                else if (template != null && message.Headers.To != null)
+                {
+                    UriTemplateMatch match = template.Match(baseAddress, message.Headers.To);
+                    foreach (MessagePartDescription part in parts)
+                    {
+                        string value = match == null ? null : match.BoundVariables[part.Name];
+                        if (value != null)
+                        {
+                            parameters[part.Index] = converter.ConvertStringToValue(value, part.Type);
+                        }
+                    }
+                }
             }
 
             public Message SerializeReply(MessageVersion messageVersion, object[] parameters, object result)
@@ -149,6 +180,59 @@ namespace WCF.Service
                     ((HttpResponseMessageProperty)property).SuppressEntityBody = true;
                 }
                 return reply;
+            }
+        }
+
+        /// <summary>
+        /// HttpContext.Current inside an operation, as with ASP.NET compatibility on IIS (Mono runs
+        /// the operation on another thread than its request): the request's own HttpRequest, with a
+        /// response of its own, since Mono's host writes the reply itself and fails on a response
+        /// that the operation flushed. The headers that the operation adds go out with the reply.
+        /// </summary>
+        class AspNetContext : ICallContextInitializer
+        {
+            public object BeforeInvoke(InstanceContext instanceContext, IClientChannel channel, Message message)
+            {
+                HttpContext source = Property(Property(OperationContext.Current.RequestContext, "Context"), "Source") as HttpContext;
+                if (source == null)
+                {
+                    return null;
+                }
+                HttpContext previous = HttpContext.Current;
+                HttpContext.Current = new HttpContext(source.Request, new HttpResponse(TextWriter.Null));
+                // The headers that a response writes of its own on a flush are the reply's already.
+                HttpResponse blank = new HttpResponse(TextWriter.Null);
+                blank.Flush();
+                return Tuple.Create(previous, HttpContext.Current, Headers(blank.Headers));
+            }
+
+            public void AfterInvoke(object correlationState)
+            {
+                Tuple<HttpContext, HttpContext, HashSet<string>> state = correlationState as Tuple<HttpContext, HttpContext, HashSet<string>>;
+                if (state == null)
+                {
+                    return;
+                }
+                NameValueCollection headers = state.Item2.Response.Headers;
+                foreach (string name in headers)
+                {
+                    foreach (string value in headers.GetValues(name).Where(v => !state.Item3.Contains(name + ": " + v)))
+                    {
+                        WebOperationContext.Current.OutgoingResponse.Headers.Add(name, value);
+                    }
+                }
+                HttpContext.Current = state.Item1;
+            }
+
+            static HashSet<string> Headers(NameValueCollection headers)
+            {
+                return new HashSet<string>(headers.AllKeys.SelectMany(name => headers.GetValues(name).Select(v => name + ": " + v)));
+            }
+
+            static object Property(object target, string name)
+            {
+                PropertyInfo property = target == null ? null : target.GetType().GetProperty(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                return property == null ? null : property.GetValue(target, null);
             }
         }
 
