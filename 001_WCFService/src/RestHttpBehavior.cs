@@ -200,33 +200,32 @@ namespace WCF.Service
                 }
                 HttpContext previous = HttpContext.Current;
                 HttpContext.Current = new HttpContext(source.Request, new HttpResponse(TextWriter.Null));
-                // The headers that a response writes of its own on a flush are the reply's already.
-                HttpResponse blank = new HttpResponse(TextWriter.Null);
-                blank.Flush();
-                return Tuple.Create(previous, HttpContext.Current, Headers(blank.Headers));
+                return Tuple.Create(previous, HttpContext.Current);
             }
 
             public void AfterInvoke(object correlationState)
             {
-                Tuple<HttpContext, HttpContext, HashSet<string>> state = correlationState as Tuple<HttpContext, HttpContext, HashSet<string>>;
+                Tuple<HttpContext, HttpContext> state = correlationState as Tuple<HttpContext, HttpContext>;
                 if (state == null)
                 {
                     return;
                 }
                 NameValueCollection headers = state.Item2.Response.Headers;
-                foreach (string name in headers)
+                if (headers.Count > 0)
                 {
-                    foreach (string value in headers.GetValues(name).Where(v => !state.Item3.Contains(name + ": " + v)))
+                    // The headers that a response writes of its own on a flush are the reply's already.
+                    HttpResponse blank = new HttpResponse(TextWriter.Null);
+                    blank.Flush();
+                    HashSet<string> own = new HashSet<string>(blank.Headers.AllKeys.SelectMany(name => blank.Headers.GetValues(name).Select(v => name + ": " + v)));
+                    foreach (string name in headers)
                     {
-                        WebOperationContext.Current.OutgoingResponse.Headers.Add(name, value);
+                        foreach (string value in headers.GetValues(name).Where(v => !own.Contains(name + ": " + v)))
+                        {
+                            WebOperationContext.Current.OutgoingResponse.Headers.Add(name, value);
+                        }
                     }
                 }
                 HttpContext.Current = state.Item1;
-            }
-
-            static HashSet<string> Headers(NameValueCollection headers)
-            {
-                return new HashSet<string>(headers.AllKeys.SelectMany(name => headers.GetValues(name).Select(v => name + ": " + v)));
             }
 
             static object Property(object target, string name)
