@@ -223,6 +223,18 @@ namespace WCF.Service
             return Path.Combine(getRootDirectory(), path);
         }
 
+        /// <summary>
+        /// Whether a file name or extension is one that the web host runs as server code, once
+        /// Windows drops a trailing dot or space and a ":stream" suffix: an upload is never saved so.
+        /// </summary>
+        public static bool isServerScript(string fileName)
+        {
+            string name = fileName.Split(':')[0].TrimEnd('.', ' ');
+            int dot = name.LastIndexOf('.');
+            return dot >= 0 && Array.IndexOf(new[] { ".asp", ".asa", ".aspx", ".asax", ".ascx", ".ashx", ".asmx", ".axd", ".cdx", ".cer", ".config",
+                ".cshtml", ".vbhtml", ".master", ".rem", ".soap", ".svc", ".xamlx", ".shtml", ".shtm", ".stm" }, name.Substring(dot).ToLowerInvariant()) >= 0;
+        }
+
         private static void writeToLog(string fileName, string message, HttpContext context)
         {
             try
