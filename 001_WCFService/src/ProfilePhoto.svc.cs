@@ -387,10 +387,14 @@ public partial class GreetingService : IGreetingService
 
                 using (conn = Utils.getConnection(CONN_MAIN))
                 {
+                    SqlCommand pathCommand = new SqlCommand("SELECT Path FROM FamilyDocuments WHERE ID = @ID", conn);
+                    pathCommand.Parameters.Add(new SqlParameter("@ID", jsonObj.jsonObj.getInt(Params, "ID")));
                     command = new SqlCommand("DELETE FROM FamilyDocuments WHERE ID = @ID", conn);
                     command.Parameters.Add(new SqlParameter("@ID", jsonObj.jsonObj.getInt(Params, "ID")));
 
                     conn.Open();
+                    string StoredPath = Convert.ToString(pathCommand.ExecuteScalar());
+                    pathCommand.Dispose();
                     int result = command.ExecuteNonQuery();
                     conn.Close();
                     if (result < 1)
@@ -401,9 +405,9 @@ public partial class GreetingService : IGreetingService
                     }
                     else
                     {
-                        if (jsonObj.jsonObj.getString(Params, "Path", "") != "")
+                        if (jsonObj.jsonObj.getString(Params, "Path", "") != "" && StoredPath != "")
                         {
-                            string DocPath = Utils.getWCFPath(jsonObj.jsonObj.getString(Params, "Path", ""));
+                            string DocPath = Utils.getWCFPath(StoredPath);
                             if (IsWithinFolder(Utils.getWCFPath("ProfilePhotos"), DocPath))
                                 File.Delete(DocPath);
                         }

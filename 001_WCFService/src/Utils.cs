@@ -125,6 +125,28 @@ namespace WCF.Service
             try { conn?.Dispose(); } catch (Exception) { }
         }
 
+        /// <summary>
+        /// The AttachmentPath values that table holds for the row whose keyField is id: a save reads
+        /// them before its procedure drops the attachments that the client lists as deleted, and
+        /// deletes the files of those alone.
+        /// </summary>
+        public static HashSet<string> getAttachmentPaths(SqlConnection conn, string table, string keyField, int id)
+        {
+            HashSet<string> paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            using (SqlCommand cmd = new SqlCommand("SELECT AttachmentPath FROM " + table + " WHERE " + keyField + " = @ID", conn))
+            {
+                cmd.Parameters.Add(new SqlParameter("@ID", id));
+                using (SqlDataReader reader = cmd.ExecuteReader())
+                {
+                    while (reader.Read())
+                    {
+                        paths.Add(reader.getString("AttachmentPath", ""));
+                    }
+                }
+            }
+            return paths;
+        }
+
         private static string getHeader(string name)
         {
             return WebOperationContext.Current?.IncomingRequest.Headers[name] ?? "";
