@@ -190,7 +190,7 @@ namespace WCF.Service
         public Boolean UpdateToken(String UserID)
         {
             bool result = false, LongSession = false;
-            LongSession = Utils.getBool(HttpContext.Current.Request.Headers.Get("LongSession").ToString());
+            LongSession = HttpContext.Current.Request.Headers.Get("LongSession") != null && Utils.getBool(HttpContext.Current.Request.Headers.Get("LongSession").ToString());
 
             try 
             {
