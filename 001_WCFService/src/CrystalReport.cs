@@ -393,7 +393,7 @@ namespace WCF.Service
 
         private string RemoveDiacritics(string text)
         {
-            var normalizedString = text.Normalize(System.Text.NormalizationForm.FormC);
+            var normalizedString = text.Normalize(System.Text.NormalizationForm.FormD);
             var stringBuilder = new System.Text.StringBuilder();
 
             foreach (var c in normalizedString)
