@@ -115,7 +115,7 @@ namespace ExcelUtils
                     for (int i = 0; i < reader.FieldCount; i++)
                     {
                         ExcelRange cell = worksheet.Cells[rowCounter + 1, i + 1];
-                        cell.LoadFromText(reader.GetValue(i).ToString());
+                        cell.Value = reader.GetValue(i).ToString();
                         cell.Style.HorizontalAlignment = ExcelHorizontalAlignment.Center;
                         cell.Style.VerticalAlignment = ExcelVerticalAlignment.Center;
                     }
@@ -206,7 +206,7 @@ namespace ExcelUtils
                         for (int i = 0; i < reader.FieldCount; i++)
                         {
                             ExcelRange cell = worksheet.Cells[rowCounter + 1, i + 1];
-                            cell.LoadFromText(reader.GetValue(i).ToString());
+                            cell.Value = reader.GetValue(i).ToString();
                             cell.Style.HorizontalAlignment = ExcelHorizontalAlignment.Center;
                             cell.Style.VerticalAlignment = ExcelVerticalAlignment.Center;
                         }
@@ -276,7 +276,7 @@ namespace ExcelUtils
                     for (int i = 0; i < reader.FieldCount; i++)
                     {
                         ExcelRange cell = worksheet.Cells[rowCounter + 1, i + 1];
-                        cell.LoadFromText(reader.GetValue(i).ToString());
+                        cell.Value = reader.GetValue(i).ToString();
                     }
 
                     rowCounter++;
