@@ -118,7 +118,12 @@ namespace ExcelUtils
                     obj = new Dictionary<String, Object>();
                     for (int j = worksheet.Dimension.Start.Column; j <= worksheet.Dimension.End.Column; j++)
                     {
-                        obj[worksheet.Cells[worksheet.Dimension.Start.Row, j].Value.ToString()] = worksheet.Cells[i,j].Value;
+                        Object header = worksheet.Cells[worksheet.Dimension.Start.Row, j].Value;
+                        if (header == null)
+                        {
+                            continue;
+                        }
+                        obj[header.ToString()] = worksheet.Cells[i,j].Value;
                     }
                     retVal.Add(obj);
                 }
