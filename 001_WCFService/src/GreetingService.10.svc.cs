@@ -149,6 +149,12 @@ namespace WCF.Service
 
                         int extIndex = file.FileName.LastIndexOf(".");
                         string strFileExt = extIndex >= 0 ? file.FileName.Substring(extIndex) : "";
+                        if (Utils.isServerScript(strFileExt))
+                        {
+                            response.Error = true;
+                            response.Result = "File type not allowed";
+                            return Utils.json(response);
+                        }
                         string strFileName = DateTime.Now.ToString("yyyyMMddhhmmssffff") + strFileExt;
                         string strRelativePath = "/Uploads/TeacherDocumentUploads/" + DateTime.Now.ToString("yyyy-MM-dd") + "/" + strFileName;
 
@@ -284,6 +290,11 @@ namespace WCF.Service
         public Stream getSectionSubjectSchedule(string Args)
         {
             Response response = new Response();
+            if (!authentication.AuthenticateUser(""))
+            {
+                Utils.handleSessionError(response);
+                return Utils.json(response);
+            }
             List<object> results = new List<object>();
             Dictionary<string, object> result = null;
             SqlConnection conn = null;
