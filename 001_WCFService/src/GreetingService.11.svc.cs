@@ -83,6 +83,10 @@ namespace WCF.Service
                         if (fAudio != null)
                         {
                             string fileExtension = Path.GetExtension(audioName);
+                            if (Utils.isServerScript(fileExtension))
+                            {
+                                throw new Exception("Unsupported audio file type: " + fileExtension);
+                            }
                             string audioFileName = Utils.getTimeStamp() + Utils.getRandomNumber(4) + fileExtension;
                             string destinationPath = Path.Combine(Utils.getWCFPath("Uploads", null), "QuizUploads", "QuestionAudio", DateTime.Now.ToString("yyyy-MM-dd"));
                             if (!Directory.Exists(destinationPath))
@@ -368,6 +372,10 @@ namespace WCF.Service
                         }
 
                         string extension = file.FileName.Substring(file.FileName.LastIndexOf("."));
+                        if (Utils.isServerScript(extension))
+                        {
+                            throw new Exception("Unsupported attachment file type: " + extension);
+                        }
                         string currentFileName = DateTime.Now.ToString("yyyyMMddhhmmssffff") + extension;
 
                         string destPathDB = "/Uploads/QuizUploads/QuestionAttachments/" + DateTime.Now.ToString("yyyy-MM-dd") + "/" + currentFileName;
@@ -526,6 +534,8 @@ namespace WCF.Service
                             {
                                 new Thread(() =>
                                 {
+                                    try
+                                    {
                                     using (SqlConnection conNotifications = Utils.getConnection(CONN_MAIN))
                                     {
                                         conNotifications.Open();
@@ -556,6 +566,11 @@ namespace WCF.Service
                                         }
                                         readerNotifications.Close();
                                         conNotifications.Close();
+                                    }
+                                    }
+                                    catch (Exception threadEx)
+                                    {
+                                        Utils.writeToErrorLog("Failed to send quiz notifications: " + threadEx.Message);
                                     }
                                 }).Start();
                             }
