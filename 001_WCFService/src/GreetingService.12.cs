@@ -359,6 +359,13 @@ namespace WCF.Service
             SqlDataReader rdAttachment = null;
             SqlConnection conn = null;
 
+            // 1. authenticate user
+            if (!authentication.AuthenticateUser(""))
+            {
+                Utils.handleSessionError(oResponse);
+                return Utils.json(oResponse);
+            }
+
             try
             {
                 var oFunctionArgs = Utils.parseObject(Args);
