@@ -352,6 +352,11 @@ namespace WCF.Service
         public Stream web_getAllQuizQuestions(string Args)
         {
             Response mResponse = new Response();
+            if (!authentication.AuthenticateUser(""))
+            {
+                Utils.handleSessionError(mResponse);
+                return Utils.json(mResponse);
+            }
             var list = new List<object>();
             Dictionary<object, object> mObj = null;
             SqlCommand mCommand = null;
@@ -398,6 +403,11 @@ namespace WCF.Service
         public Stream web_getAllQuizQuestionsDetails(string Args)
         {
             Response mResponse = new Response();
+            if (!authentication.AuthenticateUser(""))
+            {
+                Utils.handleSessionError(mResponse);
+                return Utils.json(mResponse);
+            }
             var list = new List<object>();
             Dictionary<object, object> mObj = null;
             SqlCommand mCommand = null;
