@@ -500,7 +500,12 @@ namespace WCF.Service
         public System.IO.Stream web_getQuizQuestionsAndAnswers(string Args)
         {
             Response resp = new Response();
-            
+            if (!authentication.AuthenticateUser(""))
+            {
+                Utils.handleSessionError(resp);
+                return Utils.json(resp);
+            }
+
             List<object> dResult = null;
 
             SqlConnection con = null;
