@@ -129,6 +129,8 @@ namespace WCF.Service
                             {
                                 new System.Threading.Thread(new System.Threading.ThreadStart(() =>
                                 {
+                                    try
+                                    {
                                     using (SqlConnection dbConnectionNotifications = Utils.getConnection(CONN_MAIN))
                                     {
                                         dbConnectionNotifications.Open();
@@ -160,6 +162,8 @@ namespace WCF.Service
                                             dbConnectionNotifications.Close();
                                         }
                                     }
+                                    }
+                                    catch (Exception) { }
                                 })).Start();
                             }
                             catch (Exception) { }
@@ -516,6 +520,8 @@ namespace WCF.Service
                         {
                             new System.Threading.Thread(new System.Threading.ThreadStart(() =>
                             {
+                                try
+                                {
                                 using (SqlConnection dbConnectionNotifications = Utils.getConnection(CONN_MAIN))
                                 {
                                     dbConnectionNotifications.Open();
@@ -548,7 +554,7 @@ namespace WCF.Service
                                                     notify.Message = notify.Message + "Section: " + jsonObj.jsonObj.getString(readerNotifications, "SectionName") + Environment.NewLine;
                                                 notify.Message = notify.Message + Environment.NewLine + jsonObj.jsonObj.getString(args, "Message");
                                                 notify.Badge = InboxBadge + AnnouncementsBadge;
-                                                notify.Data = new Dictionary<string, object>() { { "NotificationID", res }, { "MessageID", res } };
+                                                notify.Data = new Dictionary<string, object>() { { "NotificationID", jsonObj.jsonObj.getInt(args, "ID") }, { "MessageID", jsonObj.jsonObj.getInt(args, "ID") } };
 
                                                 PushDevice device = new PushDevice();
                                                 device.Platform = PushDevice.GetPlatform(jsonObj.jsonObj.getString(readerNotifications, "Platform"));
@@ -565,6 +571,8 @@ namespace WCF.Service
                                         dbConnectionNotifications.Close();
                                     }
                                 }
+                                }
+                                catch (Exception) { }
                             })).Start();
 
                         }
