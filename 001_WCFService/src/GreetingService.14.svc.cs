@@ -697,6 +697,11 @@ namespace WCF.Service {
             string strjson = Arg;
             Response resp = new Response();
 
+            if (!authentication.AuthenticateUser(""))
+            {
+                Utils.handleSessionError(resp);
+                return Utils.json(resp);
+            }
             SqlConnection conn = null;
             SqlCommand cmd = null;
             SqlDataReader dr = null;
