@@ -24,6 +24,11 @@ namespace WCF.Service
         public Stream web_saveTeacherResourcesApprovedLog(string Args)
         {
             var ret = new Response();
+            if (authentication.AuthenticateUser("") == false)
+            {
+                Utils.handleSessionError(ret);
+                return Utils.json(ret);
+            }
 
             SqlConnection conn = null;
             SqlDataReader reader = null;
@@ -277,7 +282,8 @@ namespace WCF.Service
                     cmd.Parameters.Add(new SqlParameter("@CurrentComputer", ""));
 
                     conn.Open();
-                    String strRes = cmd.ExecuteScalar().ToString();
+                    reader = cmd.ExecuteReader();
+                    String strRes = reader.Read() ? reader[0].ToString() : null;
                     int res = int.Parse(strRes);
                     if (res < 1)
                     {
@@ -290,11 +296,11 @@ namespace WCF.Service
                         //--------- Send notifications ---------
                         //Send notifications
                         String fatherIDs = "";
-                        reader = cmd.ExecuteReader();
-                        while (reader.Read())
+                        do
                         {
                             fatherIDs = jsonObj.jsonObj.getString(reader, "FatherIDs", "");
                         }
+                        while (reader.Read());
                         reader.Close();
                         ret.Result = fatherIDs;
                         if (String.IsNullOrEmpty(fatherIDs) == false)
@@ -305,6 +311,8 @@ namespace WCF.Service
                                 Thread threadNotifications = new Thread(delegate ()
                                 {
 
+                                    try
+                                    {
                                     List<PushDevice> devices = new List<PushDevice>();
                                     using (SqlConnection connNotifications = Utils.getConnection(CONN_MAIN))
                                     {
@@ -353,6 +361,11 @@ namespace WCF.Service
                                         {
                                             Utils.writeToErrorLog(ex.Message, null);
                                         }
+                                    }
+                                    }
+                                    catch (Exception exNotifications)
+                                    {
+                                        Utils.writeToErrorLog(exNotifications.Message, null);
                                     }
                                 });
                                 threadNotifications.Start();
