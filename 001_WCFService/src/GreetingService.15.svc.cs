@@ -225,6 +225,12 @@ namespace WCF.Service
             SqlDataReader dr = null;
             Dictionary<string, object> o = null;
 
+            if (!authentication.AuthenticateUser(""))
+            {
+                Utils.handleSessionError(response);
+                return Utils.json(response);
+            }
+
             try
             {
                 Dictionary<string, object> data = Utils.parseObject(JSONString);
@@ -397,6 +403,10 @@ namespace WCF.Service
                         command = new SqlCommand("SELECT Name,EName,TitleOrder FROM WeeklyPlanHeader WHERE TypeID=@TypeID  ORDER BY TitleOrder ", connection);
 
                         command.Parameters.Add(new SqlParameter("@TypeID", WeeklyPlanTypeID));
+                    }
+                    else
+                    {
+                        return Utils.json(output);
                     }
                     connection.Open();
                     reader = command.ExecuteReader();
@@ -640,6 +650,11 @@ namespace WCF.Service
 
         public Stream web_exportToExcel(string Args) {
             Response response = new Response();
+            if (!authentication.AuthenticateUser(""))
+            {
+                Utils.handleSessionError(response);
+                return Utils.json(response);
+            }
             SqlConnection connection = null;
             SqlCommand command = null;
             SqlDataReader reader = null;
