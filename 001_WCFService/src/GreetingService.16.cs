@@ -15,6 +15,11 @@ namespace WCF.Service
         public Stream web_stats_getActiveUsers(String Args)
         {
             Response response = new Response();
+            if (!authentication.AuthenticateUser(""))
+            {
+                Utils.handleSessionError(response);
+                return Utils.json(response);
+            }
             List<object> LST = new List<object>();
             Dictionary<string, object> OBJ = null;
             SqlConnection con = null;
@@ -64,6 +69,11 @@ namespace WCF.Service
         public Stream web_stats_getInactiveUsers(String Args)
         {
             Response response = new Response();
+            if (!authentication.AuthenticateUser(""))
+            {
+                Utils.handleSessionError(response);
+                return Utils.json(response);
+            }
             List<object> LST = new List<object>();
             Dictionary<string, object> OBJ = null;
             SqlConnection con = null;
@@ -117,6 +127,11 @@ namespace WCF.Service
         public Stream web_stats_getInactivePortalParents(String Args)
         {
             Response response = new Response();
+            if (!authentication.AuthenticateUser(""))
+            {
+                Utils.handleSessionError(response);
+                return Utils.json(response);
+            }
             List<object> LST = new List<object>();
             Dictionary<string, object> OBJ = null;
             SqlConnection con = null;
@@ -168,6 +183,11 @@ namespace WCF.Service
         public Stream web_stats_getInactiveParents(String Args)
         {
             Response response = new Response();
+            if (!authentication.AuthenticateUser(""))
+            {
+                Utils.handleSessionError(response);
+                return Utils.json(response);
+            }
             List<object> LST = new List<object>();
             Dictionary<string, object> OBJ = null;
             SqlConnection con = null;
