@@ -23,6 +23,11 @@ namespace WCF.Service
         public Stream web_ApproveOrRejectsReservation(string Arg)
         {
             Response response = new Response();
+            if (!authentication.AuthenticateUser(""))
+            {
+                Utils.handleSessionError(response);
+                return Utils.json(response);
+            }
             SqlConnection conSql = null;
             SqlCommand comSql = null;
             SqlTransaction tran = null;
@@ -53,7 +58,7 @@ namespace WCF.Service
             catch (ApplicationException ex)
             {
 
-                if (tran != null)
+                if (tran != null && tran.Connection != null)
                     tran.Rollback();
 
                 if (conSql != null)
@@ -278,6 +283,11 @@ namespace WCF.Service
             SqlCommand comSql = null;
             Dictionary<string, dynamic> dicSql = new Dictionary<string, dynamic>();
             Response response = new Response();
+            if (!authentication.AuthenticateUser(""))
+            {
+                Utils.handleSessionError(response);
+                return Utils.json(response);
+            }
             try
             {
                 using (conSql = Utils.getConnection(CONN_MAIN))
@@ -362,6 +372,11 @@ Password:" + jsonObj.jsonObj.getString(reader, "GParentPassword", ""));
         public Stream sendSMSParents_RENROTEC(string ParentID, string UseMotherMobile)
         {
             Response response = new Response();
+            if (!authentication.AuthenticateUser(""))
+            {
+                Utils.handleSessionError(response);
+                return Utils.json(response);
+            }
             int success = 0;
             int fail = 0;
 
@@ -446,6 +461,11 @@ Password:" + jsonObj.jsonObj.getString(reader, "GParentPassword", ""));
         public Stream sendSMSStudents_RENROTEC(string ParentID, string UseMotherMobile)
         {
             Response response = new Response();
+            if (!authentication.AuthenticateUser(""))
+            {
+                Utils.handleSessionError(response);
+                return Utils.json(response);
+            }
             int success = 0;
             int fail = 0;
 
