@@ -42,9 +42,9 @@ namespace WCF.Service
                     // class, section and subject are not among the current user's rights rows.
                     cmd = new SqlCommand(@"SELECT p.*, ISNULL(pc.ID, 0) PageContentID, ISNULL(pc.PageID, 0) PageContentPageID, ISNULL(pc.Title, '') PageContentTitle, ISNULL(pc.Description, '') PageContentDescription, ISNULL(pc.PageContent, '') PageContent, ISNULL(pc._colSpan, 0) _colSpan, ISNULL(pc._rowSpan, 0) _rowSpan, ISNULL(pc._order, 0) _order, ISNULL(pc.IsActive, 0) PageContentIsActive, ISNULL(pc.ColNo, 0) ColNo
                                         FROM Pages p LEFT OUTER JOIN PageContent pc
-                                        ON p.ID = pc.PageID AND p.SchoolID = pc.SchoolID
+                                        ON p.ID = pc.PageID AND p.SchoolID = pc.SchoolID AND ISNULL(pc.Deleted, 0) = 0
                                         INNER JOIN Teacher_Rights tr ON p.SchoolID = tr.SchoolID AND p.ClassID = tr.ClassID AND p.SectionID = tr.MainSectionID AND p.SubjectID = tr.SubjectMID
-                                        WHERE p.SchoolID = @SchoolID AND tr.UserID = @CurrentUser AND p.ClassID = @ClassID AND p.SectionID = @SectionID AND p.SubjectID = @SubjectID AND p.Deleted = 0 AND ISNULL(pc.Deleted, 0) = 0
+                                        WHERE p.SchoolID = @SchoolID AND tr.UserID = @CurrentUser AND p.ClassID = @ClassID AND p.SectionID = @SectionID AND p.SubjectID = @SubjectID AND p.Deleted = 0
                                         ORDER BY p.ParentID, p.[Order], p.ID, pc.PageID, pc.ColNo, pc._order", con);
                     // getInt falls back to 0 when a key is absent, so a missing filter value
                     // queries ID 0 rather than failing.
@@ -198,9 +198,9 @@ namespace WCF.Service
                 {
                     cmd = new SqlCommand(@"SELECT p.*, ISNULL(pc.ID, 0) PageContentID, ISNULL(pc.PageID, 0) PageContentPageID, ISNULL(pc.Title, '') PageContentTitle, ISNULL(pc.Description, '') PageContentDescription, ISNULL(pc.PageContent, '') PageContent, ISNULL(pc._colSpan, 0) _colSpan, ISNULL(pc._rowSpan, 0) _rowSpan, ISNULL(pc._order, 0) _order, ISNULL(pc.IsActive, 0) PageContentIsActive, ISNULL(pc.ColNo, 0) ColNo
                                         FROM Pages p LEFT OUTER JOIN PageContent pc
-                                        ON p.ID = pc.PageID AND p.SchoolID = pc.SchoolID
+                                        ON p.ID = pc.PageID AND p.SchoolID = pc.SchoolID AND ISNULL(pc.Deleted, 0) = 0
                                         INNER JOIN Teacher_Rights tr ON p.SchoolID = tr.SchoolID AND p.ClassID = tr.ClassID AND p.SectionID = tr.MainSectionID AND p.SubjectID = tr.SubjectMID
-                                        WHERE p.SchoolID = @SchoolID AND tr.UserID = @CurrentUser AND p.ClassID = @ClassID AND p.SectionID = @SectionID AND p.SubjectID = @SubjectID AND p.Deleted = 0 AND ISNULL(pc.Deleted, 0) = 0
+                                        WHERE p.SchoolID = @SchoolID AND tr.UserID = @CurrentUser AND p.ClassID = @ClassID AND p.SectionID = @SectionID AND p.SubjectID = @SubjectID AND p.Deleted = 0
                                         ORDER BY p.ParentID, p.[Order], p.ID, pc.PageID, pc.ColNo, pc._order", con);
                     cmd.Parameters.Add(new SqlParameter("@SchoolID", jsonObj.jsonObj.getInt(e, "SchoolID", 0)));
                     cmd.Parameters.Add(new SqlParameter("@ClassID", jsonObj.jsonObj.getInt(e, "ClassID", 0)));
