@@ -1,5 +1,7 @@
 using System.IO;
+using System.Linq;
 using System.Net;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace WCF.Tests
@@ -13,20 +15,20 @@ namespace WCF.Tests
         static string Quote(string s) => "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
 
         [Fact]
-        public void SaveAnnotationWritesOnlyInsideTheWebRoot()
+        public void SaveAnnotationWritesOnlyAnnotationSlidesInsideTheWebRoot()
         {
-            string saved = Path.Combine(Programs.Root, "001_WCFService", "tmp", "annotation-test.png");
+            string saved = Path.Combine(Programs.Root, "001_WCFService", "tmp", "Annotations", "annotation-test.png");
             string slide = "{\"FilePath\":\"PATH\",\"DataURL\":\"data:image/png;base64,AAAA\"}";
-            string slides = "[" + slide.Replace("PATH", "../annotation-test.png") + "," + slide.Replace("PATH", "tmp/annotation-test.png") + "]";
+            string slides = "[" + string.Join(",", new[] { "../annotation-test.png", "tmp/annotation-test.png", "tmp/Annotations/annotation-test.png" }.Select(p => slide.Replace("PATH", p))) + "]";
             try
             {
                 var (status, body) = WebHost.Call(Svc + "annotation/web_saveAnnotation", "{\"Args\":" + Quote("{\"Slides\":" + Quote(slides) + "}") + "}");
 
                 Assert.Equal(HttpStatusCode.OK, status);
-                int outside = body.IndexOf("\"didSaveFile\":false"), inside = body.IndexOf("\"didSaveFile\":true");
-                Assert.True(outside >= 0 && inside > outside, body);
+                Assert.Equal(new[] { "false", "false", "true" }, Regex.Matches(body, "\"didSaveFile\":(\\w+)").Cast<Match>().Select(m => m.Groups[1].Value));
                 Assert.True(File.Exists(saved));
                 Assert.False(File.Exists(Path.Combine(Programs.Root, "annotation-test.png")));
+                Assert.False(File.Exists(Path.Combine(Programs.Root, "001_WCFService", "tmp", "annotation-test.png")));
             }
             finally { File.Delete(saved); }
         }

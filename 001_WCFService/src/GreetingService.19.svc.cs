@@ -290,7 +290,7 @@ namespace WCF.Service
                     var newFileName = fileName + fileExtension;
                     var newFileAbsolutePath = Path.Combine(directoryPath, newFileName);
                     var savedToLocal = false;
-                    if (isWithinBaseFolder(filePath))
+                    if (isWithinBaseFolder(filePath) && filePath.Replace('\\', '/').Contains("/Annotations/") && new[] { ".png", ".jpg", ".jpeg", ".bmp" }.Contains(fileExtension.ToLower()))
                     {
                         savedToLocal = Utils.SaveByteArrayAsImage(newFileAbsolutePath, "", jsonObj.jsonObj.getString(slide, "DataURL", ""));
                     }
