@@ -75,26 +75,39 @@ namespace WCF.Service
                                     
                                     new Thread(new ThreadStart(() =>
                                     {
-                                        //Send Invite Notification
-                                        PushNotification notification = new PushNotification();
-                                        notification.Title = jsonObj.jsonObj.getString(systemParameters, "ClubNotificationParentsTitle", "Club registration");
-                                        notification.Message = jsonObj.jsonObj.getString(systemParameters, "ClubNotificationParentsMessage", "Club registration");
-                                        notification.Data = new Dictionary<string, object>() { { "NotificationID", 0 } };
-
-                                        string SQL = "SELECT * FROM DeviceTokens WHERE FatherID = @FatherID";
-                                        cmdNotifications = new SqlCommand(SQL, connNotifications);
-                                        cmdNotifications.Parameters.Add(new SqlParameter("@FatherID", jsonObj.jsonObj.getInt(args, "FatherID", 0)));
-                                        readerNotifications = cmdNotifications.ExecuteReader();
-                                        while (readerNotifications.Read())
+                                        try
                                         {
-                                            PushDevice device = new PushDevice();
-                                            device.Platform = PushDevice.GetPlatform(jsonObj.jsonObj.getString(readerNotifications, "Platform", ""));
-                                            device.Token = jsonObj.jsonObj.getString(readerNotifications, "Token", "");
+                                            //Send Invite Notification
+                                            PushNotification notification = new PushNotification();
+                                            notification.Title = jsonObj.jsonObj.getString(systemParameters, "ClubNotificationParentsTitle", "Club registration");
+                                            notification.Message = jsonObj.jsonObj.getString(systemParameters, "ClubNotificationParentsMessage", "Club registration");
+                                            notification.Data = new Dictionary<string, object>() { { "NotificationID", 0 } };
 
-                                            PushNotifications.GetInstance("default").SendPushNotificationToDevice(notification, device, "default");
+                                            string SQL = "SELECT * FROM DeviceTokens WHERE FatherID = @FatherID";
+                                            using (SqlConnection threadConn = Utils.getConnection(CONN_MAIN))
+                                            using (SqlCommand threadCmd = new SqlCommand(SQL, threadConn))
+                                            {
+                                                threadConn.Open();
+                                                threadCmd.Parameters.Add(new SqlParameter("@FatherID", jsonObj.jsonObj.getInt(args, "FatherID", 0)));
+                                                using (SqlDataReader threadReader = threadCmd.ExecuteReader())
+                                                {
+                                                    while (threadReader.Read())
+                                                    {
+                                                        PushDevice device = new PushDevice();
+                                                        device.Platform = PushDevice.GetPlatform(jsonObj.jsonObj.getString(threadReader, "Platform", ""));
+                                                        device.Token = jsonObj.jsonObj.getString(threadReader, "Token", "");
+
+                                                        PushNotifications.GetInstance("default").SendPushNotificationToDevice(notification, device, "default");
+                                                    }
+
+                                                    threadReader.Close();
+                                                }
+                                            }
                                         }
-
-                                        readerNotifications.Close();
+                                        catch (Exception threadEx)
+                                        {
+                                            Utils.handleException(threadEx, "1-adm-001004", new Response());
+                                        }
                                     })).Start();
                                 }
                                 catch (Exception ex)
@@ -127,6 +140,11 @@ namespace WCF.Service
         public Stream web_tuitionNotify(String Args)
         {
             Response response = new Response();
+            if (!authentication.AuthenticateUser(""))
+            {
+                Utils.handleSessionError(response);
+                return Utils.json(response);
+            }
             SqlConnection conn = null;
             SqlCommand cmd = null;
             SqlConnection connNotifications = null;
@@ -182,6 +200,11 @@ namespace WCF.Service
         public Stream web_tuitionNotifyTest(string Title, string Message, string FatherID)
         {
             Response response = new Response();
+            if (!authentication.AuthenticateUser(""))
+            {
+                Utils.handleSessionError(response);
+                return Utils.json(response);
+            }
             SqlConnection conn = null;
             SqlCommand cmd = null;
             SqlConnection connNotifications = null;
