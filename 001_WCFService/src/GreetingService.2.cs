@@ -53,7 +53,7 @@ namespace WCF.Service
                 {
                     Connection.Open();
 
-                    using (SqlTransaction _Transaction = Connection.BeginTransaction(IsolationLevel.ReadUncommitted))
+                    using (SqlTransaction _Transaction = Connection.BeginTransaction(IsolationLevel.ReadCommitted))
                     {
 
                         int ID = 0;
@@ -62,7 +62,7 @@ namespace WCF.Service
                         if (!string.IsNullOrEmpty(WCF.Service.jsonObj.jsonObj.getString(jsonParams, "tableSNName")))
                         {
                             bool IsSerial = false;
-                            Command = new SqlCommand("SELECT TOP 1 * FROM TABLES_SN WHERE Table_Name = @TableSNName", Connection, _Transaction);
+                            Command = new SqlCommand("SELECT TOP 1 * FROM TABLES_SN WITH (UPDLOCK, HOLDLOCK) WHERE Table_Name = @TableSNName", Connection, _Transaction);
                             Command.Parameters.Add(new SqlParameter("@TableSNName", WCF.Service.jsonObj.jsonObj.getString(jsonParams, "tableSNName")));
                             Reader = Command.ExecuteReader();
                             while (Reader.Read())
@@ -525,14 +525,15 @@ namespace WCF.Service
                     }
                     else
                     {
-                        queryString += "*";
+                        queryString += "t.*";
+                        groupByClosure = "";
                     }
 
-                    queryString += ", COUNT(t2.ID) AS _children";
+                    queryString += selectAll ? ", (SELECT COUNT(t2.ID) FROM " + tableName + " t2 WHERE t2." + FatherField + " = t.ID) AS _children" : ", COUNT(t2.ID) AS _children";
 
                     queryString += " FROM " + tableName;
 
-                    queryString += " t LEFT OUTER JOIN " + tableName + " t2 ON t.ID = t2." + FatherField;
+                    queryString += " t" + (selectAll ? "" : " LEFT OUTER JOIN " + tableName + " t2 ON t.ID = t2." + FatherField);
 
                     queryString += " WHERE ";
 
@@ -850,7 +851,7 @@ namespace WCF.Service
                     Command = new SqlCommand("Get_Master_Details", Connection);
                     Command.CommandType = CommandType.StoredProcedure;
                     Command.Parameters.Add(new SqlParameter("@MasterID", int.Parse(MasterID.ToString())));
-                    Command.Parameters.Add(new SqlParameter("@Separator", '-'));
+                    Command.Parameters.Add(new SqlParameter("@Separator", "-"));
 
                     _Reader = Command.ExecuteReader();
 
