@@ -429,8 +429,12 @@ namespace WCF.Service
 
         public Stream admin_changePassword(string Arg)
         {
-            // auth not needed 
             Response res = new Response();
+            if (!authentication.AuthenticateUser(""))
+            {
+                Utils.handleSessionError(res);
+                return Utils.json(res);
+            }
             SqlConnection conn = null;
             SqlCommand sql = null;
             SqlCommand sql1 = null;
