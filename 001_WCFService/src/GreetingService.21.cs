@@ -504,6 +504,7 @@ namespace WCF.Service
 
             if (jsonObj.jsonObj.getBool(sysParams, "EnableBehaviorNotifications"))
             {
+                int fatherIdValue = int.Parse(fatherID);
                 using (SqlConnection connNotifications = Utils.getConnection(CONN_MAIN))
                 {
                     connNotifications.Open();
@@ -524,7 +525,7 @@ namespace WCF.Service
 
                                 string cmdText = "SELECT * FROM DeviceTokens WHERE FatherID = @FatherID";
                                 SqlCommand cmdNotifications = new SqlCommand(cmdText, connAsync);
-                                cmdNotifications.Parameters.Add(new SqlParameter("@FatherID", int.Parse(fatherID)));
+                                cmdNotifications.Parameters.Add(new SqlParameter("@FatherID", fatherIdValue));
                                 SqlDataReader readNotifications = cmdNotifications.ExecuteReader();
                                 while (readNotifications.Read())
                                 {
