@@ -618,6 +618,11 @@ namespace WCF.Service
         public Stream updateParentProfile(string Arg)
         {
             Response response = new Response();
+            if (!authentication.AuthenticateUser(""))
+            {
+                Utils.handleSessionError(response);
+                return Utils.json(response);
+            }
             SqlConnection conn = null;
             SqlCommand cmd = null;
             SqlTransaction transaction = null;
@@ -674,6 +679,11 @@ namespace WCF.Service
         public Stream updateStudentProfile(string Arg)
         {
             Response response = new Response();
+            if (!authentication.AuthenticateUser(""))
+            {
+                Utils.handleSessionError(response);
+                return Utils.json(response);
+            }
             SqlConnection conn = null;
             SqlCommand cmd = null;
             SqlTransaction transaction = null;
