@@ -64,6 +64,9 @@ namespace WCF.Tests
             Assert.Equal(sessionError, WebHost.Call(Svc + "teachers/web_getAnnouncements", "{}").Body);
             // A wrapped body of two parts reaches its handler.
             Assert.Equal(sessionError, WebHost.Call(Svc + "security/web_getSections", "{\"IsOtherOption\":\"1\",\"UserID\":\"1\"}").Body);
+            // Running a report's own SQL and reading the stored passwords ask for a session too.
+            Assert.Equal(sessionError, WebHost.Call(Svc + "reports/web_generateReport", "{\"queryString\":\"SELECT 1\",\"parameters\":\"{}\"}").Body);
+            Assert.Equal(sessionError, WebHost.Call(Svc + "manage/getPasswords", "{}").Body);
         }
 
         [Fact]

@@ -465,7 +465,15 @@ namespace WCF.Service
 
         public Stream web_generateReport(String queryString, String parameters)
         {
+            Response Res = new Response();
+            if (!authentication.AuthenticateUser())
+            {
+                Utils.handleSessionError(Res);
+                return Utils.json(Res);
+            }
+
             Dictionary<string, object> retVal = new Dictionary<string, object>();
+            bool success = true;
 
             List<object> rows = new List<object>();
             List<object> columns = new List<object>();
@@ -524,13 +532,13 @@ namespace WCF.Service
             }
             catch (Exception e)
             {
-
+                success = false;
             }
             finally
             {
                 Utils.disposeSQL(conn, cmd, dr);
             }
-            retVal["success"] = true;
+            retVal["success"] = success;
             retVal["rows"] = rows;
             retVal["columns"] = columns;
             return Utils.json(retVal);
@@ -710,6 +718,11 @@ namespace WCF.Service
         public Stream bbb_api(String Args)
         {
             Response Res = new Response();
+            if (!authentication.AuthenticateUser())
+            {
+                Utils.handleSessionError(Res);
+                return Utils.json(Res);
+            }
             SqlConnection conn = null;
             SqlDataReader dr = null;
             SqlCommand cmd = null;
@@ -720,12 +733,21 @@ namespace WCF.Service
 
                 Dictionary<string, object> arguments = SystemParameters.GetInstance().GetSystemParameters();
 
-                string serverurl = jsonObj.jsonObj.getString(e, "streamingServerURL");
+                string serverurl = jsonObj.jsonObj.getString(arguments, "streamingServerURL");
                 if (serverurl == "")
                 {
                     Res.Error = true;
                     Res.ErrorNumber = -101;
                     Res.Result = "Streaming Server URL Is Empty!!!";
+                    return Utils.json(Res);
+                }
+
+                string api = jsonObj.jsonObj.getString(e, "api");
+                if (Uri.TryCreate(api, UriKind.Absolute, out Uri apiUri))
+                {
+                    Res.Error = true;
+                    Res.ErrorNumber = -101;
+                    Res.Result = "Invalid API path";
                     return Utils.json(Res);
                 }
 
@@ -836,6 +858,11 @@ namespace WCF.Service
         public Stream web_encryptPasswords()
         {
             Response Res = new Response();
+            if (!authentication.AuthenticateUser())
+            {
+                Utils.handleSessionError(Res);
+                return Utils.json(Res);
+            }
             SqlConnection conn = null;
             SqlDataReader dr = null;
             SqlCommand cmd = null;
@@ -874,6 +901,11 @@ namespace WCF.Service
         public Stream web_getPasswords()
         {
             Response Res = new Response();
+            if (!authentication.AuthenticateUser())
+            {
+                Utils.handleSessionError(Res);
+                return Utils.json(Res);
+            }
             Dictionary<string, object> retVal = new Dictionary<string, object>();
             List<string> succ = new List<string>();
             List<string> fail = new List<string>();
