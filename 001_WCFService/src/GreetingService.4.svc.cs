@@ -51,7 +51,7 @@ namespace WCF.Service
 
                     cmd2 = new SqlCommand("SELECT ISNULL(IsPortalCoordinator, 0) FROM Users WHERE ID = @UserID", con);
                     cmd2.Parameters.Add(new SqlParameter("@UserID", jsonObj.jsonObj.getString(objArg, "UserID", "")));
-                    bool isCordinator = Utils.getBool((cmd2.ExecuteScalar()).ToString());
+                    bool isCordinator = Utils.getBool((cmd2.ExecuteScalar() ?? 0).ToString());
 
                     cmd = new SqlCommand(@"SELECT DISTINCT
                                             vw.ID,
@@ -593,6 +593,11 @@ namespace WCF.Service
         public Stream web_getStudentQuizQuestions(string Args)
         {
             Response res = new Response();
+            if (!authentication.AuthenticateUser(""))
+            {
+                Utils.handleSessionError(res);
+                return Utils.json(res);
+            }
             List<object> arr = null;
 
             SqlConnection con = null;
