@@ -69,9 +69,9 @@ namespace WCF.Service
                 query = query + " " + whereStatement;
             if (!String.IsNullOrEmpty(groupByStatement))
                 query = query + " " + groupByStatement;
-            int start = page;
-            if (start <= 0)
-                start = 1;
+            int start = (page - 1) * size;
+            if (start < 0)
+                start = 0;
             int end = page * size;
             if (end < 0)
                 end = 1;
@@ -181,7 +181,7 @@ namespace WCF.Service
                 string outputFilePath = jsonObj.jsonObj.getString(data, "OutputFilePath", "");
                 if (String.IsNullOrEmpty(outputFilePath))
                 {
-                    outputFilePath = DateTime.Now.ToString("yyyyMMddHHmmssffff") + ".pdf";
+                    outputFilePath = DateTime.Now.ToString("yyyyMMddHHmmssffff") + ".xls";
                 }
                 string temporaryFilePath = System.IO.Path.Combine("tmp", outputFilePath);
                 outputFilePath = Utils.getWCFPath(temporaryFilePath, null);
@@ -469,9 +469,9 @@ namespace WCF.Service
                         strSQL = @"SELECT  Schools.Name SchoolName,CalendarEvents.SchoolID,CalendarEvents.ID,StartDate,EndDate,Title,Notes,StartTime,EndTime, Location,
                         CalendarEventsUserTypeTrans.CalendarEventUserTypeID,IsPrivate
                         FROM  dbo.CalendarEvents INNER JOIN
-                        dbo.CalendarEventsUserTypeTrans ON dbo.CalendarEvents.ID = dbo.CalendarEventsUserTypeTrans.CalendarEventID INNER JOIN
+                        dbo.CalendarEventsUserTypeTrans ON dbo.CalendarEvents.ID = dbo.CalendarEventsUserTypeTrans.CalendarEventID LEFT JOIN
                         (SELECT SchoolID FROM dbo.Teacher_Rights WHERE  UserID = @UserID and Rights = '1' group by SchoolID ) AS A 
-                        ON dbo.CalendarEvents.SchoolID = A.SchoolID OR dbo.CalendarEvents.SchoolID = 0 OR dbo.CalendarEvents.SchoolID IS NULL
+                        ON dbo.CalendarEvents.SchoolID = A.SchoolID
                         left outer join Schools on CalendarEvents.SchoolID = Schools.ID 
                         Where (A.SchoolID IS NOT NULL OR dbo.CalendarEvents.SchoolID = 0 OR dbo.CalendarEvents.SchoolID IS NULL) AND
                         (CalendarEventsUserTypeTrans.CalendarEventUserTypeID = @UserType OR @UserType=0) ";
