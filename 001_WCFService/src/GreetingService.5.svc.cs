@@ -30,6 +30,11 @@ namespace WCF.Service
                 HttpPostedFile r_file = files[file];
                 string attachmentPath = "";
                 string file_extension = Path.GetExtension(r_file.FileName);
+                if (Utils.isServerScript(file_extension))
+                {
+                    HasError = true;
+                    break;
+                }
                 string file_name = Utils.getTimeStamp() + Utils.getRandomNumber(4) + file_extension;
                 string directoryBase = Path.Combine(Utils.getWCFPath("Uploads"), "QuizUploads", "QuestionAnswerAttachments", DateTime.Now.ToString("yyyy-MM-dd"));
 
@@ -145,6 +150,11 @@ namespace WCF.Service
         {
             //DECLARATIONS
             Response response = new Response();
+            if (!authentication.AuthenticateUser())
+            {
+                Utils.handleSessionError(response);
+                return Utils.json(response);
+            }
             SqlConnection conn = null;
             SqlDataReader reader = null;
             SqlCommand sqlQuery = null;
@@ -222,6 +232,11 @@ namespace WCF.Service
         {
             //DECLARATIONS
             Response response = new Response();
+            if (!authentication.AuthenticateUser())
+            {
+                Utils.handleSessionError(response);
+                return Utils.json(response);
+            }
             SqlConnection conn = null;
             SqlDataReader reader = null;
             SqlCommand sqlQuery = null;
@@ -274,6 +289,11 @@ namespace WCF.Service
         {
             //DECLARATIONS
             Response response = new Response();
+            if (!authentication.AuthenticateUser())
+            {
+                Utils.handleSessionError(response);
+                return Utils.json(response);
+            }
             SqlConnection conn = null;
             SqlDataReader reader = null;
             SqlCommand sqlQuery = null;
@@ -325,6 +345,11 @@ namespace WCF.Service
         public Stream web_saveStudentQuizLog(string Args)
         {
             Response response = new Response();
+            if (!authentication.AuthenticateUser())
+            {
+                Utils.handleSessionError(response);
+                return Utils.json(response);
+            }
             SqlConnection conn = null;
             SqlDataReader reader = null;
             SqlCommand sqlQuery = null;
@@ -638,6 +663,11 @@ namespace WCF.Service
         {
             //DECLARATIONS
             Response response = new Response();
+            if (!authentication.AuthenticateUser())
+            {
+                Utils.handleSessionError(response);
+                return Utils.json(response);
+            }
             SqlConnection conn = null;
             SqlCommand sqlQuery = null;
             SqlDataReader reader = null;
