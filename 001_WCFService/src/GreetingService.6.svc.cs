@@ -633,6 +633,14 @@ namespace WCF.Service
         public Stream web_getParentProfile(string Args)
         {
             Response _Ret = new Response();
+
+            if (!authentication.AuthenticateUser(""))
+            {
+                Utils.handleSessionError(_Ret);
+
+                return Utils.json(_Ret);
+            }
+
             SqlConnection _Con = null;
             SqlDataReader _dr = null;
             SqlCommand _Comm = null;
