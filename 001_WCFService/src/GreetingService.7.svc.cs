@@ -114,6 +114,7 @@ namespace WCF.Service
                     if (result.Error)
                     {
                         parents.Remove(parent);
+                        continue;
                     }
                     else
                     {
