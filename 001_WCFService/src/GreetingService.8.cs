@@ -322,7 +322,7 @@ namespace WCF.Service
                                     <br/><br/>
                                     و شكرا
                                     </div>",
-                                    jsonObj.jsonObj.getString(arg, "Name", ""), smsBodyEmail);
+                                    System.Net.WebUtility.HtmlEncode(jsonObj.jsonObj.getString(arg, "Name", "")), smsBodyEmail);
                                 Utils.sendEmail(Utils.getConfiguration("email_from").ToString(), jsonObj.jsonObj.getString(arg, "Email", ""), "Contract Agreement", emailBody, documentPaths, true);
                             }).Start();
                         } else
