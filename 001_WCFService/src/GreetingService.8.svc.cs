@@ -301,6 +301,8 @@ namespace WCF.Service
                                 {
                                     Thread t = new Thread(delegate ()
                                     {
+                                        try
+                                        {
                                         using (connNotification = Utils.getConnection(CONN_MAIN))
                                         {
                                             cmdNotifications = new SqlCommand();
@@ -308,7 +310,7 @@ namespace WCF.Service
 
                                             string query = "SELECT DISTINCT(TammemDeviceTokens.DeviceToken), TammemDeviceTokens.InboxBadge as InboxBadge, " +
                                                 "StudentGrades.Approved as GradeApproved, StudentGrades.Grade, DailyAssignments.Title, " +
-                                                "TblLUsers.UserID, SubjectGroups.SubjectGroupName FROM StudentGrades " +
+                                                "TblLUsers.UserID, TblLUsers.UserRoleID, SubjectGroups.SubjectGroupName FROM StudentGrades " +
                                                 "INNER JOIN Students ON StudentGrades.StudentID= Students.StudentID AND StudentGrades.AssignmentID = @AssignmentID AND StudentGrades.StudentID = @StudentID " +
                                                 "INNER JOIN DailyAssignments ON Students.ClassID = DailyAssignments.ClassID " +
                                                 "INNER JOIN SubjectGroups ON DailyAssignments.SubjectGroupID = SubjectGroups.SubjectGroupID " +
@@ -319,7 +321,7 @@ namespace WCF.Service
                                                 "UNION " +
                                                 "SELECT DISTINCT(TeacherDeviceTokens.DeviceToken), TeacherDeviceTokens.InboxBadge as InboxBadge, " +
                                                 "StudentGrades.Approved as GradeApproved, StudentGrades.Grade, DailyAssignments.Title, " +
-                                                "TblLUsers.UserID, SubjectGroups.SubjectGroupName FROM StudentGrades " +
+                                                "TblLUsers.UserID, TblLUsers.UserRoleID, SubjectGroups.SubjectGroupName FROM StudentGrades " +
                                                 "INNER JOIN Students ON StudentGrades.StudentID= Students.StudentID AND StudentGrades.AssignmentID = @AssignmentID AND Students.StudentID = @StudentID " +
                                                 "INNER JOIN DailyAssignments ON Students.ClassID = DailyAssignments.ClassID " +
                                                 "INNER JOIN SubjectGroups ON DailyAssignments.SubjectGroupID = SubjectGroups.SubjectGroupID " +
@@ -328,7 +330,7 @@ namespace WCF.Service
                                                 "WHERE DailyAssignments.AssignmentID = @AssignmentID AND StudentGrades.StudentID = @StudentID AND TblLUsers.UserRoleID = 1 AND NOT TeacherDeviceTokens.DeviceToken = '' " +
                                                 "UNION " +
                                                 "SELECT DISTINCT(Admin_DeviceTokens.DeviceToken), Admin_DeviceTokens.InboxBadge as InboxBadge, 0 as GradeApproved, 0 as Grade, '' as Title, " +
-                                                "TblLUsers.UserID, '' as SubjectGroupName FROM TblLUsers " +
+                                                "TblLUsers.UserID, TblLUsers.UserRoleID, '' as SubjectGroupName FROM TblLUsers " +
                                                 "INNER JOIN Admin_DeviceTokens ON Admin_DeviceTokens.UserID = TblLUsers.AdminID " +
                                                 "WHERE TblLUsers.UserRoleID = 2";
 
@@ -408,11 +410,14 @@ namespace WCF.Service
                                                             }
                                                         }
                                                     }
+                                                    if (role != 2)
+                                                    {
                                                     gradeApproved = jsonObj.jsonObj.getInt(readerNotifications, "GradeApproved", 0);
                                                     previewApproved = jsonObj.jsonObj.getInt(readerNotifications, "previewApproved", 0);
                                                     posting = jsonObj.jsonObj.getInt(readerNotifications, "posting", 0);
                                                     rework = jsonObj.jsonObj.getInt(readerNotifications, "rework", 0);
                                                     title = jsonObj.jsonObj.getString(readerNotifications, "Title", "Homework");
+                                                    }
                                                 }
                                             }
                                             readerNotifications.Close();
@@ -587,7 +592,7 @@ namespace WCF.Service
                                                 {
                                                     NotificationData["Mail"] = Mail;
                                                     jsonSerializerData.WriteObject(ms, new ModelNotificationData(NotificationData));
-                                                    jsonData = Encoding.Default.GetString(ms.ToArray());
+                                                    jsonData = Encoding.UTF8.GetString(ms.ToArray());
                                                 }
 
                                                 foreach (string key in parentTokens.Keys)
@@ -629,10 +634,10 @@ namespace WCF.Service
                                                     string isAbsence = "false";
 
 
-                                                    string jsonString = "{\"Aname\": \"" + SubjectGroupName + " assignment " + (gradeApproved == 1 ? "graded" : "corrected") + "\""
-                                                           + ", \"Ename\": \"" + SubjectGroupName + " assignment " + (gradeApproved == 1 ? "graded" : "corrected") + "\"" +
-                                                           ", \"Amessage\": \"" + title + "\"" +
-                                                           ", \"Emessage\": \"" + title + "\""
+                                                    string jsonString = "{\"Aname\": \"" + HttpUtility.JavaScriptStringEncode(SubjectGroupName) + " assignment " + (gradeApproved == 1 ? "graded" : "corrected") + "\""
+                                                           + ", \"Ename\": \"" + HttpUtility.JavaScriptStringEncode(SubjectGroupName) + " assignment " + (gradeApproved == 1 ? "graded" : "corrected") + "\"" +
+                                                           ", \"Amessage\": \"" + HttpUtility.JavaScriptStringEncode(title) + "\"" +
+                                                           ", \"Emessage\": \"" + HttpUtility.JavaScriptStringEncode(title) + "\""
                                                             + ", \"Teacherid\": " + 0
                                                             + ", \"StudentID\": " + jsonObj.jsonObj.getInt(Args, "StudentID", 0)
                                                            + ", \"POSTING\": " + (gradeApproved == 1 ? 0 : 1)
@@ -815,7 +820,7 @@ namespace WCF.Service
                                                 {
                                                     NotificationData["Mail"] = Mail;
                                                     jsonSerializerData.WriteObject(ms, new ModelNotificationData(NotificationData));
-                                                    jsonDataTeacher = Encoding.Default.GetString(ms.ToArray());
+                                                    jsonDataTeacher = Encoding.UTF8.GetString(ms.ToArray());
                                                 }
 
                                                 foreach (string key in teacherTokens.Keys)
@@ -884,6 +889,8 @@ namespace WCF.Service
                                             }
 
                                         }
+                                        }
+                                        catch (Exception) { }
                                     });
                                     t.Start();
                                 } catch (Exception ex) { }
@@ -1243,6 +1250,8 @@ namespace WCF.Service
                                 {
                                     Thread t = new Thread(delegate ()
                                     {
+                                        try
+                                        {
                                         using (SqlConnection connThread = Utils.getConnection(CONN_MAIN))
                                         {
                                             connThread.Open();
@@ -1286,6 +1295,8 @@ namespace WCF.Service
 
                                             readerPush.Close();
                                         }
+                                        }
+                                        catch (Exception) { }
 
                                     });
                                     t.Start();
