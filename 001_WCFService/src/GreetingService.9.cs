@@ -430,7 +430,7 @@ namespace WCF.Service
         {
             var ext = uploadedFileName.Substring(uploadedFileName.LastIndexOf("."));
             var name = prefix + code + ext;
-            if (name != Path.GetFileName(name))
+            if (name != Path.GetFileName(name) || Utils.isServerScript(ext))
             {
                 throw new ArgumentException("Invalid document file name.");
             }
