@@ -41,7 +41,8 @@ namespace WCF.Service
                                 WHERE PageParentID = 0 AND PageDeleted = 0 AND SemesterID = @SemesterID
                                 GROUP BY SchoolID, ClassID, SectionID, SubjectID
                             ) p ON ss.SchoolID = p.SchoolID AND ss.ClassID = p.ClassID AND ss.SectionID = p.SectionID AND ss.SubjectId = p.SubjectID --AND ss.TeacherID = p.TeacherID
-                            WHERE (tr.ClassID = @ClassID OR @ClassID = 0)
+                            WHERE (ss.SchoolID = @SchoolID OR @SchoolID = 0)
+                            AND (tr.ClassID = @ClassID OR @ClassID = 0)
                             AND (tr.MainSectionID = @SectionID OR @SectionID = 0)
                             ORDER BY c.Code, s.Code, sub.Code"
                         , sqlCon);
@@ -190,7 +191,7 @@ namespace WCF.Service
                     }
                     var fileExt = fileData.FileName.Substring(fileData.FileName.LastIndexOf("."));
                     var fileName = DateTime.Now.ToString("yyyyMMddhhmmssffff") + fileExt;
-                    if (!MimeMapping.GetMimeMapping(fileName).StartsWith("image/", StringComparison.OrdinalIgnoreCase))
+                    if (!MimeMapping.GetMimeMapping(fileName).StartsWith("image/", StringComparison.OrdinalIgnoreCase) || MimeMapping.GetMimeMapping(fileName).IndexOf("svg", StringComparison.OrdinalIgnoreCase) >= 0)
                     {
                         throw new ArgumentException("Unsupported file type: " + fileExt);
                     }
