@@ -139,7 +139,7 @@ namespace WCF.Service
 
                         queryString.Append(" FROM ").Append(tableName);
 
-                        if (queryFields.Count > 0 || filters.Count > 0)
+                        if (queryFields.Count > 0)
                         {
                             queryString.Append(" WHERE");
                         }
@@ -420,7 +420,7 @@ namespace WCF.Service
                     using (connection = Utils.getConnection(_connectionDB))
                     {
                         cmd = new System.Data.SqlClient.SqlCommand();
-                        if (queryFields.Count > 0 || filters.Count > 0)
+                        if (queryFields.Count > 0)
                         {
                             whereClause.Append(" WHERE ");
                             string filterWhereClause = "";
