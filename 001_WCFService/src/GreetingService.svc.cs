@@ -338,7 +338,8 @@ namespace WCF.Service
                         for (var i = 0; i < outputFields.Count; i++)
                         {
                             funnelObj["Title"] = xField;
-                            funnelObj["Value"] = float.Parse(reader[outputFields[i].ToString()].ToString());
+                            field = reader[outputFields[i].ToString()].ToString();
+                            funnelObj["Value"] = float.Parse(field == "" ? "0" : field);
                         }
                         outputArray.Add(funnelObj);
                     }
