@@ -24,6 +24,16 @@ public partial class GreetingService : IGreetingService
                 || full.StartsWith(root + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         }
 
+        private static bool HasUnsafeUploadExtension()
+        {
+            foreach (string file in HttpContext.Current.Request.Files)
+            {
+                if (Utils.isServerScript(HttpContext.Current.Request.Files[file].FileName))
+                    return true;
+            }
+            return false;
+        }
+
         public Stream web_uploadProfileAttachments()
         {
             Response Res = new Response();
@@ -47,7 +57,8 @@ public partial class GreetingService : IGreetingService
 
                 string PhotosRoot = Utils.getWCFPath("ProfilePhotos");
                 if (!IsSafeSqlIdentifier(TableName) || !IsSafeSqlIdentifier(PathField) || !IsSafeSqlIdentifier(NameField)
-                    || !IsWithinFolder(PhotosRoot, System.IO.Path.Combine(PhotosRoot, FolderName)))
+                    || !IsWithinFolder(PhotosRoot, System.IO.Path.Combine(PhotosRoot, FolderName))
+                    || HasUnsafeUploadExtension())
                 {
                     Res.Error = true;
                     Res.ErrorNumber = -2;
@@ -242,10 +253,14 @@ public partial class GreetingService : IGreetingService
 
                 using (conn = Utils.getConnection(CONN_MAIN))
                 {
+                    SqlCommand pathCommand = new SqlCommand("SELECT Path FROM StudentDocuments WHERE ID = @ID", conn);
+                    pathCommand.Parameters.Add(new SqlParameter("@ID", jsonObj.jsonObj.getInt(Params, "ID")));
                     command = new SqlCommand("DELETE FROM StudentDocuments WHERE ID = @ID", conn);
                     command.Parameters.Add(new SqlParameter("@ID", jsonObj.jsonObj.getInt(Params, "ID")));
 
                     conn.Open();
+                    string StoredPath = Convert.ToString(pathCommand.ExecuteScalar());
+                    pathCommand.Dispose();
                     int result = command.ExecuteNonQuery();
                     conn.Close();
                     if (result < 1)
@@ -256,9 +271,9 @@ public partial class GreetingService : IGreetingService
                     }
                     else
                     {
-                        if (jsonObj.jsonObj.getString(Params, "Path", "") != "")
+                        if (jsonObj.jsonObj.getString(Params, "Path", "") != "" && StoredPath != "")
                         {
-                            string DocPath = Utils.getWCFPath(jsonObj.jsonObj.getString(Params, "Path", ""));
+                            string DocPath = Utils.getWCFPath(StoredPath);
                             if (IsWithinFolder(Utils.getWCFPath("ProfilePhotos"), DocPath))
                                 File.Delete(DocPath);
                         }
