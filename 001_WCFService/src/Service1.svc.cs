@@ -30,6 +30,10 @@ namespace WCF.Service
     {
         public System.IO.Stream getSectionSubjectStudentSchedule(string Args) {
             Response response = new Response();
+            if (!authentication.AuthenticateUser("")) {
+                Utils.handleSessionError(response);
+                return Utils.json(response);
+            }
             List<Object> items = new List<Object>();
             Dictionary<string, Object> item = null;
             SqlConnection conn = null;
@@ -142,6 +146,11 @@ namespace WCF.Service
         public System.IO.Stream saveLiveVideoLink(string Args)
         {
             Response response = new Response();
+            if (!authentication.AuthenticateUser(""))
+            {
+                Utils.handleSessionError(response);
+                return Utils.json(response);
+            }
             SqlConnection conn = null;
             SqlDataReader dr = null;
             SqlCommand cmd = null;
@@ -310,6 +319,10 @@ namespace WCF.Service
 
         public System.IO.Stream web_Get_TeacherMeetingsBoradcast(String Args) {
             Response response = new Response();
+            if (!authentication.AuthenticateUser("")) {
+                Utils.handleSessionError(response);
+                return Utils.json(response);
+            }
             List<Object> items = new List<Object>();
             Dictionary<string, Object> item = null;
             SqlConnection conn = null;
