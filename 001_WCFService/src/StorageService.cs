@@ -172,12 +172,12 @@ namespace WCF.Service {
                         mResults.ErrorMessage = "Failed to upload bucket object";
                     }
                     else {
-                        // The returned link stays valid for five years, for callers that keep it
-                        // as a long-lived download URL.
+                        // The returned link stays valid for seven days, the longest a signed link
+                        // allows, for callers that keep it as a download URL.
                         string url = client.GetPreSignedURL(new GetPreSignedUrlRequest {
                             BucketName = bucketName,
                             Key = filePath,
-                            Expires = DateTime.Now.AddYears(5)
+                            Expires = DateTime.Now.AddDays(7)
                         });
 
                         mResults.ETag = response.ETag;
