@@ -27,7 +27,7 @@ namespace WCF.Service
             set { _age = value; }
         }
 
-        private GenderMode _gender;
+        private GenderMode _gender = GenderMode.UnKnown;
         /// <summary>  
         /// 枚举类型dataMember  
         /// </summary>  
@@ -40,7 +40,7 @@ namespace WCF.Service
     }
 
     /// <summary>
-    /// Members start at 1, so an unset Gender holds 0, which is not a named member.
+    /// Members start at 1, so 0 is not a named member; Student starts its Gender at UnKnown.
     /// </summary>
     public enum GenderMode
     {
