@@ -19,6 +19,8 @@ namespace WCF.Service {
         public static SystemParameters GetInstance() {
             if (instance == null) {
                 instance = new SystemParameters();
+            }
+            if (instance.systemParameters == null) {
                 instance.ReloadSystemParameters();
             }
 
