@@ -1824,6 +1824,10 @@ namespace WCF.Service
                             Directory.CreateDirectory(uploadsTmpPath);
                         }
                         string FileExtension = _file.FileName.Substring(_file.FileName.LastIndexOf("."));
+                        if (Utils.isServerScript(FileExtension))
+                        {
+                            throw new ApplicationException("File type is not allowed");
+                        }
                         string NewFileName = DateTime.Now.ToString("yyyyMMddhhmmssffff") + FileExtension;
                         string virtualPath = "/Uploads/InboxUploads/" + DateTime.Now.ToString("yyyy-MM-dd") + "/" + NewFileName;
                         uploadsPath = System.IO.Path.Combine(uploadsPath, NewFileName);
@@ -1857,7 +1861,7 @@ namespace WCF.Service
                 bool isApproved = false;
                 if (jsonObj.jsonObj.getBool(systemParams, "EnableMessageApproval", false))
                 {
-                    isApproved = jsonObj.jsonObj.getBool(args, "Approved", true);
+                    isApproved = jsonObj.jsonObj.getBool(args, "Approved", false);
                 }
                 else
                 {
