@@ -2349,6 +2349,10 @@ namespace WCF.Service
                         }
 
                         string extension = file.FileName.Substring(file.FileName.LastIndexOf("."));
+                        if (Utils.isServerScript(extension))
+                        {
+                            throw new ApplicationException("File type is not allowed");
+                        }
                         string fileName = DateTime.Now.ToString("yyyyMMddhhmmssffff") + extension;
                         string localPath = "/Uploads/InboxUploads/" + DateTime.Now.ToString("yyyy-MM-dd") + "/" + fileName;
 
@@ -2394,7 +2398,7 @@ namespace WCF.Service
                 bool approved = false;
                 if (jsonObj.jsonObj.getBool(systemParameters, "EnableMessageApproval", false))
                 {
-                    approved = jsonObj.jsonObj.getBool(args, "Approved", true);
+                    approved = jsonObj.jsonObj.getBool(args, "Approved", false);
                 }
                 else
                 {
@@ -3834,6 +3838,10 @@ namespace WCF.Service
                         }
 
                         string extension = file.FileName.Substring(file.FileName.LastIndexOf("."));
+                        if (Utils.isServerScript(extension))
+                        {
+                            throw new ApplicationException("File type is not allowed");
+                        }
                         string fileName = DateTime.Now.ToString("yyyyMMddhhmmssffff") + extension;
                         string localPath = "/Uploads/InboxUploads/" + DateTime.Now.ToString("yyyy-MM-dd") + "/" + fileName;
 
@@ -3879,7 +3887,7 @@ namespace WCF.Service
                 bool approved = false;
                 if (jsonObj.jsonObj.getBool(systemParameters, "EnableMessageApproval", false))
                 {
-                    approved = jsonObj.jsonObj.getBool(args, "Approved", true);
+                    approved = jsonObj.jsonObj.getBool(args, "Approved", false);
                 }
                 else
                 {
