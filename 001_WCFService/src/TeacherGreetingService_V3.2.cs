@@ -275,6 +275,7 @@ namespace WCF.Service
 
                 string NewAttachments = "";
                 Dictionary<string, string> ToMove = new Dictionary<string, string>();
+                HashSet<string> ResourceAttachmentPaths = null;
 
                 if (UploadedFiles != null && UploadedFiles.Count > 0)
                 {
@@ -298,6 +299,8 @@ namespace WCF.Service
 
                         int extensionIndex = hpf.FileName.LastIndexOf(".");
                         string fileExtension = extensionIndex >= 0 ? hpf.FileName.Substring(extensionIndex) : "";
+                        if (Utils.isServerScript(fileExtension))
+                            throw new InvalidOperationException("File type not allowed");
                         string NewFileName = System.DateTime.Now.ToString("yyyyMMddhhmmssffff") + fileExtension;
 
                         string FilePath = "/Uploads/ResourceUploads/" + System.DateTime.Now.ToString("yyyy-MM-dd") + "/" + NewFileName;
@@ -340,6 +343,8 @@ namespace WCF.Service
                 {
 
                     conn.Open();
+
+                    ResourceAttachmentPaths = Utils.getAttachmentPaths(conn, "ResourceAttachments", "ResourceID", jsonObj.jsonObj.getInt(parameters, "ID", 0));
 
                     cmd = new SqlCommand("web_Save_Resources", conn);
                     cmd.CommandTimeout = 60;
@@ -396,6 +401,8 @@ namespace WCF.Service
                                 {
                                     Thread thread = new Thread(() =>
                                     {
+                                        try
+                                        {
                                         using (SqlConnection pushConn = Utils.getConnection(CONN_MAIN))
                                         {
 
@@ -444,6 +451,10 @@ namespace WCF.Service
 
                                             rdr2.Close();
                                             pushConn.Close();
+                                        }
+                                        }
+                                        catch (Exception)
+                                        {
                                         }
                                     });
                                     thread.Start();
@@ -496,7 +507,7 @@ namespace WCF.Service
                                 {
                                     string targetPath = Utils.getWCFPath(filepath, null);
 
-                                    if (IsPathUnderFolder(targetPath, Utils.getWCFPath("Uploads", null)))
+                                    if (ResourceAttachmentPaths.Contains(filepath) && IsPathUnderFolder(targetPath, Utils.getWCFPath("Uploads", null)))
                                         File.Delete(targetPath);
                                 }
                             }
