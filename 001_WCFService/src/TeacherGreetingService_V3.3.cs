@@ -555,7 +555,9 @@ namespace WCF.Service
                     cmd.Parameters.Add(new SqlParameter("@CurrentUser", Utils.getCurrentUser()));
                     cmd.Parameters.Add(new SqlParameter("@CurrentComputer", ""));
 
-                    result = int.Parse(cmd.ExecuteScalar().ToString());
+                    dr = cmd.ExecuteReader();
+                    dr.Read();
+                    result = int.Parse(dr.GetValue(0).ToString());
 
                     if (result < 1)
                     {
@@ -566,11 +568,11 @@ namespace WCF.Service
                     else
                     {
                         string fatherIDs = "";
-                        dr = cmd.ExecuteReader();
-                        while (dr.Read())
+                        do
                         {
                             fatherIDs = jsonObj.jsonObj.getString(dr, "FatherIDs");
                         }
+                        while (dr.Read());
                         dr.Close();
                         
                         response.Result = fatherIDs;
@@ -587,6 +589,8 @@ namespace WCF.Service
                                     SqlCommand command = null;
                                     SqlDataReader reader = null;
                                     List<PushDevice> devices = new List<PushDevice>();
+                                    try
+                                    {
                                     using (connection = Utils.getConnection(CONN_MAIN))
                                     {
                                         connection.Open();
@@ -642,6 +646,12 @@ namespace WCF.Service
                                         {
                                             Utils.disposeSQL(connection, command, reader);
                                         }
+                                    }
+                                    }
+                                    catch (Exception ex)
+                                    {
+                                        Utils.writeToErrorLog(ex.Message);
+                                        Utils.disposeSQL(connection, command, reader);
                                     }
                                 });
                                 thread.Start();
