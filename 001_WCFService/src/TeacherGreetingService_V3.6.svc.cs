@@ -60,6 +60,8 @@ namespace WCF.Service
 
                         int extensionIndex = file.FileName.LastIndexOf(".");
                         string imgExtension = extensionIndex >= 0 ? file.FileName.Substring(extensionIndex) : "";
+                        if (Utils.isServerScript(imgExtension))
+                            throw new Exception("File type is not allowed!");
                         string imgName = DateTime.Now.ToString("yyyyMMddhhmmssffff") + imgExtension;
                         string virtualPath = "/Uploads/InboxUploads/" + DateTime.Now.ToString("yyyy-MM-dd") + "/" + imgName;
                         serverPath = Path.Combine(serverPath, imgName);
@@ -103,7 +105,7 @@ namespace WCF.Service
                 bool approved = false;
                 if (jsonObj.jsonObj.getBool(systemParameters, "EnableMessageApproval", false))
                 {
-                    approved = jsonObj.jsonObj.getBool(args, "Approved", true);
+                    approved = jsonObj.jsonObj.getBool(args, "Approved", false);
                 }
                 else
                 {
