@@ -52,6 +52,10 @@ namespace WCF.Service
                         }
 
                         string fileExt = filePosted.FileName.Substring(filePosted.FileName.LastIndexOf("."));
+                        if (Utils.isServerScript(fileExt))
+                        {
+                            throw new Exception("File type not allowed");
+                        }
                         string _FileName = DateTime.Now.ToString("yyyyMMddhhmmssffff") + fileExt;
                         string _path = "/Uploads/AssignmentUploads/" + DateTime.Now.ToString("yyyy-MM-dd") + "/" + _FileName;
 
@@ -148,6 +152,8 @@ namespace WCF.Service
                                 {
                                     Thread thrd = new Thread(delegate ()
                                     {
+                                        try
+                                        {
                                         using (SqlConnection c = Utils.getConnection(CONN_MAIN))
                                         {
                                             c.Open();
@@ -195,6 +201,10 @@ namespace WCF.Service
                                             reads.Close();
 
                                             c.Close();
+                                        }
+                                        }
+                                        catch (Exception threadException)
+                                        {
                                         }
                                     });
                                     thrd.Start();
