@@ -67,6 +67,8 @@ namespace WCF.Service
                                 {
                                     Thread notificationThread = new Thread(() =>
                                     {
+                                      try
+                                      {
                                         string Title = "";
                                         string Description = "";
                                         string imageURL = "";
@@ -86,6 +88,8 @@ namespace WCF.Service
                                         // send notification
                                         List<string> UserID = StudentsToSendIDs.Split(',').ToList();
                                         Utils.sendUsersNotification(UserID, Title, Description, imageURL, webURL, applicationURL, priority, trackID, trackType, customData, out firebaseMessageOut);
+                                      }
+                                      catch (Exception) { }
                                     });
                                     notificationThread.Start();      
                                 }
@@ -411,19 +415,19 @@ namespace WCF.Service
                     if (userType.Equals(1))
                     {
                         qry = "SELECT * FROM garnevo_vwMeetingsBroadcast_Coordinator" +
-                            " WHERE ID = @MeetingID" +
+                            " WHERE (ID = @MeetingID" +
                             " OR (SubjectID = @SubjectID AND ClassID = @ClassID AND SectionID = @SectionID AND" +
                             " SchoolID = @SchoolID AND SemesterID = @SemesterID AND ISNULL(IsDeleted, 0) = 0" +
-                            ") AND UserID = @UserID" +
+                            ")) AND UserID = @UserID" +
                             " ORDER BY PostDate DESC, ID DESC";
                     }
                     else
                     {
                         qry = "SELECT * FROM garnevo_vwMeetingsBroadcast" +
-                            " WHERE ID = @MeetingID" +
+                            " WHERE (ID = @MeetingID" +
                             " OR (TeacherID = @TeacherID AND SubjectID = @SubjectID AND ClassID = @ClassID AND SectionID = @SectionID AND" +
                             " SchoolID = @SchoolID AND SemesterID = @SemesterID AND ISNULL(IsDeleted, 0) = 0" +
-                            ") AND UserID = @UserID" +
+                            ")) AND UserID = @UserID" +
                             " ORDER BY PostDate DESC, ID DESC";
                         cmd.Parameters.Add(new SqlParameter("@TeacherID", jsonObj.jsonObj.getInt(p, "TeacherID", 0)));
                     }
