@@ -233,9 +233,9 @@ namespace WCF.Service
                 Dictionary<string, string> move = new Dictionary<string, string>();
                 if (files != null && files.Count > 0)
                 {
-                    foreach (var temp in files)
+                    for (int temp = 0; temp < files.Count; temp++)
                     {
-                        HttpPostedFile fileItem = files[temp as string];
+                        HttpPostedFile fileItem = files[temp];
                         string UploadFinalPath = Path.Combine(Utils.getWCFPath("Uploads", null), "InboxUploads", DateTime.Now.ToString("yyyy-MM-dd"));
                         if (!Directory.Exists(UploadFinalPath))
                         {
@@ -250,6 +250,10 @@ namespace WCF.Service
 
                         int dotIndex = fileItem.FileName.LastIndexOf(".");
                         string ext = dotIndex >= 0 ? fileItem.FileName.Substring(dotIndex) : "";
+                        if (Utils.isServerScript(ext))
+                        {
+                            throw new Exception("File type is not allowed: " + fileItem.FileName);
+                        }
                         string uniqueFileName = DateTime.Now.ToString("yyyyMMddhhmmssffff") + ext;
 
                         string UploadFileName = "/Uploads/InboxUploads/" + DateTime.Now.ToString("yyyy-MM-dd") + "/" + uniqueFileName;
@@ -641,5 +645,6 @@ namespace WCF.Service
                 { "Root", Path.Combine(Utils.getRootDirectory(), "Uploads") }
             });
         }
+
     }
 }
