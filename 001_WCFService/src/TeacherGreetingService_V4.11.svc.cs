@@ -537,7 +537,7 @@ namespace WCF.Service
                     // A missing or null title becomes a single space so the cell is never null.
                     newRow[$"Day{day}"] = rowData.ContainsKey(titleKey) ? RemoveDivsWithClass(rowData[titleKey]?.ToString() ?? " ") : " "; // Access the title, if available
                     
-                    if ((rowData[titleKey]?.ToString() ?? " ").Trim().Length > 0) isthereContent = true;
+                    if (rowData.ContainsKey(titleKey) && (rowData[titleKey]?.ToString() ?? " ").Trim().Length > 0) isthereContent = true;
                     day++;
                 }
                 // A subject row is kept only if at least one of its titles has non-whitespace
