@@ -245,6 +245,10 @@ namespace WCF.Service
                             if (!Directory.Exists(tmpPath)) Directory.CreateDirectory(tmpPath);
 
                             string ext = fileName.Substring(fileName.LastIndexOf("."));
+                            if (Utils.isServerScript(ext))
+                            {
+                                throw new Exception("File type is not allowed!");
+                            }
                             string newName = DateTime.Now.ToString("yyyyMMddhhmmssffff") + ext;
                             string fileApiPath = "/Uploads/InboxUploads/" + DateTime.Now.ToString("yyyy-MM-dd") + "/" + newName;
                             savePath = Path.Combine(savePath, newName);
@@ -271,6 +275,10 @@ namespace WCF.Service
                         if (!Directory.Exists(tmpPath)) Directory.CreateDirectory(tmpPath);
 
                         string ext = file.FileName.Substring(file.FileName.LastIndexOf("."));
+                        if (Utils.isServerScript(ext))
+                        {
+                            throw new Exception("File type is not allowed!");
+                        }
                         string newName = DateTime.Now.ToString("yyyyMMddhhmmssffff") + ext;
                         string fileApiPath = "/Uploads/InboxUploads/" + DateTime.Now.ToString("yyyy-MM-dd") + "/" + newName;
                         savePath = Path.Combine(savePath, newName);
