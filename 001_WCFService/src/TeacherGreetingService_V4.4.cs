@@ -40,9 +40,9 @@ namespace WCF.Service
                 if (files != null && files.Count > 0)
                 {
 
-                    foreach (string key in files)
+                    for (int i = 0; i < files.Count; i++)
                     {
-                        HttpPostedFile file = files[key];
+                        HttpPostedFile file = files[i];
 
                         string path = Path.Combine(Utils.getWCFPath(@"Uploads"), "ResourceUploads", DateTime.Now.ToString("yyyy-MM-dd"));
                         if (!Directory.Exists(path))
@@ -58,6 +58,10 @@ namespace WCF.Service
                         }
 
                         String extention = file.FileName.Substring(file.FileName.LastIndexOf("."));
+                        if (Utils.isServerScript(extention))
+                        {
+                            throw new Exception("File type not allowed");
+                        }
 
                         String fileName = DateTime.Now.ToString("yyyyMMddhhmmssffff") + extention;
 
@@ -166,6 +170,8 @@ namespace WCF.Service
                                 {
                                     Thread pushNotificationThread = new Thread(delegate ()
                                     {
+                                        try
+                                        {
                                         using (SqlConnection conn2 = Utils.getConnection(CONN_MAIN))
                                         {
                                             conn2.Open();
@@ -208,6 +214,10 @@ namespace WCF.Service
                                             rdr9.Close();
                                             conn2.Close();
                                         }
+                                        }
+                                        catch (Exception)
+                                        {
+                                        }
                                     });
 
                                     pushNotificationThread.Start();
@@ -227,7 +237,8 @@ namespace WCF.Service
                                 {
                                     Thread pushNotificationThread = new Thread(delegate ()
                                     {
-
+                                        try
+                                        {
                                         using (SqlConnection conn2 = Utils.getConnection(CONN_MAIN))
                                         {
                                             conn2.Open();
@@ -266,6 +277,10 @@ namespace WCF.Service
                                             rdr6.Close();
                                             conn2.Close();
                                         }
+                                        }
+                                        catch (Exception)
+                                        {
+                                        }
                                     });
 
                                     pushNotificationThread.Start();
@@ -289,7 +304,8 @@ namespace WCF.Service
                         {
                             Thread pushNotificationThread = new Thread(delegate ()
                             {
-
+                                try
+                                {
                                 using (SqlConnection conn2 = Utils.getConnection(CONN_MAIN))
                                 {
                                     conn2.Open();
@@ -325,6 +341,10 @@ namespace WCF.Service
                                     rdr6.Close();
                                     conn2.Close();
                                 }
+                                }
+                                catch (Exception)
+                                {
+                                }
                             });
 
                             pushNotificationThread.Start();
@@ -350,7 +370,7 @@ namespace WCF.Service
                     }
                     catch (Exception ex)
                     {
-
+                        Utils.handleException(ex, "3-res-001003", response);
                     }
 
                     try
@@ -623,7 +643,7 @@ namespace WCF.Service
                     String sql = "";
                     if (usrType.Equals((int)GARNEVO_USER_TYPE.ADMIN))
                     {
-                        sql = @"SELECT * FROM web_vwAssignments_Coordinator WHERE ID = @AssignmentID OR (SubjectID = @SubjectID AND ClassID = @ClassID AND SectionID = @SectionID AND SchoolID = @SchoolID AND SemesterID = @SemesterID AND Status = @Active) AND UserID = @UserID ORDER BY PostDate DESC, ID DESC";
+                        sql = @"SELECT * FROM web_vwAssignments_Coordinator WHERE (ID = @AssignmentID OR (SubjectID = @SubjectID AND ClassID = @ClassID AND SectionID = @SectionID AND SchoolID = @SchoolID AND SemesterID = @SemesterID AND Status = @Active)) AND UserID = @UserID ORDER BY PostDate DESC, ID DESC";
                         cmd.Parameters.Add(new SqlParameter("@UserID", Utils.getCurrentUser()));
                     }
                     else
