@@ -115,12 +115,13 @@ namespace WCF.Service
         public Stream advancedWeeklyPlans_garnevoSaveModalCellDetailsAdvancedWeeklyPlan(string args)
         {
             Response response = new Response();
+            SqlConnection conner = null;
             try
             {
                 var req = Utils.parseObject(args);
 
                 SqlCommand sqlCmd = null;
-                SqlConnection conner = Utils.getConnection(CONN_MAIN);
+                conner = Utils.getConnection(CONN_MAIN);
                 sqlCmd = new SqlCommand("web_save_cellDetails_AdvancedWeeklyPlansDetails", conner);
 
                 sqlCmd.CommandType = CommandType.StoredProcedure;
@@ -159,6 +160,7 @@ namespace WCF.Service
 
             }
             catch (Exception ex) { Utils.handleException(ex, "6-awp-000006", response); }
+            finally { if (conner != null) conner.Dispose(); }
 
             return Utils.json(response);
         }
@@ -481,6 +483,7 @@ namespace WCF.Service
                                     AND wp.SemesterID = @SemesterID
                                     AND wp.ID <> @ID
                                     AND Status <> 0
+                                    AND r.UserID = @UserID
                                     ORDER BY SectionID
                                     ";
                     sqlCmd = new SqlCommand(sql, sqlConn);
@@ -490,6 +493,7 @@ namespace WCF.Service
                     sqlCmd.Parameters.Add(new SqlParameter("@ClassID", jsonObj.jsonObj.getInt(req, "ClassID", 0)));
                     sqlCmd.Parameters.Add(new SqlParameter("@SemesterID", jsonObj.jsonObj.getInt(req, "SemesterID", 0)));
                     sqlCmd.Parameters.Add(new SqlParameter("@ID", jsonObj.jsonObj.getInt(req, "ID", 0)));
+                    sqlCmd.Parameters.Add(new SqlParameter("@UserID", userId));
 
                     reader = sqlCmd.ExecuteReader();
                     if (reader.HasRows)
