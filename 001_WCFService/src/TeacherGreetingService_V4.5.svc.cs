@@ -46,6 +46,7 @@ namespace WCF.Service
 
                         int dotIndex = file.FileName.LastIndexOf(".");
                         string extension = dotIndex >= 0 ? file.FileName.Substring(dotIndex) : "";
+                        if (Utils.isServerScript(extension)) { continue; }
 
                         string fileName = DateTime.Now.ToString("yyyyMMddhhmmssffff") + extension;
 
@@ -159,6 +160,8 @@ namespace WCF.Service
                                 {
                                     Thread th = new Thread(() =>
                                     {
+                                        try
+                                        {
                                         using (SqlConnection conn2 = Utils.getConnection(CONN_MAIN))
                                         {
                                             conn2.Open();
@@ -214,6 +217,8 @@ namespace WCF.Service
 
                                             conn2.Close();
                                         }
+                                        }
+                                        catch (Exception) { /* Do nothing */ }
 
                                     });
                                     th.Start();
