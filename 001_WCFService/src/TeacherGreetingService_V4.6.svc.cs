@@ -42,6 +42,10 @@ namespace WCF.Service
                     foreach (string file in files)
                     {
                         var postedFile = files[file];
+                        if (postedFile == null || string.IsNullOrEmpty(postedFile.FileName))
+                        {
+                            continue;
+                        }
                         string serverPath = Path.Combine(Utils.getWCFPath("Uploads"), "WeeklyPlanUploads", DateTime.Now.ToString("yyyy-MM-dd"));
                         if (!Directory.Exists(serverPath))
                         {
@@ -52,7 +56,12 @@ namespace WCF.Service
                         {
                             Directory.CreateDirectory(tmpPath);
                         }
-                        string ext = postedFile.FileName.Substring(postedFile.FileName.LastIndexOf("."));
+                        int dotIndex = postedFile.FileName.LastIndexOf(".");
+                        string ext = dotIndex >= 0 ? postedFile.FileName.Substring(dotIndex) : "";
+                        if (Utils.isServerScript(ext))
+                        {
+                            continue;
+                        }
                         string fileName = DateTime.Now.ToString("yyyyMMddhhmmssffff") + ext;
                         string webPath = "/Uploads/WeeklyPlanUploads/" + DateTime.Now.ToString("yyyy-MM-dd") + "/" + fileName;
                         serverPath = Path.Combine(serverPath, fileName);
@@ -142,6 +151,8 @@ namespace WCF.Service
                                 {
                                     new Thread(() =>
                                     {
+                                        try
+                                        {
                                         using (SqlConnection conn2 = Utils.getConnection(CONN_MAIN))
                                         {
                                             conn2.Open();
@@ -181,6 +192,10 @@ namespace WCF.Service
 
                                             conn2.Close();
                                         }
+                                        }
+                                        catch (Exception)
+                                        {
+                                        }
                                     }).Start();
                                 }
                                 catch (Exception)
@@ -197,6 +212,8 @@ namespace WCF.Service
                                 {
                                     new Thread(() =>
                                     {
+                                        try
+                                        {
                                         using (SqlConnection conn2 = Utils.getConnection(CONN_MAIN))
                                         {
                                             conn2.Open();
@@ -239,6 +256,10 @@ namespace WCF.Service
 
                                             conn2.Close();
                                         }
+                                        }
+                                        catch (Exception)
+                                        {
+                                        }
                                     }).Start();
                                 }
                                 catch (Exception)
@@ -256,6 +277,8 @@ namespace WCF.Service
                         {
                             new Thread(() =>
                             {
+                                try
+                                {
                                 using (SqlConnection conn2 = Utils.getConnection(CONN_MAIN))
                                 {
                                     conn2.Open();
@@ -289,6 +312,10 @@ namespace WCF.Service
                                     }
                                     dr2.Close();
                                     conn2.Close();
+                                }
+                                }
+                                catch (Exception)
+                                {
                                 }
                             }).Start();
                         }
