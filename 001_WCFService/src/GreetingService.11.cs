@@ -16,6 +16,11 @@ namespace WCF.Service {
         public Stream getSectionSubjectScheduleWeekly(string Args)
         {
             Response response = new Response();
+            if (!authentication.AuthenticateUser(""))
+            {
+                Utils.handleSessionError(response);
+                return Utils.json(response);
+            }
             List<object> rows = new List<object>();
             Dictionary<string, object> row = null;
             SqlConnection conn = null;

@@ -25,6 +25,11 @@ namespace WCF.Service
         {
 
             Response oResponse = new Response();
+            if (!authentication.AuthenticateUser(""))
+            {
+                Utils.handleSessionError(oResponse);
+                return Utils.json(oResponse);
+            }
             List<Object> oList = new List<Object>();
             Dictionary<String, Object> oDictionary = null;
             SqlConnection conn = null;

@@ -567,6 +567,11 @@ namespace WCF.Service
 
         public Stream web_exportAppUsers(string Args) {
             Response response = new Response();
+            if (!authentication.AuthenticateUser(""))
+            {
+                Utils.handleSessionError(response);
+                return Utils.json(response);
+            }
             SqlConnection connection = null;
             SqlCommand command = null, command2 = null, command3 = null, command4 = null;
             SqlDataReader reader = null, reader2 = null, reader3 = null, reader4 = null;
