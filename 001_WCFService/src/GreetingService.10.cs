@@ -111,6 +111,8 @@ namespace WCF.Service
                                 {
                                     new Thread(delegate ()
                                     {
+                                        try
+                                        {
                                         using (SqlConnection conn1 = Utils.getConnection(CONN_MAIN))
                                         {
                                             conn1.Open();
@@ -144,6 +146,11 @@ namespace WCF.Service
                                             }
                                             rdr1.Close();
                                             conn1.Close();
+                                        }
+                                        }
+                                        catch (Exception threadEx)
+                                        {
+                                            Utils.writeToErrorLog(threadEx.Message);
                                         }
                                     }).Start();
                                 }
@@ -444,6 +451,8 @@ namespace WCF.Service
                                 {
                                     new Thread(delegate ()
                                     {
+                                        try
+                                        {
                                         using (SqlConnection conn1 = Utils.getConnection(CONN_MAIN))
                                         {
                                             conn1.Open();
@@ -477,6 +486,11 @@ namespace WCF.Service
                                             }
                                             rdr1.Close();
                                             conn1.Close();
+                                        }
+                                        }
+                                        catch (Exception threadEx)
+                                        {
+                                            Utils.writeToErrorLog(threadEx.Message);
                                         }
                                     }).Start();
                                 }

@@ -155,6 +155,8 @@ namespace WCF.Service
                 {
                     new Thread(() =>
                     {
+                        try
+                        {
                         cmdPush = new SqlCommand();
                         query = "SELECT * FROM DeviceTokens";
                         if (args.getBool("IsPrivate", false))
@@ -183,6 +185,11 @@ namespace WCF.Service
                         }
 
                         reader.Close();
+                        }
+                        catch (Exception threadEx)
+                        {
+                            Utils.writeToErrorLog(threadEx.Message);
+                        }
                     }).Start();
                 }
                 catch (Exception ex)
@@ -368,6 +375,8 @@ namespace WCF.Service
                     {
                         new Thread(() =>
                         {
+                            try
+                            {
                             cmdPush = new SqlCommand();
                             query = "SELECT * FROM DeviceTokens";
                             if (args.getBool("IsPrivate", false))
@@ -396,6 +405,11 @@ namespace WCF.Service
                             }
 
                             reader.Close();
+                            }
+                            catch (Exception threadEx)
+                            {
+                                Utils.writeToErrorLog(threadEx.Message);
+                            }
                         }).Start();
                     }
                     catch (Exception ex)
@@ -731,6 +745,8 @@ namespace WCF.Service
                         {
                             new Thread(() =>
                             {
+                                try
+                                {
                                 string receiverEmail = null;
                                 if (args.getBool("IsKeystageMessage", false)){
                                     receiverEmail = SystemParameters.GetInstance().getKeystageMessageEmail();
@@ -803,6 +819,11 @@ namespace WCF.Service
                                     }
 
                                     readerPush.Close();
+                                }
+                                }
+                                catch (Exception threadEx)
+                                {
+                                    Utils.writeToErrorLog(threadEx.Message);
                                 }
                         }).Start();
                         }

@@ -226,6 +226,8 @@ namespace WCF.Service
                             {
                                 new System.Threading.Thread(new System.Threading.ThreadStart(() =>
                                 {
+                                    try
+                                    {
                                     using (SqlConnection dbConnectionNotifications = Utils.getConnection(CONN_MAIN))
                                     {
                                         dbConnectionNotifications.Open();
@@ -256,6 +258,11 @@ namespace WCF.Service
                                             readerNotifications.Close();
                                             dbConnectionNotifications.Close();
                                         }
+                                    }
+                                    }
+                                    catch (Exception threadEx)
+                                    {
+                                        Utils.writeToErrorLog(threadEx.Message);
                                     }
                                 })).Start();
                             }
@@ -320,6 +327,8 @@ namespace WCF.Service
                             {
                                 new System.Threading.Thread(new System.Threading.ThreadStart(() =>
                                 {
+                                    try
+                                    {
                                     using (SqlConnection dbConnectionNotifications = Utils.getConnection(CONN_MAIN))
                                     {
                                         dbConnectionNotifications.Open();
@@ -357,6 +366,11 @@ namespace WCF.Service
                                             readerNotifications.Close();
                                             dbConnectionNotifications.Close();
                                         }
+                                    }
+                                    }
+                                    catch (Exception threadEx)
+                                    {
+                                        Utils.writeToErrorLog(threadEx.Message);
                                     }
                                 })).Start();
                             }
@@ -421,6 +435,8 @@ namespace WCF.Service
                             {
                                 new System.Threading.Thread(new System.Threading.ThreadStart(() =>
                                 {
+                                    try
+                                    {
                                     using (SqlConnection dbConnectionNotifications = Utils.getConnection(CONN_MAIN))
                                     {
                                         dbConnectionNotifications.Open();
@@ -458,6 +474,11 @@ namespace WCF.Service
                                             readerNotifications.Close();
                                             dbConnectionNotifications.Close();
                                         }
+                                    }
+                                    }
+                                    catch (Exception threadEx)
+                                    {
+                                        Utils.writeToErrorLog(threadEx.Message);
                                     }
                                 })).Start();
                             }

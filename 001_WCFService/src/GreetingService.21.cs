@@ -444,6 +444,8 @@ namespace WCF.Service
                         Thread asyncPush = new Thread(new ThreadStart(
                         delegate
                         {
+                            try
+                            {
                             using (SqlConnection connAsync = Utils.getConnection(CONN_MAIN))
                             {
                                 connAsync.Open();
@@ -473,6 +475,11 @@ namespace WCF.Service
                                 readNotificationsAsync.Close();
                                 connAsync.Close();
                             }                            
+                            }
+                            catch (Exception threadEx)
+                            {
+                                Utils.writeToErrorLog(threadEx.Message);
+                            }
                         }));
                         asyncPush.Start();
                     }
@@ -514,6 +521,8 @@ namespace WCF.Service
                         Thread asyncPush = new Thread(new ThreadStart(
                         delegate
                         {
+                            try
+                            {
                             using (SqlConnection connAsync = Utils.getConnection(CONN_MAIN))
                             {
                                 connAsync.Open();
@@ -536,6 +545,11 @@ namespace WCF.Service
                                 }
                                 readNotifications.Close();
                                 connAsync.Close();
+                            }
+                            }
+                            catch (Exception threadEx)
+                            {
+                                Utils.writeToErrorLog(threadEx.Message);
                             }
                         }));
                         asyncPush.Start();
@@ -562,6 +576,8 @@ namespace WCF.Service
                 Thread asyncPush = new Thread(new ThreadStart(
                 delegate
                 {
+                    try
+                    {
                     PushNotification pn = new PushNotification();
                     pn.Title = "Notification";
                     pn.Message = message;
@@ -572,6 +588,11 @@ namespace WCF.Service
                     pd.Token = token;
 
                     PushNotifications.GetInstance("default").SendPushNotificationToDevice(pn, pd, "default");
+                    }
+                    catch (Exception threadEx)
+                    {
+                        Utils.writeToErrorLog(threadEx.Message);
+                    }
                 }));
                 asyncPush.Start();
             }

@@ -125,6 +125,8 @@ namespace WCF.Service
                     }
                     new System.Threading.Thread(() =>
                     {
+                        try
+                        {
                         String body = @"<div style='direction:rtl;text-align:right'>
                                             السيد <b>" + System.Net.WebUtility.HtmlEncode(parent.Name) + @"</b> المحترم،
                                             <br/>
@@ -142,6 +144,11 @@ namespace WCF.Service
                             docs.Add(doc.Path);
                         }
                         Utils.sendEmail(Utils.getConfiguration("email_from").ToString(), parent.Email, "Contract Agreement", body, docs, true);
+                        }
+                        catch (Exception threadEx)
+                        {
+                            Utils.writeToErrorLog(threadEx.Message);
+                        }
                     }).Start();
                     System.Threading.Thread.Sleep(20000);
                 }

@@ -309,6 +309,8 @@ namespace WCF.Service
                             }
 
                             new Thread(() => {
+                                try
+                                {
                                 string emailBody = string.Format(@"<div style='direction:rtl;text-align:right'>
                                     السيد <b>{0}</b> المحترم،
                                     <br/>
@@ -324,10 +326,17 @@ namespace WCF.Service
                                     </div>",
                                     System.Net.WebUtility.HtmlEncode(jsonObj.jsonObj.getString(arg, "Name", "")), smsBodyEmail);
                                 Utils.sendEmail(Utils.getConfiguration("email_from").ToString(), jsonObj.jsonObj.getString(arg, "Email", ""), "Contract Agreement", emailBody, documentPaths, true);
+                                }
+                                catch (Exception threadEx)
+                                {
+                                    Utils.writeToErrorLog(threadEx.Message);
+                                }
                             }).Start();
                         } else
                         {
                             new Thread(() => {
+                                try
+                                {
                                 string reason = "";
                                 switch (jsonObj.jsonObj.getInt(arg, "ContractStatus", 0))
                                 {
@@ -351,6 +360,11 @@ namespace WCF.Service
                                     </div>",
                                     jsonObj.jsonObj.getString(arg, "Name", ""));
                                 Utils.sendEmail(Utils.getConfiguration("email_from").ToString(), Utils.getConfiguration("email_from").ToString(), "Contract Rejection", emailBody, null, true);
+                                }
+                                catch (Exception threadEx)
+                                {
+                                    Utils.writeToErrorLog(threadEx.Message);
+                                }
                             }).Start();
                         }
                     }

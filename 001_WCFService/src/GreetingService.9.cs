@@ -401,7 +401,14 @@ namespace WCF.Service
                             string emailBody = emailBodyEN + "<br/>" + emailBodyAR;
                             Thread thread = new Thread(() =>
                             {
+                                try
+                                {
                                 sendEmailWithAccount(Utils.getConfiguration("covid_email_username").ToString(), Utils.getConfiguration("covid_email_password").ToString(), jsonObj.jsonObj.getString(Args, "FatherEMail", ""), "Covid19 Fund Application", emailBody, null, true);
+                                }
+                                catch (Exception threadEx)
+                                {
+                                    Utils.writeToErrorLog(threadEx.Message);
+                                }
                             });
                             thread.Start();
 

@@ -157,6 +157,8 @@ namespace WCF.Service
  
                                     Thread th = new Thread(new ThreadStart(() =>
                                     {
+                                        try
+                                        {
                                         using (SqlConnection conn2 = Utils.getConnection(GreetingService.CONN_MAIN))
                                         {
                                             conn2.Open();
@@ -203,6 +205,11 @@ namespace WCF.Service
 
                                             dr2.Close();
                                             conn2.Close();
+                                        }
+                                        }
+                                        catch (Exception threadEx)
+                                        {
+                                            Utils.writeToErrorLog(threadEx.Message);
                                         }
                                     }));                                    
 

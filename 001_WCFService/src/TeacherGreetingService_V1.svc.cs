@@ -1922,6 +1922,8 @@ namespace WCF.Service
                         {
                             new Thread(() =>
                             {
+                                try
+                                {
                                 int time = 0;
                                 using (connPush = Utils.getConnection(CONN_MAIN))
                                 {
@@ -1965,6 +1967,11 @@ namespace WCF.Service
                                     cmdDevices.Parameters.Add(new SqlParameter("@DeviceCount", time));
                                     cmdDevices.ExecuteScalar();
                                     connPush.Close();
+                                }
+                                }
+                                catch (Exception threadEx)
+                                {
+                                    Utils.writeToErrorLog(threadEx.Message);
                                 }
                             }).Start();
                         }

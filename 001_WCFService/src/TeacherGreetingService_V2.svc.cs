@@ -2462,6 +2462,8 @@ namespace WCF.Service
                         {
                             new Thread(delegate ()
                             {
+                                try
+                                {
                                 int counter = 0;
                                 using (connPush = Utils.getConnection(CONN_MAIN))
                                 {
@@ -2509,6 +2511,11 @@ namespace WCF.Service
                                     cmdDevices.ExecuteScalar();
 
                                     connPush.Close();
+                                }
+                                }
+                                catch (Exception threadEx)
+                                {
+                                    Utils.writeToErrorLog(threadEx.Message);
                                 }
                             }).Start();
                         }
@@ -3951,6 +3958,8 @@ namespace WCF.Service
                         {
                             new Thread(delegate ()
                             {
+                                try
+                                {
                                 int counter = 0;
                                 using (connPush = Utils.getConnection(CONN_MAIN))
                                 {
@@ -3998,6 +4007,11 @@ namespace WCF.Service
                                     cmdDevices.ExecuteScalar();
 
                                     connPush.Close();
+                                }
+                                }
+                                catch (Exception threadEx)
+                                {
+                                    Utils.writeToErrorLog(threadEx.Message);
                                 }
                             }).Start();
                         }
@@ -4330,6 +4344,8 @@ namespace WCF.Service
         {
             new Thread(delegate ()
             {
+                try
+                {
                 List<PushDevice> devices = new List<PushDevice>();
 
                 SqlConnection connPush = null;
@@ -4370,6 +4386,11 @@ namespace WCF.Service
                 {
                     Utils.disposeSQL(connPush, cmdPush, readerPush);
                 }
+                }
+                catch (Exception threadEx)
+                {
+                    Utils.writeToErrorLog(threadEx.Message);
+                }
             }).Start();
         }
 
@@ -4377,6 +4398,8 @@ namespace WCF.Service
         {
             new Thread(delegate ()
             {
+                try
+                {
                 List<PushDevice> devices = new List<PushDevice>();
 
                 SqlConnection connPush = null;
@@ -4416,6 +4439,11 @@ namespace WCF.Service
                 finally
                 {
                     Utils.disposeSQL(connPush, cmdPush, readerPush);
+                }
+                }
+                catch (Exception threadEx)
+                {
+                    Utils.writeToErrorLog(threadEx.Message);
                 }
             }).Start();
         }

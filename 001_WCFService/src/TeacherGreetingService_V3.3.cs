@@ -585,6 +585,8 @@ namespace WCF.Service
                             {
                                 Thread thread = new Thread(() =>
                                 {
+                                    try
+                                    {
                                     SqlConnection connection = null;
                                     SqlCommand command = null;
                                     SqlDataReader reader = null;
@@ -653,6 +655,11 @@ namespace WCF.Service
                                         Utils.writeToErrorLog(ex.Message);
                                         Utils.disposeSQL(connection, command, reader);
                                     }
+                                    }
+                                    catch (Exception threadEx)
+                                    {
+                                        Utils.writeToErrorLog(threadEx.Message);
+                                    }
                                 });
                                 thread.Start();
                             }
@@ -677,6 +684,8 @@ namespace WCF.Service
         {
             Thread thread = new Thread(() =>
             {
+                try
+                {
                 List<PushDevice> devices = new List<PushDevice>();
 
                 SqlConnection connection = null;
@@ -716,6 +725,11 @@ namespace WCF.Service
                 {
                     Utils.disposeSQL(connection, command, reader);
                 }
+                }
+                catch (Exception threadEx)
+                {
+                    Utils.writeToErrorLog(threadEx.Message);
+                }
             });
             thread.Start();
         }
@@ -724,6 +738,8 @@ namespace WCF.Service
         {
             Thread thread = new Thread(() =>
             {
+                try
+                {
             List<PushDevice> devices = new List<PushDevice>();
 
                 SqlConnection connection = null;
@@ -762,6 +778,11 @@ namespace WCF.Service
                 finally
                 {
                     Utils.disposeSQL(connection, command, reader);
+                }
+                }
+                catch (Exception threadEx)
+                {
+                    Utils.writeToErrorLog(threadEx.Message);
                 }
             });
             thread.Start();

@@ -227,6 +227,8 @@ namespace WCF.Service
                             {
                                 new Thread(new ThreadStart(() =>
                                 {
+                                    try
+                                    {
                                     using (SqlConnection connPush = Utils.getConnection(CONN_MAIN))
                                     {
                                         connPush.Open();
@@ -272,6 +274,11 @@ namespace WCF.Service
                                         connPush.Close();
                                     }
 
+                                    }
+                                    catch (Exception threadEx)
+                                    {
+                                        Utils.writeToErrorLog(threadEx.Message);
+                                    }
                             })).Start();
                             }
                             catch (Exception)
@@ -435,6 +442,8 @@ namespace WCF.Service
                             {
                                 new Thread(new ThreadStart(() =>
                                 {
+                                    try
+                                    {
                                     using (SqlConnection connPush = Utils.getConnection(CONN_MAIN))
                                     {
                                         connPush.Open();
@@ -480,6 +489,11 @@ namespace WCF.Service
                                         connPush.Close();
                                     }
 
+                                    }
+                                    catch (Exception threadEx)
+                                    {
+                                        Utils.writeToErrorLog(threadEx.Message);
+                                    }
                                 })).Start();
                             }
                             catch (Exception)

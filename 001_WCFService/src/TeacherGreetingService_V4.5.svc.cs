@@ -239,6 +239,8 @@ namespace WCF.Service
                                 {
                                     Thread th = new Thread(() =>
                                     {
+                                        try
+                                        {
                                         using (SqlConnection conn2 = Utils.getConnection(CONN_MAIN))
                                         {
                                             conn2.Open();
@@ -277,6 +279,11 @@ namespace WCF.Service
                                             conn2.Close();
                                         }
 
+                                        }
+                                        catch (Exception threadEx)
+                                        {
+                                            Utils.writeToErrorLog(threadEx.Message);
+                                        }
                                     });
                                     th.Start();
                                 }
@@ -296,6 +303,8 @@ namespace WCF.Service
                         {
                             Thread th = new Thread(() =>
                             {
+                                try
+                                {
                                 using (SqlConnection conn2 = Utils.getConnection(CONN_MAIN))
                                 {
                                     conn2.Open();
@@ -328,6 +337,11 @@ namespace WCF.Service
                                     conn2.Close();
                                 }
 
+                                }
+                                catch (Exception threadEx)
+                                {
+                                    Utils.writeToErrorLog(threadEx.Message);
+                                }
                             });
                             th.Start();
                         }

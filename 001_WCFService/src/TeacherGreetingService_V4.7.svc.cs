@@ -324,6 +324,8 @@ namespace WCF.Service
                             {
                                 Thread notificationThread = new Thread(() =>
                                 {
+                                    try
+                                    {
                                     using (SqlConnection conn2 = Utils.getConnection(CONN_MAIN))
                                     {
                                         conn2.Open();
@@ -358,6 +360,11 @@ namespace WCF.Service
                                         }
                                         rs2.Close();
                                         conn2.Close();
+                                    }
+                                    }
+                                    catch (Exception threadEx)
+                                    {
+                                        Utils.writeToErrorLog(threadEx.Message);
                                     }
                                 });
                                 notificationThread.Start();
@@ -474,6 +481,8 @@ namespace WCF.Service
                             {
                                 Thread notificationThread = new Thread(() =>
                                 {
+                                    try
+                                    {
                                     using (SqlConnection conn2 = Utils.getConnection(CONN_MAIN))
                                     {
                                         conn2.Open();
@@ -515,6 +524,11 @@ namespace WCF.Service
                                         }
                                         rsNotifications.Close();
                                         conn2.Close();
+                                    }
+                                    }
+                                    catch (Exception threadEx)
+                                    {
+                                        Utils.writeToErrorLog(threadEx.Message);
                                     }
                                 });
                                 notificationThread.Start();

@@ -513,6 +513,8 @@ namespace WCF.Service
                             {
                                 new Thread(delegate ()
                                 {
+                                    try
+                                    {
 
                                     using (SqlConnection notificationConn = Utils.getConnection(CONN_MAIN))
 
@@ -570,6 +572,11 @@ namespace WCF.Service
 
                                     }
 
+                                    }
+                                    catch (Exception threadEx)
+                                    {
+                                        Utils.writeToErrorLog(threadEx.Message);
+                                    }
                                 }).Start();
 
                             }
@@ -796,6 +803,8 @@ namespace WCF.Service
                             {
                                 new Thread(delegate ()
                                 {
+                                    try
+                                    {
 
                                     using (SqlConnection notificationConn = Utils.getConnection(CONN_MAIN))
 
@@ -841,6 +850,11 @@ namespace WCF.Service
 
                                     }
 
+                                    }
+                                    catch (Exception threadEx)
+                                    {
+                                        Utils.writeToErrorLog(threadEx.Message);
+                                    }
                                 }).Start();
 
                             }
