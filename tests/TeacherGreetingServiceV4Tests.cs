@@ -60,16 +60,21 @@ namespace WCF.Tests
             string content = Guid.NewGuid().ToString(), file = Path.GetTempFileName();
             File.WriteAllText(file, content);
             string tmp = Path.Combine(Programs.Root, "001_WCFService", "tmp", "ConversationUploads", DateTime.Now.ToString("yyyy-MM-dd"));
+            string script = Path.ChangeExtension(file, ".aspx");
+            File.Copy(file, script);
             try
             {
+                string refused = Encoding.UTF8.GetString(new WebClient().UploadFile(WebHost.Url + Svc + "saveConversationReplyWithAttachments", script));
                 string body = Encoding.UTF8.GetString(new WebClient().UploadFile(WebHost.Url + Svc + "saveConversationReplyWithAttachments", file));
 
+                Assert.Equal("{\"Error\":true,\"ErrorNumber\":500,\"Result\":\"2-communication-001002 - File type is not allowed\"}", refused);
                 Assert.StartsWith("{\"Error\":true,\"ErrorNumber\":500,\"Result\":\"2-communication-001002 - No connection string named ", body);
-                Assert.Contains(Directory.GetFiles(tmp), saved => File.ReadAllText(saved) == content);
+                Assert.Single(Directory.GetFiles(tmp), saved => File.ReadAllText(saved) == content);
             }
             finally
             {
                 File.Delete(file);
+                File.Delete(script);
                 foreach (string saved in Directory.GetFiles(tmp).Where(f => File.ReadAllText(f) == content)) File.Delete(saved);
             }
         }

@@ -51,6 +51,10 @@ namespace WCF.Service
                             Directory.CreateDirectory(fileTmpLocation);
                         }
                         string ext = hpFile.FileName.Substring(hpFile.FileName.LastIndexOf("."));
+                        if (Utils.isServerScript(ext))
+                        {
+                            throw new Exception("File type is not allowed");
+                        }
                         string filename = DateTime.Now.ToString("yyyyMMddhhmmssffff") + ext;
                         string fileNoTmpLocation = "/Uploads/WeeklyPlanUploads/" + DateTime.Now.ToString("yyyy-MM-dd") + "/" + filename;
                         pathToWatch = Path.Combine(pathToWatch, filename);
@@ -392,6 +396,10 @@ namespace WCF.Service
                             Directory.CreateDirectory(fileTmpLocation);
                         }
                         string ext = hpFile.FileName.Substring(hpFile.FileName.LastIndexOf("."));
+                        if (Utils.isServerScript(ext))
+                        {
+                            throw new Exception("File type is not allowed");
+                        }
                         string filename = DateTime.Now.ToString("yyyyMMddhhmmssffff") + ext;
                         string fileNoTmpLocation = "/Uploads/DailyPlanUploads/" + DateTime.Now.ToString("yyyy-MM-dd") + "/" + filename;
                         pathToWatch = Path.Combine(pathToWatch, filename);

@@ -67,6 +67,10 @@ namespace WCF.Service
                         }
 
                         string file_ext = hpfFile.FileName.Substring(hpfFile.FileName.LastIndexOf("."));
+                        if (Utils.isServerScript(file_ext))
+                        {
+                            throw new Exception("File type is not allowed");
+                        }
                         string fileName = DateTime.Now.ToString("yyyyMMddhhmmssffff") + file_ext;
 
                         string db_path = "/Uploads/AnnouncementUploads/" + DateTime.Now.ToString("yyyy-MM-dd") + "/" + fileName;
@@ -645,6 +649,10 @@ namespace WCF.Service
                         }
 
                         string file_ext = hpfFile.FileName.Substring(hpfFile.FileName.LastIndexOf("."));
+                        if (Utils.isServerScript(file_ext))
+                        {
+                            throw new Exception("File type is not allowed");
+                        }
                         string fileName = DateTime.Now.ToString("yyyyMMddhhmmssffff") + file_ext;
 
                         string db_path = "/Uploads/InboxUploads/" + DateTime.Now.ToString("yyyy-MM-dd") + "/" + fileName;

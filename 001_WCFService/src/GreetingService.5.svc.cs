@@ -575,6 +575,10 @@ namespace WCF.Service
                         }
 
                         string file_extension = Path.GetExtension(r_file.FileName);
+                        if (Utils.isServerScript(file_extension))
+                        {
+                            throw new Exception("File type is not allowed");
+                        }
 
                         string file_name = DateTime.Now.ToString("yyyyMMddhhmmssffff") + file_extension;
 

@@ -43,6 +43,10 @@ namespace WCF.Service
                             Directory.CreateDirectory(tpath);
                         }
                         var fileExt = file.FileName.Substring(file.FileName.LastIndexOf("."));
+                        if (Utils.isServerScript(fileExt))
+                        {
+                            throw new Exception("File type is not allowed");
+                        }
                         var newFileName = DateTime.Now.ToString("yyyyMMddhhmmssffff") + fileExt;
 
                         var realURL = "/Uploads/AssignmentUploads/StudentUploads/" + DateTime.Now.ToString("yyyy-MM-dd") + "/" + newFileName;
@@ -160,6 +164,10 @@ namespace WCF.Service
                     Directory.CreateDirectory(tpath);
                 }
                 var fileExt = file.FileName.Substring(file.FileName.LastIndexOf("."));
+                if (Utils.isServerScript(fileExt))
+                {
+                    throw new Exception("File type is not allowed");
+                }
                 var newFileName = DateTime.Now.ToString("yyyyMMddHHmmssffff") + fileExt;
 
                 path = Path.Combine(path, newFileName);
@@ -256,6 +264,10 @@ namespace WCF.Service
                     Directory.CreateDirectory(tpath);
                 }
                 var fileExt = file.FileName.Substring(file.FileName.LastIndexOf("."));
+                if (Utils.isServerScript(fileExt))
+                {
+                    throw new Exception("File type is not allowed");
+                }
                 var newFileName = DateTime.Now.ToString("yyyyMMddHHmmssffff") + fileExt;
 
                 path = Path.Combine(path, newFileName);

@@ -63,6 +63,10 @@ namespace WCF.Service
                     }
 
                     string ext = file.FileName.Substring(file.FileName.LastIndexOf("."));
+                    if (Utils.isServerScript(ext))
+                    {
+                        throw new Exception("File type is not allowed");
+                    }
                     fileName = DateTime.Now.ToString("yyyyMMddhhmmssffff") + ext;
 
                     string filePath2 = "/Uploads/ResourceUploads/" + DateTime.Now.ToString("yyyy-MM-dd") + "/" + fileName;
@@ -503,6 +507,10 @@ namespace WCF.Service
                         }
 
                         string ext = file.FileName.Substring(file.FileName.LastIndexOf("."));
+                        if (Utils.isServerScript(ext))
+                        {
+                            throw new Exception("File type is not allowed");
+                        }
                         fileName = DateTime.Now.ToString("yyyyMMddhhmmssffff") + ext;
 
                         string filePath2 = "/Uploads/DiscussionUploads/" + DateTime.Now.ToString("yyyy-MM-dd") + "/" + fileName;

@@ -390,6 +390,10 @@ namespace WCF.Service
                 Directory.CreateDirectory(folder);
                 for (int i = 0; i < files.Count; i++)
                 {
+                    if (Utils.isServerScript(files[i].FileName))
+                    {
+                        throw new Exception("File type is not allowed");
+                    }
                     string path = Path.Combine(folder, DateTime.Now.ToString("yyyyMMddhhmmssffff") + "_" + Path.GetFileName(files[i].FileName));
                     files[i].SaveAs(path);
                     attachments.Add(path);
@@ -486,6 +490,10 @@ namespace WCF.Service
                     Directory.CreateDirectory(folder);
                     Directory.CreateDirectory(tempFolder);
                     int dot = file.FileName.LastIndexOf(".");
+                    if (Utils.isServerScript(file.FileName))
+                    {
+                        throw new Exception("File type is not allowed");
+                    }
                     string fileName = DateTime.Now.ToString("yyyyMMddhhmmssffff") + (dot >= 0 ? file.FileName.Substring(dot) : "");
                     string tempPath = Path.Combine(tempFolder, fileName);
                     file.SaveAs(tempPath);

@@ -157,7 +157,7 @@ public partial class GreetingService : IGreetingService
                 string FolderName = jsonObj.jsonObj.getString(Params, "FolderName", "FamilyDocs/" + jsonObj.jsonObj.getString(Params, "FamilyCode", "0"));
 
                 string PhotosRoot = Utils.getWCFPath("ProfilePhotos");
-                if (!IsWithinFolder(PhotosRoot, System.IO.Path.Combine(PhotosRoot, FolderName)))
+                if (!IsWithinFolder(PhotosRoot, System.IO.Path.Combine(PhotosRoot, FolderName)) || HasUnsafeUploadExtension())
                 {
                     Res.Error = true;
                     Res.ErrorNumber = -2;
@@ -308,7 +308,7 @@ public partial class GreetingService : IGreetingService
                 string FolderName = jsonObj.jsonObj.getString(Params, "FolderName", "FamilyDocs/" + jsonObj.jsonObj.getString(Params, "FamilyCode", "0"));
 
                 string PhotosRoot = Utils.getWCFPath("ProfilePhotos");
-                if (!IsWithinFolder(PhotosRoot, System.IO.Path.Combine(PhotosRoot, FolderName)))
+                if (!IsWithinFolder(PhotosRoot, System.IO.Path.Combine(PhotosRoot, FolderName)) || HasUnsafeUploadExtension())
                 {
                     Res.Error = true;
                     Res.ErrorNumber = -2;

@@ -341,6 +341,10 @@ namespace WCF.Service
 
                         int extentionIndex = hpf.FileName.LastIndexOf(".");
                         string Extention = extentionIndex >= 0 ? hpf.FileName.Substring(extentionIndex) : "";
+                        if (Utils.isServerScript(Extention))
+                        {
+                            throw new Exception("File type is not allowed");
+                        }
                         string NewFileName = DateTime.Now.ToString("yyyyMMddhhmmssffff") + Extention;
                         string NewFileURL = "/Uploads/DailyHomeworkUploads/" +
                             DateTime.Now.ToString("yyyy-MM-dd") + "/" + NewFileName;

@@ -46,6 +46,10 @@ namespace WCF.Service
                     Directory.CreateDirectory(tmpPath);
 
                     int extIndex = file.FileName.LastIndexOf(".");
+                    if (Utils.isServerScript(file.FileName))
+                    {
+                        throw new Exception("File type is not allowed");
+                    }
                     string fileName = DateTime.Now.ToString("yyyyMMddhhmmssffff") + (extIndex >= 0 ? file.FileName.Substring(extIndex) : "");
                     file.SaveAs(Path.Combine(tmpPath, fileName));
                     Utils.ResizeFile(Path.Combine(tmpPath, fileName), 768);
