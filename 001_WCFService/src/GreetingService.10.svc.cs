@@ -131,9 +131,9 @@ namespace WCF.Service
 
                 if (hfc != null && hfc.Count > 0)
                 {
-                    foreach (string uploadedFile in hfc)
+                    for (int i = 0; i < hfc.Count; i++)
                     {
-                        HttpPostedFile file = hfc[uploadedFile];
+                        HttpPostedFile file = hfc[i];
 
                         string strGlobalPath = Path.Combine(Utils.getWCFPath("Uploads"), "TeacherDocumentUploads", DateTime.Now.ToString("yyyy-MM-dd"));
                         if (!Directory.Exists(strGlobalPath))

@@ -50,9 +50,9 @@ namespace WCF.Service
 
                 if ((hfc != null) && (hfc.Count > 0)) //File uploaded by the user then save it.
                 {
-                    foreach (string name in hfc)
+                    for (int i = 0; i < hfc.Count; i++)
                     {
-                        HttpPostedFile hpfFile = hfc[name];
+                        HttpPostedFile hpfFile = hfc[i];
 
                         string path = Path.Combine(Utils.getWCFPath("Uploads"), "AnnouncementUploads", DateTime.Now.ToString("yyyy-MM-dd"));
                         if (!Directory.Exists(path))
@@ -632,9 +632,9 @@ namespace WCF.Service
 
                 if ((hfc != null) && (hfc.Count > 0)) //File uploaded by the user then save it.
                 {
-                    foreach (string name in hfc)
+                    for (int i = 0; i < hfc.Count; i++)
                     {
-                        HttpPostedFile hpfFile = hfc[name];
+                        HttpPostedFile hpfFile = hfc[i];
 
                         string path = Path.Combine(Utils.getWCFPath("Uploads"), "InboxUploads", DateTime.Now.ToString("yyyy-MM-dd"));
                         if (!Directory.Exists(path))

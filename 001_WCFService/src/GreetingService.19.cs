@@ -247,9 +247,9 @@ namespace WCF.Service
             SqlDataReader rd = null;
             try
             {
-                foreach (string fileID in filesColl)
+                for (int i = 0; i < filesColl.Count; i++)
                 {
-                    HttpPostedFile file = filesColl[fileID];
+                    HttpPostedFile file = filesColl[i];
                     string savePath = Utils.getWCFPath(newFileName, null);
 
                     if (!Directory.Exists(Path.GetDirectoryName(savePath)))

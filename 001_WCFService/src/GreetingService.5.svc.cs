@@ -24,10 +24,10 @@ namespace WCF.Service
             Dictionary<string, object> fileuploded = null;
 
 
-            foreach (string file in files)
+            for (int i = 0; i < files.Count; i++)
             {
 
-                HttpPostedFile r_file = files[file];
+                HttpPostedFile r_file = files[i];
                 string attachmentPath = "";
                 string file_extension = Path.GetExtension(r_file.FileName);
                 if (Utils.isServerScript(file_extension))

@@ -29,9 +29,9 @@ namespace WCF.Service
                 Dictionary<string, string> tempFilesAndRealUrl = new Dictionary<string, string>();
                 if (FileCollection != null && FileCollection.Count > 0)
                 {
-                    foreach (string key in FileCollection)
+                    for (int i = 0; i < FileCollection.Count; i++)
                     {
-                        HttpPostedFile file = FileCollection[key];
+                        HttpPostedFile file = FileCollection[i];
                         string path = Path.Combine(Utils.getWCFPath("Uploads"), "AssignmentUploads", "StudentUploads", DateTime.Now.ToString("yyyy-MM-dd"));
                         if (!Directory.Exists(path))
                         {

@@ -180,9 +180,9 @@ namespace WCF.Service
                 var _httpCollection = HttpContext.Current.Request.Files;
                 var parms = Utils.parseObject(jsonObj.jsonObj.getString(HttpContext.Current.Request.Form, "Args", "{}"));
 
-                foreach (string file in _httpCollection)
+                for (int i = 0; i < _httpCollection.Count; i++)
                 {
-                    HttpPostedFile fileData = _httpCollection[file];
+                    HttpPostedFile fileData = _httpCollection[i];
 
                     string savePath = Path.Combine(Utils.getWCFPath("Uploads"), "Pages", DateTime.Now.ToString("yyyy-MM-dd"));
                     if (!Directory.Exists(savePath))

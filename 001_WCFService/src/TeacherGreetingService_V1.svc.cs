@@ -1810,9 +1810,9 @@ namespace WCF.Service
                 Dictionary<string, string> tmp_uploaded = new Dictionary<string, string>();
                 if (W is object && W.Count > 0)
                 {
-                    foreach (string file in W)
+                    for (int i = 0; i < W.Count; i++)
                     {
-                        var _file = W[file];
+                        var _file = W[i];
                         string uploadsPath = Path.Combine(Utils.getWCFPath("Uploads"), "InboxUploads", DateTime.Now.ToString("yyyy-MM-dd"));
                         if (!Directory.Exists(uploadsPath))
                         {

@@ -2332,9 +2332,9 @@ namespace WCF.Service
 
                 if (hfc != null && hfc.Count > 0)
                 {
-                    foreach (string key in hfc)
+                    for (int i = 0; i < hfc.Count; i++)
                     {
-                        HttpPostedFile file = hfc[key];
+                        HttpPostedFile file = hfc[i];
 
                         string filePath = System.IO.Path.Combine(Utils.getWCFPath("Uploads"), "InboxUploads", DateTime.Now.ToString("yyyy-MM-dd"));
                         if (!Directory.Exists(filePath))
@@ -3828,9 +3828,9 @@ namespace WCF.Service
 
                 if (hfc != null && hfc.Count > 0)
                 {
-                    foreach (string key in hfc)
+                    for (int i = 0; i < hfc.Count; i++)
                     {
-                        HttpPostedFile file = hfc[key];
+                        HttpPostedFile file = hfc[i];
 
                         string filePath = System.IO.Path.Combine(Utils.getWCFPath("Uploads"), "InboxUploads", DateTime.Now.ToString("yyyy-MM-dd"));
                         if (!Directory.Exists(filePath))

@@ -279,9 +279,9 @@ namespace WCF.Service
 
                 if (UploadedFiles != null && UploadedFiles.Count > 0)
                 {
-                    foreach (string file in UploadedFiles)
+                    for (int i = 0; i < UploadedFiles.Count; i++)
                     {
-                        System.Web.HttpPostedFile hpf = UploadedFiles[file];
+                        System.Web.HttpPostedFile hpf = UploadedFiles[i];
 
                         var FullPath = Path.Combine(Utils.getWCFPath("Uploads", null), "ResourceUploads", System.DateTime.Now.ToString("yyyy-MM-dd"));
 

@@ -44,9 +44,9 @@ namespace WCF.Service
 
                 if (hfc != null && hfc.Count > 0)
                 {
-                    foreach (string key in hfc)
+                    for (int i = 0; i < hfc.Count; i++)
                     {
-                        HttpPostedFile file = hfc[key];
+                        HttpPostedFile file = hfc[i];
                         string serverPath = Path.Combine(Utils.getWCFPath("Uploads"), "InboxUploads", DateTime.Now.ToString("yyyy-MM-dd"));
                         if (!Directory.Exists(serverPath))
                         {

@@ -35,9 +35,9 @@ namespace WCF.Service
 
                 if (uploadFiles != null && uploadFiles.Count > 0)
                 {
-                    foreach (string file in uploadFiles)
+                    for (int i = 0; i < uploadFiles.Count; i++)
                     {
-                        var filePosted = uploadFiles[file];
+                        var filePosted = uploadFiles[i];
 
                         var saveTo = Path.Combine(Utils.getWCFPath("Uploads"), "AssignmentUploads", DateTime.Now.ToString("yyyy-MM-dd"));
                         if (!Directory.Exists(saveTo))

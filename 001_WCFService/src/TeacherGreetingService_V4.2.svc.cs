@@ -321,9 +321,9 @@ namespace WCF.Service
 
                 if (hfc != null && hfc.Count > 0)
                 {
-                    foreach (string fileName in hfc)
+                    for (int i = 0; i < hfc.Count; i++)
                     {
-                        HttpPostedFile hpf = hfc[fileName] as HttpPostedFile;
+                        HttpPostedFile hpf = hfc[i] as HttpPostedFile;
 
                         #region New welnefen
                         string SchoolRoot = Utils.getWCFPath("Uploads", null);

@@ -34,9 +34,9 @@ namespace WCF.Service
 
                 if (files != null && files.Count > 0)
                 {
-                    foreach (string key in files)
+                    for (int i = 0; i < files.Count; i++)
                     {
-                        HttpPostedFile file = files[key];
+                        HttpPostedFile file = files[i];
 
                         string serverPath = Path.Combine(Utils.getWCFPath("Uploads"), "AssignmentUploads", DateTime.Now.ToString("yyyy-MM-dd"));
                         if (!Directory.Exists(serverPath)) { Directory.CreateDirectory(serverPath); }

@@ -39,9 +39,9 @@ namespace WCF.Service
                 var attachments = new Dictionary<string, string>();
                 if (files != null && files.Count > 0)
                 {
-                    foreach (string file in files)
+                    for (int i = 0; i < files.Count; i++)
                     {
-                        var postedFile = files[file];
+                        var postedFile = files[i];
                         if (postedFile == null || string.IsNullOrEmpty(postedFile.FileName))
                         {
                             continue;

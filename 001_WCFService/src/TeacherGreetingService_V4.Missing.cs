@@ -36,9 +36,9 @@ namespace WCF.Service
 
                 string attachments = "";
                 Dictionary<string, string> tempToFinal = new Dictionary<string, string>();
-                foreach (string key in files)
+                for (int i = 0; i < files.Count; i++)
                 {
-                    HttpPostedFile file = files[key];
+                    HttpPostedFile file = files[i];
                     string day = DateTime.Now.ToString("yyyy-MM-dd");
                     string dirPath = Path.Combine(Utils.getWCFPath("Uploads"), "ConversationUploads", day);
                     string tmpPath = Path.Combine(Utils.getWCFPath("tmp"), "ConversationUploads", day);
