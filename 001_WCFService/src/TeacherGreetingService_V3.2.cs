@@ -38,7 +38,7 @@ namespace WCF.Service
 
                     if (UserType.Equals(1)) // Coordinator
                     {
-                        commandText = "SELECT * FROM web_vwResources_Coordinator WHERE ID = @ResourceID OR (SubjectID = @SubjectID AND ClassID = @ClassID AND SectionID = @SectionID AND SchoolID = @SchoolID AND SemesterID = @SemesterID AND Status = 1) AND UserID = @UserID ORDER BY PostDate DESC, ID DESC";
+                        commandText = "SELECT * FROM web_vwResources_Coordinator WHERE (ID = @ResourceID OR (SubjectID = @SubjectID AND ClassID = @ClassID AND SectionID = @SectionID AND SchoolID = @SchoolID AND SemesterID = @SemesterID AND Status = 1)) AND UserID = @UserID ORDER BY PostDate DESC, ID DESC";
                         cmd.Parameters.Add(new SqlParameter("@UserID", Utils.getCurrentUser()));
                     }
                     else // Teacher
@@ -721,7 +721,7 @@ namespace WCF.Service
 
                     if (UserType.Equals(1)) // Coordinator
                     {
-                        commandText = "SELECT * FROM web_vwAssignments_Coordinator WHERE ID = @AssignmentID OR (SubjectID = @SubjectID AND ClassID = @ClassID AND SectionID = @SectionID AND SchoolID = @SchoolID AND SemesterID = @SemesterID AND Status = @Active) AND UserID = @UserID ORDER BY PostDate DESC, ID DESC";
+                        commandText = "SELECT * FROM web_vwAssignments_Coordinator WHERE (ID = @AssignmentID OR (SubjectID = @SubjectID AND ClassID = @ClassID AND SectionID = @SectionID AND SchoolID = @SchoolID AND SemesterID = @SemesterID AND Status = @Active)) AND UserID = @UserID ORDER BY PostDate DESC, ID DESC";
                         cmd.Parameters.Add(new SqlParameter("@UserID", Utils.getCurrentUser()));
                     }
                     else // Teacher

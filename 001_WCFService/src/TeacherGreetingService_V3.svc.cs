@@ -615,11 +615,11 @@ namespace WCF.Service
 					string query = "";
 					if (CurrentGarnevoUserType.Equals(1))
 					{
-						query = @"SELECT * FROM garnevo_vwMeetingsBroadcast_Coordinator WHERE ID = @MeetingID OR (SubjectID = @SubjectID AND ClassID = @ClassID AND SectionID = @SectionID AND SchoolID = @SchoolID AND SemesterID = @SemesterID AND ISNULL(IsDeleted, 0) = 0) AND UserID = @UserID ORDER BY PostDate DESC, ID DESC";
+						query = @"SELECT * FROM garnevo_vwMeetingsBroadcast_Coordinator WHERE (ID = @MeetingID OR (SubjectID = @SubjectID AND ClassID = @ClassID AND SectionID = @SectionID AND SchoolID = @SchoolID AND SemesterID = @SemesterID AND ISNULL(IsDeleted, 0) = 0)) AND UserID = @UserID ORDER BY PostDate DESC, ID DESC";
 					}
 					else
 					{
-						query = @"SELECT * FROM garnevo_vwMeetingsBroadcast WHERE ID = @MeetingID OR (TeacherID = @TeacherID AND SubjectID = @SubjectID AND ClassID = @ClassID AND SectionID = @SectionID AND SchoolID = @SchoolID AND SemesterID = @SemesterID AND ISNULL(IsDeleted, 0) = 0) AND UserID = @UserID ORDER BY PostDate DESC, ID DESC";
+						query = @"SELECT * FROM garnevo_vwMeetingsBroadcast WHERE (ID = @MeetingID OR (TeacherID = @TeacherID AND SubjectID = @SubjectID AND ClassID = @ClassID AND SectionID = @SectionID AND SchoolID = @SchoolID AND SemesterID = @SemesterID AND ISNULL(IsDeleted, 0) = 0)) AND UserID = @UserID ORDER BY PostDate DESC, ID DESC";
 						cmd.Parameters.Add(new SqlParameter("@TeacherID", jsonObj.jsonObj.getInt(Params, "TeacherID", 0)));
 					}
 					cmd.CommandText = query;

@@ -362,7 +362,7 @@ namespace WCF.Service {
 
                     if (currentUserType.Equals(1))
                     {
-                        queryString = "SELECT * FROM web_vwResources_Coordinator WHERE ID = @ResourceID OR (SubjectID = @SubjectID AND ClassID = @ClassID AND SectionID = @SectionID AND SchoolID = @SchoolID AND SemesterID = @SemesterID AND Status = 1) AND UserID = @UserID ORDER BY PostDate DESC, ID DESC";
+                        queryString = "SELECT * FROM web_vwResources_Coordinator WHERE (ID = @ResourceID OR (SubjectID = @SubjectID AND ClassID = @ClassID AND SectionID = @SectionID AND SchoolID = @SchoolID AND SemesterID = @SemesterID AND Status = 1)) AND UserID = @UserID ORDER BY PostDate DESC, ID DESC";
                         cmd.Parameters.Add(new SqlParameter("@UserID", Utils.getCurrentUser()));
                     }
                     else
