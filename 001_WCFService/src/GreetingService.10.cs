@@ -67,9 +67,11 @@ namespace WCF.Service
                     }
                 }
 
+                HashSet<string> storedAttachments = null;
                 using (conn = Utils.getConnection(CONN_MAIN))
                 {
                     conn.Open();
+                    storedAttachments = Utils.getAttachmentPaths(conn, "WeeklyPlanAttachments", "WeeklyPlanID", jsonObj.jsonObj.getInt(parameters, "ID", 0));
                     cmd = new SqlCommand("web_Save_WeeklyPlan", conn);
                     cmd.CommandTimeout = 60;
                     cmd.CommandType = CommandType.StoredProcedure;
@@ -193,7 +195,7 @@ namespace WCF.Service
                             try
                             {
                                 string _path = _attachment.Split(',')[1];
-                                if (!string.IsNullOrEmpty(_path))
+                                if (!string.IsNullOrEmpty(_path) && storedAttachments.Contains(_path))
                                 {
                                     string _fullPath = Utils.getWCFPath(_path);
                                     if (isInsideFolder(_fullPath, Utils.getWCFPath("Uploads")))
@@ -412,9 +414,11 @@ namespace WCF.Service
                     }
                 }
 
+                HashSet<string> storedAttachments = null;
                 using (conn = Utils.getConnection(CONN_MAIN))
                 {
                     conn.Open();
+                    storedAttachments = Utils.getAttachmentPaths(conn, "DailyPlanAttachments", "DailyPlanID", jsonObj.jsonObj.getInt(parameters, "ID", 0));
                     cmd = new SqlCommand("web_Save_DailyPlan", conn);
                     cmd.CommandTimeout = 60;
                     cmd.CommandType = CommandType.StoredProcedure;
@@ -536,7 +540,7 @@ namespace WCF.Service
                             try
                             {
                                 string _path = _attachment.Split(',')[1];
-                                if (!string.IsNullOrEmpty(_path))
+                                if (!string.IsNullOrEmpty(_path) && storedAttachments.Contains(_path))
                                 {
                                     string _fullPath = Utils.getWCFPath(_path);
                                     if (isInsideFolder(_fullPath, Utils.getWCFPath("Uploads")))

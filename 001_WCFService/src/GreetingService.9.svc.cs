@@ -101,9 +101,11 @@ namespace WCF.Service
 
                 intApproved = jsonObj.jsonObj.getInt(parameters, "Approved");
 
+                HashSet<string> storedAttachments = null;
                 using (conn = Utils.getConnection(GreetingService.CONN_MAIN))
                 {
                     conn.Open();
+                    storedAttachments = Utils.getAttachmentPaths(conn, "ResourceAttachments", "ResourceID", jsonObj.jsonObj.getInt(parameters, "ID"));
                     
 
                     cmd = new SqlCommand("web_Save_Resources", conn);
@@ -259,7 +261,7 @@ namespace WCF.Service
                                 {
                                     string filePath = strDeletedAttachment.Split(',')[1];
 
-                                    if (!String.IsNullOrEmpty(filePath))
+                                    if (!String.IsNullOrEmpty(filePath) && storedAttachments.Contains(filePath))
                                     {
                                         string uploadsRoot = Path.GetFullPath(Utils.getWCFPath("Uploads"))
                                             .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;

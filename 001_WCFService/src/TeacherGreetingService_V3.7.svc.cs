@@ -88,9 +88,11 @@ namespace WCF.Service
                 {resDueDate = getString(parameters, "DueDate", "");}
 
                 //##### Save The Action.
+                HashSet<string> storedAttachments = null;
                 using (conn = Utils.getConnection(CONN_MAIN))
                 {
                     conn.Open();
+                    storedAttachments = Utils.getAttachmentPaths(conn, "AssignmentAttachments", "AssignmentID", getInt(parameters, "ID", 0));
                     cmd = new SqlCommand("web_Save_Assignment", conn)
                     {
                         CommandTimeout = 60,
@@ -241,7 +243,7 @@ namespace WCF.Service
                             try
                             {
                                 string attachmentPath = deletedFile.Split(',')[1];
-                                if (!String.IsNullOrEmpty(attachmentPath))
+                                if (!String.IsNullOrEmpty(attachmentPath) && storedAttachments.Contains(attachmentPath))
                                 {
                                     string attachmentFile = Utils.getWCFPath(attachmentPath);
                                     if (IsInsideFolder(attachmentFile, Utils.getWCFPath("Uploads")))

@@ -362,9 +362,11 @@ namespace WCF.Service
                     }
                 }
 
+                HashSet<string> storedAttachments = null;
                 using (conn = Utils.getConnection(CONN_MAIN))
                 {
                     conn.Open();
+                    storedAttachments = Utils.getAttachmentPaths(conn, "DailyHomeworkAttachments", "DailyHomeworkID", jsonObj.jsonObj.getInt(parameters, "ID", 0));
 
                     cmd = new SqlCommand("web_garnevo_Save_DailyHomework", conn);
                     cmd.CommandType = CommandType.StoredProcedure;
@@ -419,7 +421,7 @@ namespace WCF.Service
                                 try
                                 {
                                     string attachmentPath = attachment.Split(',')[1];
-                                    if (!String.IsNullOrEmpty(attachmentPath))
+                                    if (!String.IsNullOrEmpty(attachmentPath) && storedAttachments.Contains(attachmentPath))
                                     {
                                         string attachmentFile = Utils.getWCFPath(attachmentPath, null);
                                         if (IsInsideFolder(attachmentFile, uploadsRoot))

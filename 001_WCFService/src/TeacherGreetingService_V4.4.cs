@@ -93,9 +93,11 @@ namespace WCF.Service
                     approved = 1;
                 }
 
+                HashSet<string> storedAttachments = null;
                 using (conn = Utils.getConnection(CONN_MAIN))
                 {
                     conn.Open();
+                    storedAttachments = Utils.getAttachmentPaths(conn, "ResourceAttachments", "ResourceID", parameters.getInt("ID"));
                     cmd = new SqlCommand("web_Save_Resources", conn);
                     cmd.CommandTimeout = 60;
                     cmd.CommandType = CommandType.StoredProcedure;
@@ -384,7 +386,7 @@ namespace WCF.Service
                             {
                                 string filePath = path.Split(',')[1];
 
-                                if (!string.IsNullOrEmpty(filePath))
+                                if (!string.IsNullOrEmpty(filePath) && storedAttachments.Contains(filePath))
                                 {
                                     string fullPath = Path.GetFullPath(Utils.getWCFPath(filePath));
                                     if (fullPath.StartsWith(resourceUploadsRoot, StringComparison.OrdinalIgnoreCase))

@@ -85,9 +85,11 @@ namespace WCF.Service
                     DueDateVal = jsonObj.jsonObj.getString(parameters, "DueDate", "");
                 }
 
+                HashSet<string> storedAttachments = null;
                 using (conn = Utils.getConnection(CONN_MAIN))
                 {
                     conn.Open();
+                    storedAttachments = Utils.getAttachmentPaths(conn, "AssignmentAttachments", "AssignmentID", jsonObj.jsonObj.getInt(parameters, "ID", 0));
 
                     cmd = new SqlCommand("web_Save_Assignment", conn);
                     cmd.CommandTimeout = 60;
@@ -376,7 +378,7 @@ namespace WCF.Service
                             try
                             {
                                 string path = item.Split(',')[1];
-                                if (!String.IsNullOrEmpty(path))
+                                if (!String.IsNullOrEmpty(path) && storedAttachments.Contains(path))
                                 {
                                     string fullPath = Utils.getWCFPath(path);
                                     if (IsAttachmentInsideFolder(fullPath, uploadsFolder))

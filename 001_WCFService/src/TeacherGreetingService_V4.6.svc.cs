@@ -81,9 +81,11 @@ namespace WCF.Service
 
 
                 WCF.Service.TeacherGreetingService_V4.ReturnedSaveData result = new WCF.Service.TeacherGreetingService_V4.ReturnedSaveData();
+                HashSet<string> storedAttachments = null;
                 using (conn = Utils.getConnection(CONN_MAIN))
                 {
                     conn.Open();
+                    storedAttachments = Utils.getAttachmentPaths(conn, "WeeklyPlanAttachments", "WeeklyPlanID", jsonObject.getInt(parameters, "ID", 0));
                     cmd = new SqlCommand("web_Save_WeeklyPlan", conn);
                     cmd.CommandTimeout = 60;
                     cmd.CommandType = CommandType.StoredProcedure;
@@ -353,7 +355,7 @@ namespace WCF.Service
                             try
                             {
                                 var attachmentValue = attach.Split(',')[1];
-                                if (!string.IsNullOrEmpty(attachmentValue))
+                                if (!string.IsNullOrEmpty(attachmentValue) && storedAttachments.Contains(attachmentValue))
                                 {
                                     string attachmentPath = Utils.getWCFPath(attachmentValue);
                                     if (isInWeeklyPlanUploads(attachmentPath))
