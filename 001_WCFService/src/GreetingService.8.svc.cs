@@ -396,10 +396,10 @@ namespace WCF.Service
                                                             if (role == 2)
                                                             {
                                                                 SubjectGroupName = jsonObj.jsonObj.getString(readerNotifications, "SubjectGroupName", "Homework");
-                                                                string jsonString = "{\"Aname\": \"" + SubjectGroupName + " assignment uploaded\""
-                                                                + ", \"Ename\": \"" + SubjectGroupName + " assignment uploaded\"" +
-                                                                ", \"Amessage\": \"" + jsonObj.jsonObj.getString(readerNotifications, "Title", "Homework") + "\"" +
-                                                                ", \"Emessage\": \"" + jsonObj.jsonObj.getString(readerNotifications, "Title", "Homework") + "\"" +
+                                                                string jsonString = "{\"Aname\": \"" + HttpUtility.JavaScriptStringEncode(SubjectGroupName) + " assignment uploaded\""
+                                                                + ", \"Ename\": \"" + HttpUtility.JavaScriptStringEncode(SubjectGroupName) + " assignment uploaded\"" +
+                                                                ", \"Amessage\": \"" + HttpUtility.JavaScriptStringEncode(jsonObj.jsonObj.getString(readerNotifications, "Title", "Homework")) + "\"" +
+                                                                ", \"Emessage\": \"" + HttpUtility.JavaScriptStringEncode(jsonObj.jsonObj.getString(readerNotifications, "Title", "Homework")) + "\"" +
                                                                 ", \"InboxBadge\": " + jsonObj.jsonObj.getInt(readerNotifications, "InboxBadge", 0) + "}";
                                                                 json = (Newtonsoft.Json.Linq.JContainer)Newtonsoft.Json.JsonConvert.DeserializeObject(jsonString);
                                                                 messageData = new AndroidMessageData
@@ -498,7 +498,7 @@ namespace WCF.Service
                                                 using (MemoryStream ms = new MemoryStream())
                                                 {
                                                     jsonSerializer.WriteObject(ms, new ModelCommandB(CommandB));
-                                                    jsonCommandB = Encoding.Default.GetString(ms.ToArray());
+                                                    jsonCommandB = Encoding.UTF8.GetString(ms.ToArray());
                                                 }
 
                                                 NotificationData["action"] = "AssignmentNotification";
@@ -578,7 +578,7 @@ namespace WCF.Service
                                                 using (MemoryStream ms = new MemoryStream())
                                                 {
                                                     serializer1.WriteObject(ms, new ModelNotification(notification));
-                                                    json2 = Encoding.Default.GetString(ms.ToArray());
+                                                    json2 = Encoding.UTF8.GetString(ms.ToArray());
                                                 }
                                                 NotificationData["MobileDaily"] = MobileDaily;
                                                 NotificationData["NotificationJson"] = json2;
@@ -606,10 +606,10 @@ namespace WCF.Service
 
                                                     if (json == null)
                                                     {
-                                                        string jsonString = "{\"Aname\": \"" + SubjectGroupName + " assignment graded\""
-                                                            + ", \"Ename\": \"" + SubjectGroupName + " assignment graded\"" +
-                                                            ", \"Amessage\": \"" + title + "\"" +
-                                                            ", \"Emessage\": \"" + title + "\"" +
+                                                        string jsonString = "{\"Aname\": \"" + HttpUtility.JavaScriptStringEncode(SubjectGroupName) + " assignment graded\""
+                                                            + ", \"Ename\": \"" + HttpUtility.JavaScriptStringEncode(SubjectGroupName) + " assignment graded\"" +
+                                                            ", \"Amessage\": \"" + HttpUtility.JavaScriptStringEncode(title) + "\"" +
+                                                            ", \"Emessage\": \"" + HttpUtility.JavaScriptStringEncode(title) + "\"" +
                                                             ", \"InboxBadge\": " + InboxBadge +
                                                             ", \"BadgeB\": " + BadgeB + "}";
                                                         json = (Newtonsoft.Json.Linq.JContainer)Newtonsoft.Json.JsonConvert.DeserializeObject(jsonString);
@@ -806,7 +806,7 @@ namespace WCF.Service
                                                 using (MemoryStream ms = new MemoryStream())
                                                 {
                                                     serializer1.WriteObject(ms, new ModelNotification(notification));
-                                                    jsonTeacher = Encoding.Default.GetString(ms.ToArray());
+                                                    jsonTeacher = Encoding.UTF8.GetString(ms.ToArray());
                                                 }
                                                 NotificationData["MobileDaily"] = MobileDaily;
                                                 NotificationData["NotificationJson"] = jsonTeacher;
@@ -834,10 +834,10 @@ namespace WCF.Service
 
                                                     if (json == null)
                                                     {
-                                                        string jsonString = "{\"Aname\": \"" + SubjectGroupName + " assignment graded\""
-                                                            + ", \"Ename\": \"" + SubjectGroupName + " assignment graded\"" +
-                                                            ", \"Amessage\": \"" + title + "\"" +
-                                                            ", \"Emessage\": \"" + title + "\"" +
+                                                        string jsonString = "{\"Aname\": \"" + HttpUtility.JavaScriptStringEncode(SubjectGroupName) + " assignment graded\""
+                                                            + ", \"Ename\": \"" + HttpUtility.JavaScriptStringEncode(SubjectGroupName) + " assignment graded\"" +
+                                                            ", \"Amessage\": \"" + HttpUtility.JavaScriptStringEncode(title) + "\"" +
+                                                            ", \"Emessage\": \"" + HttpUtility.JavaScriptStringEncode(title) + "\"" +
                                                             ", \"InboxBadge\": " + InboxBadge +
                                                             ", \"BadgeB\": " + BadgeB + "}";
                                                         json = (Newtonsoft.Json.Linq.JContainer)Newtonsoft.Json.JsonConvert.DeserializeObject(jsonString);
@@ -862,10 +862,10 @@ namespace WCF.Service
                                                     string isAbsence = "false";
 
 
-                                                    string jsonString = "{\"Aname\": \"" + SubjectGroupName + " assignment " + (gradeApproved == 1 ? "graded" : "corrected") + "\""
-                                                           + ", \"Ename\": \"" + SubjectGroupName + " assignment " + (gradeApproved == 1 ? "graded" : "corrected") + "\"" +
-                                                           ", \"Amessage\": \"" + title + "\"" +
-                                                           ", \"Emessage\": \"" + title + "\""
+                                                    string jsonString = "{\"Aname\": \"" + HttpUtility.JavaScriptStringEncode(SubjectGroupName) + " assignment " + (gradeApproved == 1 ? "graded" : "corrected") + "\""
+                                                           + ", \"Ename\": \"" + HttpUtility.JavaScriptStringEncode(SubjectGroupName) + " assignment " + (gradeApproved == 1 ? "graded" : "corrected") + "\"" +
+                                                           ", \"Amessage\": \"" + HttpUtility.JavaScriptStringEncode(title) + "\"" +
+                                                           ", \"Emessage\": \"" + HttpUtility.JavaScriptStringEncode(title) + "\""
                                                             + ", \"Teacherid\": " + 0
                                                             + ", \"StudentID\": " + jsonObj.jsonObj.getInt(Args, "StudentID", 0)
                                                            + ", \"POSTING\": " + (gradeApproved == 1 ? 0 : 1)
