@@ -29,6 +29,10 @@ namespace WCF.Tests
 
             var web = new PushDevice { Platform = PushDevice.GetPlatform("web") };
             Assert.Equal("Token cannot be empty", push.SendPushNotificationToDevice(new PushNotification { Silent = true }, web));
+
+            // Without a device, both kinds go to the topic.
+            Assert.StartsWith("projects/default/messages/", push.SendPushNotificationToDevice(notification, null));
+            Assert.StartsWith("projects/default/messages/", push.SendPushNotificationToDevice(new PushNotification { Silent = true }, null));
         }
 
         [Fact]

@@ -202,7 +202,7 @@ namespace WCF
                     Data = info
                 };
 
-                if(pushDevice.Platform.Equals(PLATFORMS.WEB))
+                if(pushDevice != null && pushDevice.Platform.Equals(PLATFORMS.WEB))
                 {
                     info["title_text"] = Utils.LimitString(pushNotification.Title, 75);
                     info["body_text"] = Utils.LimitString(pushNotification.Message, 150);
@@ -233,7 +233,7 @@ namespace WCF
                     var messageId = messagingList[appName].SendAsync(message).GetAwaiter().GetResult();
 
                     //to send additional silent notification for Android 
-                    if(pushDevice.Platform == PLATFORMS.ANDROID)
+                    if(pushDevice != null && pushDevice.Platform == PLATFORMS.ANDROID)
                     {
                         PushNotification silentNotification = new PushNotification();
                         silentNotification.Badge = pushNotification.Badge;
@@ -245,7 +245,7 @@ namespace WCF
                 }
                 catch (Exception ex)
                 {
-                    Utils.writeToNotificationLog("Sending notification result[error] Platform (" + pushDevice.Platform + "), Token (" + pushDevice.Token + "): " + Environment.NewLine + ex.Message + Environment.NewLine);
+                    Utils.writeToNotificationLog("Sending notification result[error] Platform (" + pushDevice?.Platform + "), Token (" + pushDevice?.Token + "): " + Environment.NewLine + ex.Message + Environment.NewLine);
                     return ex.Message;
                 }
             }
@@ -253,13 +253,13 @@ namespace WCF
 
         public string SendSilentPushNotificationToDevice(PushNotification pushNotification, PushDevice pushDevice, string appName = "default")
         {
-            if (pushDevice.Platform == PLATFORMS.ANDROID && pushDevice.Token.StartsWith("APA"))
+            if (pushDevice != null && pushDevice.Platform == PLATFORMS.ANDROID && pushDevice.Token.StartsWith("APA"))
             {
                 //Legacy notification
                 //don't use silent notification for android device with legacy notification
                 return SendPushNotificationToDevice_LEGACY(pushNotification, pushDevice, appName);
             }
-            if (string.IsNullOrEmpty(pushDevice.Token))
+            if (pushDevice != null && string.IsNullOrEmpty(pushDevice.Token))
             {
                 return "Token cannot be empty";
             }
@@ -285,7 +285,7 @@ namespace WCF
                     }
                 };
 
-                if (pushDevice.Platform.Equals(PLATFORMS.WEB))
+                if (pushDevice != null && pushDevice.Platform.Equals(PLATFORMS.WEB))
                 {
                     message = new Message()
                     {
