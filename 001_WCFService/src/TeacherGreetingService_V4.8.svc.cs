@@ -797,7 +797,7 @@ namespace WCF.Service
 
                         Dictionary<String, Object> systemParameters = SystemParameters.GetInstance().GetSystemParameters();
 
-                        if (jsonObj.jsonObj.getBool(systemParameters, "EnableWeeklyPlanNotifications", false))
+                        if (Approved == 1 && jsonObj.jsonObj.getBool(systemParameters, "EnableWeeklyPlanNotifications", false))
                         {
                             try
                             {
