@@ -123,7 +123,7 @@ namespace WCF.Service
                     {
                         response.Result = true;
                         var systemParameters = SystemParameters.GetInstance().GetSystemParameters();
-                        if (jsonObj.jsonObj.getBool(systemParameters, "EnableWeeklyPlanNotifications"))
+                        if (jsonObj.jsonObj.getInt(args, "Approved") == 1 && jsonObj.jsonObj.getBool(systemParameters, "EnableWeeklyPlanNotifications"))
                         {
                             try
                             {
@@ -220,7 +220,7 @@ namespace WCF.Service
                     {
                         response.Result = true;
                         var systemParameters = SystemParameters.GetInstance().GetSystemParameters();
-                        if (jsonObj.jsonObj.getBool(systemParameters, "EnableDailyPlanNotifications"))
+                        if (jsonObj.jsonObj.getInt(args, "Approved") == 1 && jsonObj.jsonObj.getBool(systemParameters, "EnableDailyPlanNotifications"))
                         {
                             try
                             {
@@ -321,7 +321,7 @@ namespace WCF.Service
                     {
                         response.Result = true;
                         var systemParameters = SystemParameters.GetInstance().GetSystemParameters();
-                        if (jsonObj.jsonObj.getBool(systemParameters, "EnableAssignmentNotifications"))
+                        if (jsonObj.jsonObj.getInt(args, "Approved") == 1 && jsonObj.jsonObj.getBool(systemParameters, "EnableAssignmentNotifications"))
                         {
                             try
                             {
@@ -429,7 +429,7 @@ namespace WCF.Service
                         response.Result = true;
 
                         var systemParameters = SystemParameters.GetInstance().GetSystemParameters();
-                        if (jsonObj.jsonObj.getBool(systemParameters, "EnableResourceNotifications"))
+                        if (jsonObj.jsonObj.getInt(args, "Approved") == 1 && jsonObj.jsonObj.getBool(systemParameters, "EnableResourceNotifications"))
                         {
                             try
                             {
@@ -537,6 +537,7 @@ namespace WCF.Service
                     else
                     {
                         response.Result = true;
+                        if (jsonObj.jsonObj.getInt(args, "Approved") == 1)
                         try
                         {
                             new System.Threading.Thread(new System.Threading.ThreadStart(() =>

@@ -475,7 +475,7 @@ namespace WCF.Service
 
                         Dictionary<string, dynamic> systemParameters = SystemParameters.GetInstance().GetSystemParameters();
 
-                        if (systemParameters.getBool("EnableAssignmentNotifications", false))
+                        if (args.getInt("Approved", 0) == 1 && systemParameters.getBool("EnableAssignmentNotifications", false))
                         {
                             try
                             {

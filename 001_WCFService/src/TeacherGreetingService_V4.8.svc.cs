@@ -507,7 +507,7 @@ namespace WCF.Service
 
                         Dictionary<String, Object> systemParameters = SystemParameters.GetInstance().GetSystemParameters(); 
 
-                        if (jsonObj.jsonObj.getBool(systemParameters, "EnableResourceNotifications", false))
+                        if (jsonObj.jsonObj.getInt(myargs, "Approved", 0) == 1 && jsonObj.jsonObj.getBool(systemParameters, "EnableResourceNotifications", false))
                         {
                             try
                             {

@@ -45,6 +45,7 @@ namespace WCF.Service
                     {
                         resp.Result = true;
 
+                        if (jsonObj.jsonObj.getInt(d, "Approved", 0) == 1)
                         try
                         {
 
