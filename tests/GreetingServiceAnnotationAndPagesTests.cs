@@ -8,7 +8,7 @@ namespace WCF.Tests
 {
     /// <summary>GreetingService's annotation, pages and profile-photo routes over the web host.</summary>
     [Collection("web host")]
-    public class GreetingServiceTests2
+    public class GreetingServiceAnnotationAndPagesTests
     {
         const string Svc = "GreetingService.svc/";
 

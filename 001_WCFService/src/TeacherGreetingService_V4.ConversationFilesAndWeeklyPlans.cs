@@ -10,7 +10,7 @@ namespace WCF.Service
 {
     /// <summary>
     /// The members of ITeacherGreetingService_V4 that no other part holds, and the assignment
-    /// notifications that TeacherGreetingService_V3.svc.cs calls.
+    /// notifications that TeacherGreetingService_V4.AssignmentSubmissions.svc.cs calls.
     /// </summary>
     public partial class TeacherGreetingService_V4 : ITeacherGreetingService_V4
     {
