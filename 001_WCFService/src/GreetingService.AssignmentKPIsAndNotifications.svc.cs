@@ -507,7 +507,7 @@ namespace WCF.Service
                                                 NotificationData["type"] = "Notification";
                                                 NotificationData["hData"] = hDataNotification;
 
-                                                NotificationData["AppMessageType"] = (Boolean)(gradeApproved == 1) ? 1 : 0;
+                                                NotificationData["AppMessageType"] = (gradeApproved == 1) ? 1 : 0;
                                                 NotificationData["AppMessageTypeDesc"] = "";
                                                 NotificationData["Aname"] = "";
                                                 NotificationData["Ename"] = "";
@@ -541,23 +541,23 @@ namespace WCF.Service
                                                 NotificationData["ApproveDate"] = "";
 
                                                 Mail["from"] = "";
-                                                Mail["to"] = (Boolean)(gradeApproved == 1) ? "" : "";
+                                                Mail["to"] = (gradeApproved == 1) ? "" : "";
                                                 Mail["cc"] = "";
                                                 Mail["bcc"] = "";
                                                 Mail["subject"] = "";
                                                 Mail["body"] = "";
-                                                Mail["template"] = (Boolean)(gradeApproved == 1) ? "reportCardNotifyAboutNewGrade" : "reportCardNotifyAboutNewGrade";
-                                                Mail["html"] = (Boolean)(gradeApproved == 1) ? false : false;
+                                                Mail["template"] = (gradeApproved == 1) ? "reportCardNotifyAboutNewGrade" : "reportCardNotifyAboutNewGrade";
+                                                Mail["html"] = (gradeApproved == 1) ? false : false;
                                                 Mail["year"] = DateTime.Now.Year.ToString();
 
                                                 MobileDaily["text"] = "";
-                                                MobileDaily["messageType"] = (Boolean)(gradeApproved == 1) ? "modify" : "new";
+                                                MobileDaily["messageType"] = (gradeApproved == 1) ? "modify" : "new";
                                                 MobileDaily["senderPicture"] = "";
                                                 MobileDaily["hCode"] = 0;
                                                 MobileDaily["subject"] = "";
                                                 MobileDaily["noSound"] = false;
                                                 MobileDaily["senderName"] = "<:@AppName?code=mt>";
-                                                MobileDaily["type"] = (Boolean)(gradeApproved == 1) ? "modifyGradeAssignment" : "newGradeAssignment";
+                                                MobileDaily["type"] = (gradeApproved == 1) ? "modifyGradeAssignment" : "newGradeAssignment";
                                                 MobileDaily["isAnnouncement"] = false;
                                                 MobileDaily["author"] = new Object();
 
@@ -735,7 +735,7 @@ namespace WCF.Service
                                                 NotificationData["type"] = "Notification";
                                                 NotificationData["hData"] = hDataNotification;
 
-                                                NotificationData["AppMessageType"] = (Boolean)(gradeApproved == 1) ? 1 : 0;
+                                                NotificationData["AppMessageType"] = (gradeApproved == 1) ? 1 : 0;
                                                 NotificationData["AppMessageTypeDesc"] = "";
                                                 NotificationData["Aname"] = "";
                                                 NotificationData["Ename"] = "";
@@ -769,23 +769,23 @@ namespace WCF.Service
                                                 NotificationData["ApproveDate"] = "";
 
                                                 Mail["from"] = "";
-                                                Mail["to"] = (Boolean)(gradeApproved == 1) ? "" : "";
+                                                Mail["to"] = (gradeApproved == 1) ? "" : "";
                                                 Mail["cc"] = "";
                                                 Mail["bcc"] = "";
                                                 Mail["subject"] = "";
                                                 Mail["body"] = "";
-                                                Mail["template"] = (Boolean)(gradeApproved == 1) ? "reportCardNotifyAboutNewGrade" : "reportCardNotifyAboutNewGrade";
-                                                Mail["html"] = (Boolean)(gradeApproved == 1) ? false : false;
+                                                Mail["template"] = (gradeApproved == 1) ? "reportCardNotifyAboutNewGrade" : "reportCardNotifyAboutNewGrade";
+                                                Mail["html"] = (gradeApproved == 1) ? false : false;
                                                 Mail["year"] = DateTime.Now.Year.ToString();
 
                                                 MobileDaily["text"] = "";
-                                                MobileDaily["messageType"] = (Boolean)(gradeApproved == 1) ? "modify" : "new";
+                                                MobileDaily["messageType"] = (gradeApproved == 1) ? "modify" : "new";
                                                 MobileDaily["senderPicture"] = "";
                                                 MobileDaily["hCode"] = 0;
-                                                MobileDaily["subject"] = (Boolean)(gradeApproved == 1) ? "تعديل علامة في واجب" : "تم وضع علامة في واجب";
+                                                MobileDaily["subject"] = (gradeApproved == 1) ? "تعديل علامة في واجب" : "تم وضع علامة في واجب";
                                                 MobileDaily["noSound"] = false;
                                                 MobileDaily["senderName"] = "<:@AppName?code=mt>";
-                                                MobileDaily["type"] = (Boolean)(gradeApproved == 1) ? "modifyGradeAssignment" : "newGradeAssignment";
+                                                MobileDaily["type"] = (gradeApproved == 1) ? "modifyGradeAssignment" : "newGradeAssignment";
                                                 MobileDaily["isAnnouncement"] = false;
                                                 MobileDaily["author"] = new Object();
 

@@ -562,7 +562,7 @@ namespace WCF.Service
 
             List<object> records = new List<object>();
 
-            Dictionary<string, object> fld_rsvvtn = null;
+            Dictionary<string, object> reservation = null;
             Response res = new Response();
             if (!authentication.AuthenticateUser(""))
             {
@@ -599,16 +599,16 @@ namespace WCF.Service
                     dr = cmd.ExecuteReader();
                     while (dr.Read())
                     {
-                        fld_rsvvtn = new Dictionary<string, object>();
+                        reservation = new Dictionary<string, object>();
 
-                        fld_rsvvtn["HallName"] = jsonObj.jsonObj.getString(dr, "HallName", "");
+                        reservation["HallName"] = jsonObj.jsonObj.getString(dr, "HallName", "");
                         // Name, Data and HallNames all repeat HallName, and DepID repeats HallID.
                         // Each key is a separate field in the reply, so removing one changes what
                         // clients receive.
-                        fld_rsvvtn["Name"] = jsonObj.jsonObj.getString(dr, "HallName", "");
-                        fld_rsvvtn["TeacherName"] = jsonObj.jsonObj.getString(dr, "TeacherName", "");
-                        fld_rsvvtn["Data"] = jsonObj.jsonObj.getString(dr, "HallName", "");
-                        fld_rsvvtn["Color"] = jsonObj.jsonObj.getString(dr, "Color", "");
+                        reservation["Name"] = jsonObj.jsonObj.getString(dr, "HallName", "");
+                        reservation["TeacherName"] = jsonObj.jsonObj.getString(dr, "TeacherName", "");
+                        reservation["Data"] = jsonObj.jsonObj.getString(dr, "HallName", "");
+                        reservation["Color"] = jsonObj.jsonObj.getString(dr, "Color", "");
 
                         // The day comes from the request's FromDate, not from the row, so a
                         // booking that spans many days is placed on the requested day only. The
@@ -628,22 +628,22 @@ namespace WCF.Service
                         // The value is wrapped as "/Date(n)/", the JSON date form that Microsoft's
                         // JSON serializers and many client widgets read. Utils.toJSDate2 supplies
                         // n.
-                        fld_rsvvtn["StartDate"] = "/Date(" + Utils.toJSDate2(startDate) + ")/";
-                        fld_rsvvtn["EndDate"] = "/Date(" + Utils.toJSDate2(endDate) + ")/";
+                        reservation["StartDate"] = "/Date(" + Utils.toJSDate2(startDate) + ")/";
+                        reservation["EndDate"] = "/Date(" + Utils.toJSDate2(endDate) + ")/";
                         // This holds the raw string followed by the parsed value, so a client can
                         // compare what was sent with what was read. A MinValue here shows that the
                         // parse failed.
-                        fld_rsvvtn["_StartDate"] = _startDateString + " - " + startDate.ToString("dd/MM/yyyy hh:mm:ss tt");
-                        fld_rsvvtn["_EndDate"] = _endDateString + " - " + endDate.ToString("dd/MM/yyyy hh:mm:ss tt");
-                        fld_rsvvtn["DepID"] = jsonObj.jsonObj.getInt(dr, "HallID", 0);
-                        fld_rsvvtn["HallID"] = jsonObj.jsonObj.getInt(dr, "HallID", 0);
-                        fld_rsvvtn["ReservationID"] = jsonObj.jsonObj.getInt(dr, "ID", 0);
-                        fld_rsvvtn["HallNames"] = jsonObj.jsonObj.getString(dr, "HallName", "");
-                        fld_rsvvtn["TeacherName"] = jsonObj.jsonObj.getString(dr, "TeacherName", "");
-                        fld_rsvvtn["StartDates"] = jsonObj.jsonObj.getString(dr, "StartDate", "");
-                        fld_rsvvtn["EndDates"] = jsonObj.jsonObj.getString(dr, "EndDate", "");
-                        fld_rsvvtn["TextColors"] = "#ffffff";
-                        records.Add(fld_rsvvtn);
+                        reservation["_StartDate"] = _startDateString + " - " + startDate.ToString("dd/MM/yyyy hh:mm:ss tt");
+                        reservation["_EndDate"] = _endDateString + " - " + endDate.ToString("dd/MM/yyyy hh:mm:ss tt");
+                        reservation["DepID"] = jsonObj.jsonObj.getInt(dr, "HallID", 0);
+                        reservation["HallID"] = jsonObj.jsonObj.getInt(dr, "HallID", 0);
+                        reservation["ReservationID"] = jsonObj.jsonObj.getInt(dr, "ID", 0);
+                        reservation["HallNames"] = jsonObj.jsonObj.getString(dr, "HallName", "");
+                        reservation["TeacherName"] = jsonObj.jsonObj.getString(dr, "TeacherName", "");
+                        reservation["StartDates"] = jsonObj.jsonObj.getString(dr, "StartDate", "");
+                        reservation["EndDates"] = jsonObj.jsonObj.getString(dr, "EndDate", "");
+                        reservation["TextColors"] = "#ffffff";
+                        records.Add(reservation);
                     }
                     dr.Close();
                     conn.Close();

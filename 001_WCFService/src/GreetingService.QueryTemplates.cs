@@ -664,7 +664,7 @@ namespace WCF.Service
                             {
                                 Dictionary<string, object> column = (Dictionary<string, object>)returnFields[iter];
 
-                                if (!(bool)jsonObj.jsonObj.getBool(column, "excluded"))
+                                if (!jsonObj.jsonObj.getBool(column, "excluded"))
                                 {
                                     if (column.ContainsKey("fieldAlias") && column["fieldAlias"].ToString() != "")
                                     {
@@ -728,7 +728,7 @@ namespace WCF.Service
                             }
                         }
 
-                        Record["_children"] = (int)jsonObj.jsonObj.getInt(Reader, "_children");
+                        Record["_children"] = jsonObj.jsonObj.getInt(Reader, "_children");
                         Result.Add(Record);
                     }
 

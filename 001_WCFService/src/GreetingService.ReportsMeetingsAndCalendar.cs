@@ -342,7 +342,7 @@ namespace WCF.Service
             NameValueCollection myForm = HttpContext.Current.Request.Form;
             string se = jsonObj.jsonObj.getString(myForm, "event", "");
             List<Dictionary<string, object>> result = Utils.parseObjectList<Dictionary <string, object>>(se);
-            var data = ((Dictionary<string, object>)result[0])["data"] as Dictionary<string, object>;
+            var data = result[0]["data"] as Dictionary<string, object>;
 
             if (jsonObj.jsonObj.getString(data, "type", "").Equals("event"))
             {

@@ -126,7 +126,7 @@ namespace WCF.Service
                     }
                     finally
                     {
-                        if (myTrans != null) ((IDisposable)myTrans).Dispose();
+                        if (myTrans != null) myTrans.Dispose();
                     }
 
                     conn.Close();

@@ -1,6 +1,3 @@
-#pragma warning disable CS0105
-#pragma warning restore CS0105
-
 using Newtonsoft.Json;
 using RestSharp;
 using System;
@@ -26,7 +23,7 @@ namespace WCF.Service
         public static String CONN_MAIN = Environment.MachineName;
         VBSecurity.VBEncryption encryption = new VBSecurity.VBEncryption();
         private Authentication authentication = null;
-        private static short encrKey = (short)105;
+        private static short encrKey = 105;
 
         public TeacherGreetingService_V1()
         {

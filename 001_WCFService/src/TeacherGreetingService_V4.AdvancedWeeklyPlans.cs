@@ -150,8 +150,8 @@ namespace WCF.Service
                 if (newID < 1)
                 {
                     response.Error = true;
-                    response.ErrorNumber = (int)newID;
-                    response.Result = (int)newID;
+                    response.ErrorNumber = newID;
+                    response.Result = newID;
                 }
                 else
                 {
@@ -421,7 +421,7 @@ namespace WCF.Service
                     if (newID < 0)
                     {
                         response.Error = true;
-                        response.ErrorNumber = (int)newID;
+                        response.ErrorNumber = newID;
                         response.Result = "Could not change subject approval";
                     }
                     else

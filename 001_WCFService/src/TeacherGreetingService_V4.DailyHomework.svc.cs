@@ -323,7 +323,7 @@ namespace WCF.Service
                 {
                     for (int i = 0; i < hfc.Count; i++)
                     {
-                        HttpPostedFile hpf = hfc[i] as HttpPostedFile;
+                        HttpPostedFile hpf = hfc[i];
 
                         #region New welnefen
                         string SchoolRoot = Utils.getWCFPath("Uploads", null);

@@ -448,7 +448,7 @@ namespace WCF.Service
                 {
                     GarnevoUserType = jsonObj.jsonObj.getInt(result, "GarnevoUserType", 0);
                 }
-                result["SchoolRights"] = (object)_getSchoolRights(jsonObj.jsonObj.getString(input, "UserID", ""), GarnevoUserType);
+                result["SchoolRights"] = _getSchoolRights(jsonObj.jsonObj.getString(input, "UserID", ""), GarnevoUserType);
                 response.Result = result;
             }
             catch (ApplicationException ex)
