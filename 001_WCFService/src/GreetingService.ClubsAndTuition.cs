@@ -236,7 +236,7 @@ namespace WCF.Service
                         device.Platform = PushDevice.GetPlatform(jsonObj.jsonObj.getString(readerNotifications, "Platform", ""));
                         device.Token = jsonObj.jsonObj.getString(readerNotifications, "Token", "");
 
-                        if (device.Platform != 0)
+                        if (device.Platform != PLATFORMS.UNKNOWN)
                         {
                             notification.Title = Title + c++;
 

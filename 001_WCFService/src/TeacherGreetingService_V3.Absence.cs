@@ -452,7 +452,7 @@ namespace WCF.Service
                     String SQL = "";
 
                     string strRights = "Teacher_Rights";
-                    if(garnevoUserType == 1) { strRights = "Attendance_Rights"; }
+                    if(garnevoUserType == (int)GARNEVO_USER_TYPE.ADMIN) { strRights = "Attendance_Rights"; }
 
                     SQL = $@"SELECT DISTINCT TOP (100) PERCENT s.ID AS StudentID, s.Name AS StudentAName, s.EFullName StudentEName, s.ClassID, s.SectionID, s.SchoolID, 
                             s.WhichYear, s.RegYear, s.IsNotActive, s.IkafDate, s.IkafFirst, 

@@ -268,7 +268,7 @@ namespace WCF.Service
                     var rights = "Teacher_Rights";
                     var userId = Utils.getCurrentUser();
                     var garnevoUserType = Utils.getCurrentGarnevoUserType();
-                    if (garnevoUserType == 1)
+                    if (garnevoUserType == (int)GARNEVO_USER_TYPE.ADMIN)
                     {
                         rights = "Coordinator_Rights";
                     }
@@ -456,7 +456,7 @@ namespace WCF.Service
                     var rights = "Teacher_Rights";
                     var userId = Utils.getCurrentUser();
                     var garnevoUserType = Utils.getCurrentGarnevoUserType();
-                    if (garnevoUserType == 1)
+                    if (garnevoUserType == (int)GARNEVO_USER_TYPE.ADMIN)
                     {
                         rights = "Coordinator_Rights";
                     }
