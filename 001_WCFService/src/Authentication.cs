@@ -37,8 +37,7 @@ namespace WCF.Service
         public string GenerateToken() 
         {
             String sessionId = HttpContext.Current.Session.SessionID;
-            String newToken = sessionId;
-            return newToken;
+            return sessionId;
         }
 
         public String GetToken()

@@ -499,9 +499,7 @@ namespace WCF.Service
                 Utils.disposeSQL(conn: conn, cmd: cmd, read: readConfig);
             }
 
-            Stream obj = Utils.json(response);
-
-            return obj;
+            return Utils.json(response);
         }
 
 

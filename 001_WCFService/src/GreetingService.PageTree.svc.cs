@@ -120,8 +120,7 @@ namespace WCF.Service
                 Utils.handleException(ex, "1-pg-002001", r);
             }
 
-            Stream s = Utils.json(r);
-            return s;
+            return Utils.json(r);
         }
 
         /// <summary>
@@ -308,8 +307,7 @@ namespace WCF.Service
                 Utils.handleException(ex, "1-pg-002001", r);
             }
 
-            Stream s = Utils.json(r);
-            return s;
+            return Utils.json(r);
         }
         #endregion
 
@@ -437,8 +435,7 @@ namespace WCF.Service
                 Utils.handleException(ex, "1-pg-002001", r);
             }
 
-            Stream s = Utils.json(r);
-            return s;
+            return Utils.json(r);
         }
         #endregion
         #endregion pages

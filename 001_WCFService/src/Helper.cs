@@ -15,14 +15,12 @@ namespace WCF.Service
         public static string AsJsonList<T>(List<T> tt)
         {
             JavaScriptSerializer serializer = new JavaScriptSerializer();
-            var data = serializer.Serialize(tt);
-            return data;
+            return serializer.Serialize(tt);
         }
         public static string AsJson<T>(T t)
         {
             JavaScriptSerializer serializer = new JavaScriptSerializer();
-            var data = serializer.Serialize(t);
-            return data;
+            return serializer.Serialize(t);
         }
         /// <summary>
         /// Input must be a JSON array; a JSON null yields a null list rather than an empty one.
@@ -30,8 +28,7 @@ namespace WCF.Service
         public static List<T> AsObjectList<T>(string tt)
         {
             JavaScriptSerializer serializer = new JavaScriptSerializer();
-            List<T> data = serializer.Deserialize<List<T>>(tt);
-            return data;
+            return serializer.Deserialize<List<T>>(tt);
         }
         /// <summary>
         /// Malformed JSON or text that does not match T makes Deserialize throw; callers get no
@@ -40,8 +37,7 @@ namespace WCF.Service
         public static T AsObject<T>(string t)
         {
             JavaScriptSerializer serializer = new JavaScriptSerializer();
-            T data = serializer.Deserialize<T>(t);
-            return data;
+            return serializer.Deserialize<T>(t);
         }
 
     }

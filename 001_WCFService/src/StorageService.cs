@@ -37,8 +37,7 @@ namespace WCF.Service {
                 ServiceURL = endpoint,
             };
 
-            AmazonS3Client client = new AmazonS3Client(creds, config);
-            return client;
+            return new AmazonS3Client(creds, config);
         }
 
         /// <summary>

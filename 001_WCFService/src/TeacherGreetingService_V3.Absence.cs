@@ -52,8 +52,7 @@ namespace WCF.Service
             {
                 Utils.disposeSQL(conn, cmd, dr);
             }
-            Stream stream = Utils.json(response);
-            return stream;
+            return Utils.json(response);
         }
 
         public System.IO.Stream absence_garnevoGetSchedule(string args)
@@ -133,8 +132,7 @@ namespace WCF.Service
             {
                 Utils.disposeSQL(conn, cmd, dr);
             }
-            Stream stream = Utils.json(response);
-            return stream;
+            return Utils.json(response);
         }
 
         public System.IO.Stream absence_garnevoGetScheduleStudents(string args)
@@ -218,8 +216,7 @@ namespace WCF.Service
             {
                 Utils.disposeSQL(conn, cmd, dr);
             }
-            Stream stream = Utils.json(response);
-            return stream;
+            return Utils.json(response);
         }
 
         public System.IO.Stream absence_garnevoGetAbsenceReasons(string args)
@@ -287,8 +284,7 @@ namespace WCF.Service
             {
                 Utils.disposeSQL(conn, cmd, dr);
             }
-            Stream stream = Utils.json(response);
-            return stream;
+            return Utils.json(response);
         }
 
         public System.IO.Stream absence_garnevoSaveAbsence(string args)
@@ -351,8 +347,7 @@ namespace WCF.Service
             {
                 Utils.disposeSQL(conn, cmd);
             }
-            Stream stream = Utils.json(response);
-            return stream;
+            return Utils.json(response);
         }
 
         public System.IO.Stream absence_garnevoGetClasses(string args)
@@ -427,8 +422,7 @@ namespace WCF.Service
             {
                 Utils.disposeSQL(conn, cmd, dr);
             }
-            Stream stream = Utils.json(response);
-            return stream;
+            return Utils.json(response);
         }
 
         public System.IO.Stream absence_garnevoGetAbsenceAllDay(string args)
@@ -519,8 +513,7 @@ namespace WCF.Service
             {
                 Utils.disposeSQL(conn, cmd, dr);
             }
-            Stream stream = Utils.json(response);
-            return stream;
+            return Utils.json(response);
         }
 
         public System.IO.Stream absence_garnevoSaveAbsenceAllDay(string args)
@@ -676,8 +669,7 @@ namespace WCF.Service
             {
                 Utils.disposeSQL(conn, cmd, dr);
             }
-            Stream stream = Utils.json(response);
-            return stream;
+            return Utils.json(response);
         }
 
         private void comm_notifyParent(int parentID, string title, string message)
@@ -835,8 +827,7 @@ namespace WCF.Service
                 Utils.disposeSQL(connection, command, reader);
             }
 
-            Stream stream = Utils.json(response);
-            return stream;
+            return Utils.json(response);
         }
     }
 }

@@ -271,8 +271,7 @@ namespace WCF.Service
                 Utils.disposeSQL(conn, cmd, read);
             }
 
-            Stream res2 = Utils.json(response);
-            return res2;
+            return Utils.json(response);
         }
 
         private static bool IsInsideFolder(string path, string baseFolder)

@@ -611,9 +611,7 @@ namespace WCF.Service
 
             }
 
-            Stream js = Utils.json(res);
-
-            return js;
+            return Utils.json(res);
 
         }
 
@@ -888,9 +886,7 @@ namespace WCF.Service
 
             }
 
-            Stream js = Utils.json(res);
-
-            return js;
+            return Utils.json(res);
 
         }
 

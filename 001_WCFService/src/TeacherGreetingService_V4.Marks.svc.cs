@@ -152,8 +152,7 @@ namespace WCF.Service
             {
                 Utils.disposeSQL(conn, cmd, reader);
             }
-            Stream data = Utils.json(resp);
-            return data;
+            return Utils.json(resp);
         }
 
         public Stream marksGetStudentsMarksTeacher(string Args)

@@ -419,8 +419,7 @@ namespace WCF.Service
                 Utils.disposeSQL(conn, cmd, rdr);
             }
 
-            Stream stream = Utils.json(response);
-            return stream;
+            return Utils.json(response);
 
         }
 

@@ -385,8 +385,7 @@ namespace WCF.Service
             {
                 Utils.disposeSQL(conn, cmd, reader);
             }
-            Stream stream = Utils.json(response);
-            return stream;
+            return Utils.json(response);
         }
 
         private static bool isInWeeklyPlanUploads(string path)

@@ -102,8 +102,7 @@ namespace WCF
             if (payload == null) payload = new Dictionary<string, object>();
             JavaScriptSerializer js = new JavaScriptSerializer();
             js.MaxJsonLength = Int32.MaxValue;
-            string payloadStr = js.Serialize(payload);
-            return payloadStr;
+            return js.Serialize(payload);
         }
 
         private static Dictionary<String, String> GetPayloadFromNotification(PushNotification pushNotification)
