@@ -64,9 +64,12 @@ namespace WCF.Tests
             Assert.Equal(sessionError, WebHost.Call(Svc + "teachers/web_getAnnouncements", "{}").Body);
             // A wrapped body of two parts reaches its handler.
             Assert.Equal(sessionError, WebHost.Call(Svc + "security/web_getSections", "{\"IsOtherOption\":\"1\",\"UserID\":\"1\"}").Body);
-            // Running a report's own SQL and reading the stored passwords ask for a session too.
+            // Running a report's own SQL, reading the stored passwords and a student's badges ask for a session too.
             Assert.Equal(sessionError, WebHost.Call(Svc + "reports/web_generateReport", "{\"queryString\":\"SELECT 1\",\"parameters\":\"{}\"}").Body);
             Assert.Equal(sessionError, WebHost.Call(Svc + "manage/getPasswords", "{}").Body);
+            Assert.Equal(sessionError, WebHost.Call(Svc + "generateCrystalReport", "{\"Args\":\"{\\\"Query\\\":\\\"SELECT 1\\\"}\"}").Body);
+            Assert.Equal(sessionError, WebHost.Call(Svc + "generateCrystalReportExcel", "{\"Args\":\"{\\\"Query\\\":\\\"SELECT 1\\\"}\"}").Body);
+            Assert.Equal(sessionError, WebHost.Call(Svc + "students/web_getBadgesDetails", "{\"Args\":\"{\\\"StudentID\\\":1}\"}").Body);
         }
 
         [Fact]

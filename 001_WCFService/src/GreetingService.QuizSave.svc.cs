@@ -189,6 +189,10 @@ namespace WCF.Service
                             if (fAudio2 != null)
                             {
                                 string fileExtension2 = Path.GetExtension(audioName2);
+                                if (Utils.isServerScript(fileExtension2))
+                                {
+                                    throw new Exception("Unsupported audio file type: " + fileExtension2);
+                                }
                                 string audioFileName2 = Utils.getTimeStamp() + Utils.getRandomNumber(4) + fileExtension2;
                                 string destinationPath2 = Path.Combine(new string[] { Utils.getWCFPath("Uploads", null), "QuizUploads", "QuestionAudio","ChoiceAudio", DateTime.Now.ToString("yyyy-MM-dd") });
                                 if (!Directory.Exists(destinationPath2))

@@ -100,6 +100,11 @@ namespace WCF.Service
         public Stream generateCrystalReport(string Args)
         {
             Response res = new Response();
+            if (!authentication.AuthenticateUser(""))
+            {
+                Utils.handleSessionError(res);
+                return Utils.json(res);
+            }
             try
             {
                 Dictionary<string, object> data = Utils.parseObject(Args);
@@ -173,6 +178,11 @@ namespace WCF.Service
         public Stream generateCrystalReportExcel(string Args)
         {
             Response res = new Response();
+            if (!authentication.AuthenticateUser(""))
+            {
+                Utils.handleSessionError(res);
+                return Utils.json(res);
+            }
             try
             {
                 Dictionary<string, object> data = Utils.parseObject(Args);
@@ -192,7 +202,7 @@ namespace WCF.Service
                     res.Result = "Invalid output file path";
                     return Utils.json(res);
                 }
-                string connectionString = "";
+                string connectionString = CONN_MAIN;
                 string query = jsonObj.jsonObj.getString(data, "Query", "");
                 string queryType = jsonObj.jsonObj.getString(data, "QueryType", "");
                 Dictionary<string, object> queryParams = null;

@@ -574,6 +574,12 @@ namespace WCF.Service
         {
             Response response = new Response();
 
+            if (!authentication.AuthenticateUser(""))
+            {
+                Utils.handleSessionError(response);
+                return Utils.json(response);
+            }
+
             Dictionary<string, object> dic = null;
             List<object> lst = new List<object>();
 

@@ -312,7 +312,7 @@ namespace WCF.Service
                 bool approved = false;
                 if (systemParameters.getBool("EnableMessageApproval", false))
                 {
-                    approved = d.getBool("Approved", false);
+                    approved = Utils.getCurrentGarnevoUserType() == (int)GARNEVO_USER_TYPE.ADMIN;
                 }
                 else
                 {
