@@ -168,12 +168,13 @@ namespace WCF.Service
                             query += " WHERE FatherID > 0";
                         }
                         cmdPush.CommandText = query;
-                        cmdPush.Connection = conn;
-                        reader = cmdPush.ExecuteReader();
+                        cmdPush.Connection = Utils.getConnection(CONN_MAIN);
+                        cmdPush.Connection.Open();
+                        reader = cmdPush.ExecuteReader(CommandBehavior.CloseConnection);
                         while (reader.Read())
                         {
-                            int inboxBadge = args.getInt("InboxBadge", 0);
-                            int annBadge = args.getInt("AnnouncementsBadge", 0);
+                            int inboxBadge = reader.getInt("InboxBadge", 0);
+                            int annBadge = reader.getInt("AnnouncementsBadge", 0);
                             int badge = inboxBadge + annBadge;
 
                             PushNotification notification = new PushNotification();
@@ -388,8 +389,9 @@ namespace WCF.Service
                                 query += " WHERE FatherID > 0";
                             }
                             cmdPush.CommandText = query;
-                            cmdPush.Connection = conn;
-                            reader = cmdPush.ExecuteReader();
+                            cmdPush.Connection = Utils.getConnection(CONN_MAIN);
+                            cmdPush.Connection.Open();
+                            reader = cmdPush.ExecuteReader(CommandBehavior.CloseConnection);
                             while (reader.Read())
                             {
                                 int inboxBadge = reader.getInt("InboxBadge", 0);
@@ -747,10 +749,11 @@ namespace WCF.Service
                     {
                         result.Result = res;
                     }
-                    if (approved == true)
+                    if (approved == true && res > 0)
                     {
                         try
                         {
+                            var form = HttpContext.Current.Request.Form;
                             new Thread(() =>
                             {
                                 try
@@ -773,10 +776,10 @@ namespace WCF.Service
                                 {
                                     string subject = "New Message";
                                     string email = WCF.Service.Templates.Email.New_Message_Admin(args.getString("Message", ""), args.getString("Description", ""),
-                                    Utils.getAppDateTime(DateTime.UtcNow), HttpContext.Current.Request.Form.getString("senderName",  ""), HttpContext.Current.Request.Form.getString("senderEmail",  ""),
-                                    HttpContext.Current.Request.Form.getString("senderPhone",  ""), HttpContext.Current.Request.Form.getString("parentName",  ""), HttpContext.Current.Request.Form.getString("parentEmail",  ""),
-                                    HttpContext.Current.Request.Form.getString("parentPhone",  ""), HttpContext.Current.Request.Form.getString("school",  ""), HttpContext.Current.Request.Form.getString("keystage",  ""),
-                                    HttpContext.Current.Request.Form.getString("section",  ""));
+                                    Utils.getAppDateTime(DateTime.UtcNow), form.getString("senderName",  ""), form.getString("senderEmail",  ""),
+                                    form.getString("senderPhone",  ""), form.getString("parentName",  ""), form.getString("parentEmail",  ""),
+                                    form.getString("parentPhone",  ""), form.getString("school",  ""), form.getString("keystage",  ""),
+                                    form.getString("section",  ""));
                                     Email.SendEmailEx(receiverEmail, email, subject);
                                 }
 

@@ -251,6 +251,12 @@ namespace WCF.Service
                     cmd.Parameters.Add(new SqlParameter("@CurrentComputer", ""));
                     int rs = int.Parse(cmd.ExecuteScalar().ToString());
                     conn.Close();
+                    if (rs < 0)
+                    {
+                        response.Error = true;
+                        response.ErrorNumber = rs;
+                        response.Result = "Failed to save meeting";
+                    }
                 }
                 if (!response.Error)
                 {

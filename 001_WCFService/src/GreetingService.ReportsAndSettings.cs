@@ -75,7 +75,9 @@ namespace WCF.Service
                                           GroupID=@GroupID,
                                           AllRights=@AllRights
                                      WHERE ID=@CurrentID ";
-                                cmd.Parameters.Add(new SqlParameter("@Password", Utils.EncryptString(jsonObj.jsonObj.getString(response, "Password"))));
+                                string password = jsonObj.jsonObj.getString(response, "Password");
+                                short key = encrKey;
+                                cmd.Parameters.Add(new SqlParameter("@Password", encryption.Encrypt(ref password, ref key)));
                             }
                             else
                             {

@@ -363,7 +363,7 @@ namespace WCF.Service
                     {
                         resp.Result = res;
                     }
-                    if (approved)
+                    if (approved && res > 0)
                     {
                         try
                         {
@@ -374,7 +374,7 @@ namespace WCF.Service
                         }
                     }
 
-                    if (systemParameters.getBool("EnableMessageNotifications_Teacher", false) && !approved)
+                    if (systemParameters.getBool("EnableMessageNotifications_Teacher", false) && !approved && res > 0)
                     {
                         try
                         {
