@@ -212,11 +212,6 @@ namespace WCF.Service
             return getDeviceInfo().DeviceType;
         }
 
-        public static string EncryptString(string str)
-        {
-            return IxleDex.Service.Encryption.Encrypt(str);
-        }
-
         #endregion
 
         #region Paths and logs
