@@ -159,7 +159,7 @@ namespace GemBox.Pdf
         public int Count { get; internal set; }
     }
 
-    public class PdfDocument
+    public class PdfDocument : IDisposable
     {
         string name;
 
@@ -178,5 +178,8 @@ namespace GemBox.Pdf
         {
             PageImage.Save(path, new[] { name, "Page " + (options.PageNumber + 1) + " of " + Pages.Count });
         }
+
+        // Load reads the whole file and keeps nothing open, so there is nothing to free.
+        public void Dispose() { }
     }
 }

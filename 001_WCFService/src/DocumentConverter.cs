@@ -86,7 +86,7 @@ namespace WCF.Service
                 options.Format = GemBox.Document.ImageSaveFormat.Jpeg;
                 for (int i = 0; i < pages.Count; i++)
                 {
-                    String fileName = (i + 1) + "-" + info.Name.Replace(info.Extension, "") + ".jpeg";
+                    String fileName = (i + 1).ToString("D4") + "-" + info.Name.Replace(info.Extension, "") + ".jpeg";
                     pages[i].Save(Path.Combine(outputPath, fileName), options);
                     conversionResult.ConvertedFiles.Add(fileName);
                 }
@@ -109,7 +109,7 @@ namespace WCF.Service
             try
             {
                 FileInfo info = new FileInfo(documentPath);
-                PdfDocument document = PdfDocument.Load(documentPath);
+                using PdfDocument document = PdfDocument.Load(documentPath);
                 PdfPages pages = document.Pages;
                 for (int i = 0; i < pages.Count; i++)
                 {
@@ -118,7 +118,7 @@ namespace WCF.Service
                     options.PageNumber = i;
                     options.Format = GemBox.Pdf.ImageSaveFormat.Jpeg;
 
-                    String fileName = (i + 1) + "-" + info.Name.Replace(info.Extension, "") + ".jpeg";
+                    String fileName = (i + 1).ToString("D4") + "-" + info.Name.Replace(info.Extension, "") + ".jpeg";
                     document.Save(Path.Combine(outputPath, fileName), options);
                     conversionResult.ConvertedFiles.Add(fileName);
                 }

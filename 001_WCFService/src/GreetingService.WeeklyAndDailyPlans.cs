@@ -37,9 +37,9 @@ namespace WCF.Service
 
                 if (files != null && files.Count > 0)
                 {
-                    foreach (string file in files.AllKeys)
+                    for (int i = 0; i < files.Count; i++)
                     {
-                        System.Web.HttpPostedFile hpFile = files[file];
+                        System.Web.HttpPostedFile hpFile = files[i];
                         string pathToWatch = Path.Combine(Utils.getWCFPath("Uploads"), "WeeklyPlanUploads", DateTime.Now.ToString("yyyy-MM-dd"));
                         if (!Directory.Exists(pathToWatch))
                         {
@@ -139,11 +139,12 @@ namespace WCF.Service
                                             cmd1.Parameters.Add(new SqlParameter("@SectionID", jsonObj.jsonObj.getInt(parameters, "SectionID", 0)));
 
                                             SqlDataReader rdr1 = cmd1.ExecuteReader();
+                                            string baseMessage = pushNot.Message;
 
                                             while (rdr1.Read())
                                             {
                                                 pushNot.Badge = jsonObj.jsonObj.getInt(rdr1, "Badge", 0);
-                                                pushNot.Message += Environment.NewLine + "School: " + jsonObj.jsonObj.getString(rdr1, "SchoolName") + Environment.NewLine + "Class: " + jsonObj.jsonObj.getString(rdr1, "ClassName");
+                                                pushNot.Message = baseMessage + Environment.NewLine + "School: " + jsonObj.jsonObj.getString(rdr1, "SchoolName") + Environment.NewLine + "Class: " + jsonObj.jsonObj.getString(rdr1, "ClassName");
                                                 PushDevice device = new PushDevice();
                                                 device.Platform = PushDevice.GetPlatform(jsonObj.jsonObj.getString(rdr1, "Platform"));
                                                 device.Token = jsonObj.jsonObj.getString(rdr1, "Token");
@@ -384,9 +385,9 @@ namespace WCF.Service
 
                 if (files != null && files.Count > 0)
                 {
-                    foreach (string file in files.AllKeys)
+                    for (int i = 0; i < files.Count; i++)
                     {
-                        System.Web.HttpPostedFile hpFile = files[file];
+                        System.Web.HttpPostedFile hpFile = files[i];
                         string pathToWatch = Path.Combine(Utils.getWCFPath("Uploads"), "DailyPlanUploads", DateTime.Now.ToString("yyyy-MM-dd"));
                         if (!Directory.Exists(pathToWatch))
                         {
@@ -485,11 +486,12 @@ namespace WCF.Service
                                             cmd1.Parameters.Add(new SqlParameter("@SectionID", jsonObj.jsonObj.getInt(parameters, "SectionID", 0)));
 
                                             SqlDataReader rdr1 = cmd1.ExecuteReader();
+                                            string baseMessage = pushNot.Message;
 
                                             while (rdr1.Read())
                                             {
                                                 pushNot.Badge = jsonObj.jsonObj.getInt(rdr1, "Badge", 0);
-                                                pushNot.Message += Environment.NewLine + "School: " + jsonObj.jsonObj.getString(rdr1, "SchoolName") + Environment.NewLine + "Class: " + jsonObj.jsonObj.getString(rdr1, "ClassName");
+                                                pushNot.Message = baseMessage + Environment.NewLine + "School: " + jsonObj.jsonObj.getString(rdr1, "SchoolName") + Environment.NewLine + "Class: " + jsonObj.jsonObj.getString(rdr1, "ClassName");
                                                 PushDevice device = new PushDevice();
                                                 device.Platform = PushDevice.GetPlatform(jsonObj.jsonObj.getString(rdr1, "Platform"));
                                                 device.Token = jsonObj.jsonObj.getString(rdr1, "Token");
